@@ -1,8 +1,5 @@
 namespace DriverConfig
 {
-    using BastionAPI.Infrastructure;
-    using TelnoLio.Bastion.IKDv2;
-    using TelnoLio.NDebugCommon;
     using System;
     using System.Collections.Generic;
     using System.Globalization;

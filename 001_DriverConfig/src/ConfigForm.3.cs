@@ -1,4 +1,3 @@
-using Jaldevan.Bastion.Com;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,7 +1,5 @@
 using BastionCommonConst;
 using TelnoLio.Bastion.IKDv2.OPSGroup.Config;
-using Fors.Bastion.Com;
-using FormSerializer;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -10,8 +8,6 @@ using System.Xml.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Timers;
-using DriverConfig.Replacements;
-using Fors.Bastion.Logger;
 using Microsoft.Win32;
 
 using Timer = System.Timers.Timer;

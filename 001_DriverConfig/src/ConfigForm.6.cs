@@ -2,21 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using ESPGate;
 using System.Globalization;
 using System.Diagnostics.CodeAnalysis;
 
-using TelnoLio.Bastion.IKDv2.Config;
 using TelnoLio.Bastion.IKDv2.OPSGroup.Config;
 
-using TelnoLio.Bastion.HLP;
-using TelnoLio.Bastion.IKDv2.UOGraph.Config;
-using TelnoLio.NCI.Drivers.Bastion.KD;
 
-using TelnoLio.Core;
-using TelnoLio.Gateway.Server.KD;
 
-using TelnoLio.NDebugCommon;
 
 namespace DriverConfig
 {

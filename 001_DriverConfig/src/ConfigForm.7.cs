@@ -3,14 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using ESPDrv_v5_Impl.Config;
-using ESPDrv_v5_Impl;
 using System.ComponentModel.Design;
-using ESPDrv_v5;
-using ESPDrv_v5.Device;
 using Microsoft.Win32;
 
-using NLog.BastionHelper;
 
 namespace DriverConfig
 {

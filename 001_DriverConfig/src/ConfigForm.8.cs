@@ -9,14 +9,8 @@ using System.Xml.Linq;
 using Fors.Bastion.Com;
 using TelnoLio.Bastion.IKDv2;
 using TelnoLio.Bastion.IKDv2.OPSGroup.Config;
-using NDebugCommon;
 using BastionCommonConst;
-using BastionCommonClasses.NodesTree;
-using BastionCommonClasses.PortAutoDiscovering;
-using XMLFunctions;
-using XMLFunctions.Common;
 using DriverConfig.PInvoke;
-using Fors.IKDv2.Core;
 using System.Xml.Serialization;
 
 namespace DriverConfig {

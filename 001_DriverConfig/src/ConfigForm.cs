@@ -10,11 +10,9 @@ using System.Xml;
 using System.Windows.Forms.Design;
 using System.Security.Principal;
 
-using Jaldevan.Bastion.Logic;
-using Jaldevan.Bastion.Com;
+using Fors.Bastion.Com;
 
 using TelnoLio.Bastion.IKDv2;
-using DbData;
 
 using BastionCommonConst;
 using System.Globalization;

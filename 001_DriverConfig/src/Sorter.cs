@@ -1,9 +1,5 @@
 using System.Windows.Forms;
 using System.Collections;
-using TelnoLio.Bastion.IKDv2;
-using Fors.Bastion.Platform.Forms;
-using Fors.Bastion.Metabase;
-using Fors.Bastion.Com;
 using System.Collections.Generic;
 
 namespace DriverConfig

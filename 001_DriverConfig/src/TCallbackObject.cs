@@ -1,4 +1,3 @@
-using Bastion;
 
 namespace DriverConfig
 {

@@ -1,8 +1,5 @@
 using TelnoLio.Bastion.IKDv2.OPSGroup.Config;
 using Fors.Bastion.Com;
-using Fors.Bastion.Common.SpecificParams;
-using Fors.Bastion.Metabase;
-using Fors.Bastion.Platform.Forms;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Xml;
 using System.Xml.Linq;

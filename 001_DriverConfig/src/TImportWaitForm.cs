@@ -1,11 +1,3 @@
-using Bastion.IKD.SysGroupUserList;
-using DriverConfig.Properties;
-using ESPData.Translation;
-using ESPDataProcessing;
-using TelnoLio_Bastion;
-using TelnoLio_Bastion.Settings;
-using TelnoLio_Bastion.TTranslation;
-using NativeLib;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,10 +1,5 @@
 using System.Windows.Forms;
 using System.Xml;
-using TelnoLio.Bastion.IKDv2;
-using Fors.Bastion.Platform.Forms;
-using Fors.Bastion.Metabase;
-using Fors.Bastion.Com;
-using Fors.Bastion.Common.SpecificParams;
 
 namespace DriverConfig
 {

@@ -3,12 +3,6 @@ using System.Collections.Generic;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Windows.Forms;
 using System.Xml;
-using TelnoLio.Bastion.IKDv2;
-using Fors.Bastion.Platform.Forms;
-using TelnoLio.Bastion.IKDv2.OPSGroup.Config;
-using Fors.Bastion.Metabase;
-using Fors.Bastion.Com;
-using Fors.Bastion.Common.SpecificParams;
 using System.Runtime.CompilerServices;
 
 namespace DriverConfig

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using BastionCommonConst;
 using DriverConfig;                                                                  // Область параметров драйвера
-using TelnoLio.Bastion.IKDv2.Sources;
 using TelnoLio.Drivers.BaseDrv;        
 using Fors.Bastion.Com;                                                              // Универсальные интерфейсы
 

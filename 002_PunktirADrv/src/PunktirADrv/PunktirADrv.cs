@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-using TelnoLio.Bastion.IKDv2;
-using TelnoLio.Bastion.Utils;
 
 namespace PunktirADrv
 {

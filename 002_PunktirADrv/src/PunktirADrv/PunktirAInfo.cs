@@ -2,15 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using BastionCommonConst;
-using DriverConfig;
-using TelnoLio.Bastion.IKDv2;
-using TelnoLio.Bastion.IKDv2.BastionDrvSDK;
-using TelnoLio.Bastion.IKDv2.Sources;
-using TelnoLio.Bastion.Utils;
 using TelnoLio.Drivers.BaseDrv;
 using Fors.Bastion.Com;
-using TaskType = TelnoLio.Bastion.IKDv2.BastionDrvSDK.TaskType;
 
 namespace PunktirADrv
 {

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using BastionCommonConst;
-using TelnoLio.Bastion.IKDv2.Sources;
 using DriverConfig;
 using TelnoLio.Drivers.BaseDrv;
 

@@ -3,10 +3,7 @@ using System.Linq;
 using System.Net;
 using BastionCommonConst;
 using TelnoLio.Bastion.IKDv2;
-using TelnoLio.Bastion.IKDv2.BastionDrvSDK;
-using TelnoLio.Bastion.IKDv2.Sources;
 using Fors.Bastion.Com;
-using TaskType = TelnoLio.Bastion.IKDv2.BastionDrvSDK.TaskType;
 
 namespace PunktirADrv
 {

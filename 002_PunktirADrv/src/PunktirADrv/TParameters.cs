@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Fors.Bastion.Com;
-using TelnoLio.Drivers.BaseDrv;
-using BastionCommonConst;
-using TaskType = TelnoLio.Bastion.IKDv2.BastionDrvSDK.TaskType;
 
 namespace PunktirADrv
 {

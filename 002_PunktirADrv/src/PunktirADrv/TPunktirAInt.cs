@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using TelnoLio.Bastion.IKDv2;
 using TelnoLio.Drivers.BaseDrv;
 using Fors.Bastion.Com;
-using DriverConfig;
 using BastionCommonConst;
 using Newtonsoft.Json;
 
@@ -289,11 +288,11 @@ namespace PunktirADrv
                 }
                 catch (Exception ex)
                 {
-                    Logs.ErrorMes(TLogMessage.CritError + ": " + ex.Message);
+                    TLogCommonFunc.ErrorMes(TLogMessage.CritError + ": " + ex.Message);
                 }
             }
             else
-                Logs.ErrorMes(TLogMessage.CritError);
+                TLogCommonFunc.ErrorMes(TLogMessage.CritError);
         }
 
         public override void Wait()
@@ -576,7 +575,7 @@ namespace PunktirADrv
             }
             catch (Exception ex)
             {
-                Logs.ErrorEvent($"DrvSDN={Port} ProcessCommandRequestAsync error: {ex.Message}");
+                TLogCommonFunc.ErrorMes($"DrvSDN={Port} ProcessCommandRequestAsync error: {ex.Message}");
             }
         }
 

@@ -67,6 +67,17 @@ namespace TelnoLio.Drivers.BaseDrv
             get { return FOwnerDriverClass; }
             set { FOwnerDriverClass = value; }
         }
+
+        /// <summary>
+        /// Binds the instance to its port, socket and driver class, and takes the core from the class.
+        /// </summary>
+        public void CreateInit(int aPort, int aSocket, Object aDriverClass)
+        {
+            FPort = aPort;
+            FSocket = aSocket;
+            FOwnerDriverClass = aDriverClass as IBCustomDeviceClass;
+            FCore = FOwnerDriverClass?.Core;
+        }
         /// <summary>
         /// рекурсивная функция для получения списка дочерних устройств указанного устройства и его дочерних подустройств
         /// </summary>

@@ -1,4 +1,3 @@
-using TelnoLio.Bastion.IKDv2;
 
 namespace TelnoLio.Drivers.BaseDrv
 {
