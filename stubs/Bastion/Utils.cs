@@ -12,6 +12,7 @@ namespace TelnoLio.Bastion.IKDv2.Utils
         public object this[int AIndex] => FItems[AIndex];
         public void Add(object AItem) => FItems.Add(AItem);
         public void Remove(object AItem) => FItems.Remove(AItem);
+        public void Clear() => FItems.Clear();
     }
 }
 

@@ -113,7 +113,7 @@ namespace PunktirADrv
           else
           if (!Message.IsQuery) // Ответ на запрос этого (локального) драйвера
           {
-            (NetInstanceList.FirstOrDefault() as IPunktirANet)?.NetMessanger.ProcessServerResponse(AStr);
+            NetInstanceList.ForEach(Net => (Net as IPunktirANet)?.NetMessanger.ProcessServerResponse(AStr));
           }
         }
 

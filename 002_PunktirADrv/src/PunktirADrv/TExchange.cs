@@ -129,7 +129,6 @@ namespace PunktirADrv
                 FHTTPConnect.CancelPendingRequests();
             }
             catch { }
-            FHTTPConnect.Dispose();
             
             if (FTCPClientTask != null)
                 FTCPClientTask.Wait();

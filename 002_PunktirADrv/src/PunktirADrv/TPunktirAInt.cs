@@ -885,71 +885,71 @@ namespace PunktirADrv
                                     if (CurrRM.In2 != null)
                                         CalcNewState(CurrRM.In2, LRM.loop2);
                                     // relayN from the poll goes to OutList[N-1], in the order the
-                                    // outputs were listed in the configuration. The indexing
-                                    // assumes OutList can be indexed up to 31.
-                                    if (CurrRM.OutList[0] != null)
+                                    // outputs were listed in the configuration. Only existing
+                                    // outputs are read.
+                                    if (CurrRM.OutList.Count > 0)
                                         CalcNewState(CurrRM.OutList[0], LRM.relay1, true);
-                                    if (CurrRM.OutList[1] != null)
+                                    if (CurrRM.OutList.Count > 1)
                                         CalcNewState(CurrRM.OutList[1], LRM.relay2, true);
-                                    if (CurrRM.OutList[2] != null)
+                                    if (CurrRM.OutList.Count > 2)
                                         CalcNewState(CurrRM.OutList[2], LRM.relay3, true);
-                                    if (CurrRM.OutList[3] != null)
+                                    if (CurrRM.OutList.Count > 3)
                                         CalcNewState(CurrRM.OutList[3], LRM.relay4, true);
-                                    if (CurrRM.OutList[4] != null)
+                                    if (CurrRM.OutList.Count > 4)
                                         CalcNewState(CurrRM.OutList[4], LRM.relay5, true);
-                                    if (CurrRM.OutList[5] != null)
+                                    if (CurrRM.OutList.Count > 5)
                                         CalcNewState(CurrRM.OutList[5], LRM.relay6, true);
-                                    if (CurrRM.OutList[6] != null)
+                                    if (CurrRM.OutList.Count > 6)
                                         CalcNewState(CurrRM.OutList[6], LRM.relay7, true);
-                                    if (CurrRM.OutList[7] != null)
+                                    if (CurrRM.OutList.Count > 7)
                                         CalcNewState(CurrRM.OutList[7], LRM.relay8, true);
-                                    if (CurrRM.OutList[8] != null)
+                                    if (CurrRM.OutList.Count > 8)
                                         CalcNewState(CurrRM.OutList[8], LRM.relay9, true);
-                                    if (CurrRM.OutList[9] != null)
+                                    if (CurrRM.OutList.Count > 9)
                                         CalcNewState(CurrRM.OutList[9], LRM.relay10, true);
-                                    if (CurrRM.OutList[10] != null)
+                                    if (CurrRM.OutList.Count > 10)
                                         CalcNewState(CurrRM.OutList[10], LRM.relay11, true);
-                                    if (CurrRM.OutList[11] != null)
+                                    if (CurrRM.OutList.Count > 11)
                                         CalcNewState(CurrRM.OutList[11], LRM.relay12, true);
-                                    if (CurrRM.OutList[12] != null)
+                                    if (CurrRM.OutList.Count > 12)
                                         CalcNewState(CurrRM.OutList[12], LRM.relay13, true);
-                                    if (CurrRM.OutList[13] != null)
+                                    if (CurrRM.OutList.Count > 13)
                                         CalcNewState(CurrRM.OutList[13], LRM.relay14, true);
-                                    if (CurrRM.OutList[14] != null)
+                                    if (CurrRM.OutList.Count > 14)
                                         CalcNewState(CurrRM.OutList[14], LRM.relay15, true);
-                                    if (CurrRM.OutList[15] != null)
+                                    if (CurrRM.OutList.Count > 15)
                                         CalcNewState(CurrRM.OutList[15], LRM.relay16, true);
-                                    if (CurrRM.OutList[16] != null)
+                                    if (CurrRM.OutList.Count > 16)
                                         CalcNewState(CurrRM.OutList[16], LRM.relay17, true);
-                                    if (CurrRM.OutList[17] != null)
+                                    if (CurrRM.OutList.Count > 17)
                                         CalcNewState(CurrRM.OutList[17], LRM.relay18, true);
-                                    if (CurrRM.OutList[18] != null)
+                                    if (CurrRM.OutList.Count > 18)
                                         CalcNewState(CurrRM.OutList[18], LRM.relay19, true);
-                                    if (CurrRM.OutList[19] != null)
+                                    if (CurrRM.OutList.Count > 19)
                                         CalcNewState(CurrRM.OutList[19], LRM.relay20, true);
-                                    if (CurrRM.OutList[20] != null)
+                                    if (CurrRM.OutList.Count > 20)
                                         CalcNewState(CurrRM.OutList[20], LRM.relay21, true);
-                                    if (CurrRM.OutList[21] != null)
+                                    if (CurrRM.OutList.Count > 21)
                                         CalcNewState(CurrRM.OutList[21], LRM.relay22, true);
-                                    if (CurrRM.OutList[22] != null)
+                                    if (CurrRM.OutList.Count > 22)
                                         CalcNewState(CurrRM.OutList[22], LRM.relay23, true);
-                                    if (CurrRM.OutList[23] != null)
+                                    if (CurrRM.OutList.Count > 23)
                                         CalcNewState(CurrRM.OutList[23], LRM.relay24, true);
-                                    if (CurrRM.OutList[24] != null)
+                                    if (CurrRM.OutList.Count > 24)
                                         CalcNewState(CurrRM.OutList[24], LRM.relay25, true);
-                                    if (CurrRM.OutList[25] != null)
+                                    if (CurrRM.OutList.Count > 25)
                                         CalcNewState(CurrRM.OutList[25], LRM.relay26, true);
-                                    if (CurrRM.OutList[26] != null)
+                                    if (CurrRM.OutList.Count > 26)
                                         CalcNewState(CurrRM.OutList[26], LRM.relay27, true);
-                                    if (CurrRM.OutList[27] != null)
+                                    if (CurrRM.OutList.Count > 27)
                                         CalcNewState(CurrRM.OutList[27], LRM.relay28, true);
-                                    if (CurrRM.OutList[28] != null)
+                                    if (CurrRM.OutList.Count > 28)
                                         CalcNewState(CurrRM.OutList[28], LRM.relay29, true);
-                                    if (CurrRM.OutList[29] != null)
+                                    if (CurrRM.OutList.Count > 29)
                                         CalcNewState(CurrRM.OutList[29], LRM.relay30, true);
-                                    if (CurrRM.OutList[30] != null)
+                                    if (CurrRM.OutList.Count > 30)
                                         CalcNewState(CurrRM.OutList[30], LRM.relay31, true);
-                                    if (CurrRM.OutList[31] != null)
+                                    if (CurrRM.OutList.Count > 31)
                                         CalcNewState(CurrRM.OutList[31], LRM.relay32, true);
                                 }
                                 finally
@@ -1321,7 +1321,7 @@ namespace PunktirADrv
                 default:
                     break;
             }
-            return null;
+            return LObj;
         }
 
         /// <summary>
@@ -1896,7 +1896,7 @@ namespace PunktirADrv
                 // character, and XDocument.Parse rejects text that starts with it. The preamble is
                 // decoded the same way so it can be found and cut off before parsing.
                 string utf8Bom = Encoding.UTF8.GetString(Encoding.UTF8.GetPreamble());
-                if (ANewConfig.StartsWith(utf8Bom))
+                if (ANewConfig.StartsWith(utf8Bom, StringComparison.Ordinal))
                     ANewConfig = ANewConfig.Remove(0, utf8Bom.Length);
                 XElement LResult = new XElement("Config");
                 XElement LSource = XDocument.Parse(ANewConfig).Root;
