@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DriverConfig;
+
+namespace PunktirA.Tests
+{
+    /// <summary>
+    /// The configurator opened with CreateTree on the rig's host core, as TDriverConfig.Show opens
+    /// it, shown under Xvfb; modal dialogs it opens are answered by queued handlers.
+    /// </summary>
+    public sealed class Cfg : IDisposable
+    {
+        private const BindingFlags All = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        private readonly Queue<Action<Form>> FAnswers = new Queue<Action<Form>>();
+        private readonly Timer FTimer = new Timer { Interval = 50 };
+        public readonly Rig Rig;
+        public readonly ConfigForm Form;
+        /// <summary>The captions of the modal dialogs answered so far.</summary>
+        public readonly List<string> Dialogs = new List<string>();
+
+        public Cfg(Rig ARig = null, ConfigForm AForm = null)
+        {
+            Rig = ARig ?? new Rig(AStart: false);
+            FTimer.Tick += (s, e) =>
+            {
+                Form LModal = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && !(f is TWaitForm) && !(f is TImportWaitForm));
+                if (LModal != null && FAnswers.Count > 0)
+                {
+                    Dialogs.Add(LModal.Text);
+                    FAnswers.Dequeue()(LModal);
+                }
+            };
+            FTimer.Start();
+            Form = AForm ?? new ConfigForm("");
+            Form.CreateTree(Rig.HostCore, 379);
+            Form.Show();
+            Application.DoEvents();
+        }
+
+        /// <summary>Answers the next modal dialog (a message box) with AResult.</summary>
+        public void Answer(DialogResult AResult) => FAnswers.Enqueue(f => f.DialogResult = AResult);
+        public void Answer(Action<Form> AHandler) => FAnswers.Enqueue(AHandler);
+
+        public T Get<T>(string AName) => Get<T>(Form, AName);
+        public static T Get<T>(object AObject, string AName) => (T)AObject.GetType().GetField(AName, All).GetValue(AObject);
+
+        public object Call(string AName, params object[] AArgs) => Call(Form, AName, AArgs);
+        public static object Call(object AObject, string AName, params object[] AArgs)
+        {
+            try { return AObject.GetType().GetMethods(All).First(m => m.Name == AName && m.GetParameters().Length == AArgs.Length).Invoke(AObject, AArgs); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        public TreeView Tree => Get<TreeView>("TreeView");
+        public TDeviceNodeData Selected => (TDeviceNodeData)Tree.SelectedNode.Tag;
+        public PropertyGrid Grid => Get<PropertyGrid>("PropertyGrid");
+        public bool CanSave => Get<ToolStripButton>("SaveAllButton").Enabled;
+
+        /// <summary>Selects the node at a path of node texts below the driver node.</summary>
+        public TreeNode Select(params string[] APath)
+        {
+            TreeNode LNode = Tree.Nodes[0];
+            foreach (string LText in APath)
+                LNode = LNode.Nodes.Cast<TreeNode>().First(n => n.Text == LText);
+            Tree.SelectedNode = LNode;
+            Application.DoEvents();
+            return LNode;
+        }
+
+        public void Click(string AButton)
+        {
+            Get<ToolStripItem>(AButton).PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>The grid item of a parameter of the selected node.</summary>
+        public GridItem Item(string AID)
+        {
+            GridItem LRoot = Grid.SelectedGridItem;
+            while (LRoot.Parent != null)
+                LRoot = LRoot.Parent;
+            return Find(LRoot, AID);
+        }
+
+        private static GridItem Find(GridItem AItem, string AID)
+        {
+            if (AItem.PropertyDescriptor?.Name == AID)
+                return AItem;
+            return AItem.GridItems.Cast<GridItem>().Select(i => Find(i, AID)).FirstOrDefault(i => i != null);
+        }
+
+        /// <summary>Edits a parameter in the grid, as the user does: the value, then the grid's PropertyValueChanged.</summary>
+        public void Edit(string AID, object AValue)
+        {
+            GridItem LItem = Item(AID);
+            Grid.SelectedGridItem = LItem;
+            object LOld = LItem.Value;
+            LItem.PropertyDescriptor.SetValue(Grid.SelectedObject, AValue);
+            Call(Grid, "OnPropertyValueChanged", new PropertyValueChangedEventArgs(LItem, LOld));
+            Application.DoEvents();
+        }
+
+        public void Dispose()
+        {
+            if (!Form.IsDisposed)
+            {
+                if (CanSave)
+                    Answer(DialogResult.No);
+                Form.Close();
+                Form.Dispose();
+            }
+            FTimer.Dispose();
+            Rig.Dispose();
+        }
+    }
+}
