@@ -78,7 +78,7 @@ namespace DriverConfig
 			FMainForm.SetTree(new TDrvsNodeData(FMainForm, ACore, ADrvID, ATemplate, FCancel.Token));
 			FMainForm.UpdateAllTree(ASelectedPath);
 			FMainForm.ExpandNodes();
-			if ((FMainForm.TreeView.SelectedNode == null) && (FMainForm.TreeView.Nodes.Count > 0))
+			if ((FMainForm.TreeView.SelectedNode?.TreeView == null) && (FMainForm.TreeView.Nodes.Count > 0))
 			{
 				FMainForm.TreeView.SelectedNode = FMainForm.TreeView.Nodes[0];
 			}

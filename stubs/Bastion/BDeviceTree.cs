@@ -91,15 +91,24 @@ namespace Fors.Bastion.Host
 
         public void RemoveChild(IBSubDevice ADevice) => ChildList.Remove(ADevice);
 
-        public object GetGroupChilds(int AGroupID)
+        private UnknownList Group(int AGroupID)
         {
             if (!Groups.TryGetValue(AGroupID, out UnknownList LList))
                 Groups[AGroupID] = LList = new UnknownList();
             return LList;
         }
 
-        public void AddGroupChild(int AGroupID, IBSubDevice ADevice) => ((UnknownList)GetGroupChilds(AGroupID)).Add(ADevice);
-        public void RemoveGroupChild(int AGroupID, IBSubDevice ADevice) => ((UnknownList)GetGroupChilds(AGroupID)).Remove(ADevice);
+        /// <summary>A copy of the group's members, so callers may change the group while they walk it.</summary>
+        public object GetGroupChilds(int AGroupID)
+        {
+            UnknownList LList = Group(AGroupID), LCopy = new UnknownList();
+            for (int i = 0; i < LList.Count; i++)
+                LCopy.Add(LList[i]);
+            return LCopy;
+        }
+
+        public void AddGroupChild(int AGroupID, IBSubDevice ADevice) => Group(AGroupID).Add(ADevice);
+        public void RemoveGroupChild(int AGroupID, IBSubDevice ADevice) => Group(AGroupID).Remove(ADevice);
 
         public bool IsServerConnected => Tree != null && Tree.IsServerRunning;
 

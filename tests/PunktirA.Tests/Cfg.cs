@@ -9,22 +9,18 @@ using DriverConfig;
 namespace PunktirA.Tests
 {
     /// <summary>
-    /// The configurator opened with CreateTree on the rig's host core, as TDriverConfig.Show opens
-    /// it, shown under Xvfb; modal dialogs it opens are answered by queued handlers.
+    /// Answers the modal dialogs that the code under test opens, in order, from a timer that the
+    /// dialogs' own message loops run.
     /// </summary>
-    public sealed class Cfg : IDisposable
+    public sealed class Modals : IDisposable
     {
-        private const BindingFlags All = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
         private readonly Queue<Action<Form>> FAnswers = new Queue<Action<Form>>();
         private readonly Timer FTimer = new Timer { Interval = 50 };
-        public readonly Rig Rig;
-        public readonly ConfigForm Form;
         /// <summary>The captions of the modal dialogs answered so far.</summary>
         public readonly List<string> Dialogs = new List<string>();
 
-        public Cfg(Rig ARig = null, ConfigForm AForm = null)
+        public Modals()
         {
-            Rig = ARig ?? new Rig(AStart: false);
             FTimer.Tick += (s, e) =>
             {
                 Form LModal = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && !(f is TWaitForm) && !(f is TImportWaitForm));
@@ -35,15 +31,62 @@ namespace PunktirA.Tests
                 }
             };
             FTimer.Start();
+        }
+
+        /// <summary>Answers the next modal dialog (a message box) with AResult.</summary>
+        public void Answer(DialogResult AResult) => FAnswers.Enqueue(f => f.DialogResult = AResult);
+        public void Answer(Action<Form> AHandler) => FAnswers.Enqueue(AHandler);
+        /// <summary>
+        /// Answers the next file dialog with a path. File dialogs run on a thread of their own
+        /// while the form's thread waits, so this answers from another thread.
+        /// </summary>
+        public static void AnswerFileDialog(string APath)
+        {
+            new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 200; i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    Form LDialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm");
+                    if (LDialog == null)
+                        continue;
+                    LDialog.Invoke((Action)(() =>
+                    {
+                        Controls(LDialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = APath;
+                        Controls(LDialog).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+                    }));
+                    return;
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private static IEnumerable<Control> Controls(Control AControl) => AControl.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+
+        public void Dispose() => FTimer.Dispose();
+    }
+
+    /// <summary>
+    /// The configurator opened with CreateTree on the rig's host core, as TDriverConfig.Show opens
+    /// it, shown under Xvfb; modal dialogs it opens are answered by queued handlers.
+    /// </summary>
+    public sealed class Cfg : IDisposable
+    {
+        private const BindingFlags All = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        public readonly Modals Modals = new Modals();
+        public readonly Rig Rig;
+        public readonly ConfigForm Form;
+
+        public Cfg(Rig ARig = null, ConfigForm AForm = null)
+        {
+            Rig = ARig ?? new Rig(AStart: false);
             Form = AForm ?? new ConfigForm("");
             Form.CreateTree(Rig.HostCore, 379);
             Form.Show();
             Application.DoEvents();
         }
 
-        /// <summary>Answers the next modal dialog (a message box) with AResult.</summary>
-        public void Answer(DialogResult AResult) => FAnswers.Enqueue(f => f.DialogResult = AResult);
-        public void Answer(Action<Form> AHandler) => FAnswers.Enqueue(AHandler);
+        public void Answer(DialogResult AResult) => Modals.Answer(AResult);
+        public void Answer(Action<Form> AHandler) => Modals.Answer(AHandler);
 
         public T Get<T>(string AName) => Get<T>(Form, AName);
         public static T Get<T>(object AObject, string AName) => (T)AObject.GetType().GetField(AName, All).GetValue(AObject);
@@ -113,7 +156,7 @@ namespace PunktirA.Tests
                 Form.Close();
                 Form.Dispose();
             }
-            FTimer.Dispose();
+            Modals.Dispose();
             Rig.Dispose();
         }
     }

@@ -140,5 +140,150 @@ namespace PunktirA.Tests
                 Assert.True(segments.Nodes[0].Nodes[0].IsExpanded);
             }
         }
+    
+        [Fact]
+        public void ExportsToAFileAndImportsItsChangesBack()
+        {
+            using (var cfg = new Cfg())
+            {
+                string file = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + ".xml");
+                cfg.Select();
+                Modals.AnswerFileDialog(file);
+                cfg.Answer(DialogResult.OK);
+                cfg.Call("ExportButton_Click", null, System.EventArgs.Empty);
+                var xml = System.Xml.Linq.XDocument.Load(file);
+                var sensors = xml.Descendants("Node").Where(n => (string)n.Attribute("DevType") == "6").ToList();
+                Assert.Equal(2, sensors.Count);
+                Assert.Equal("1", (string)xml.Descendants("Node").Single(n => (string)n.Attribute("DevType") == "13").Element("Groups").Element("Group").Attribute("ID"));
+
+                sensors[1].Remove();
+                sensors[0].Descendants("Param").Single(p => (string)p.Attribute("ID") == "Distance").Value = "120";
+                xml.Save(file);
+                Modals.AnswerFileDialog(file);
+                cfg.Answer(f => f.DialogResult = DialogResult.Yes);
+                cfg.Call("ImportButton_Click", null, System.EventArgs.Empty);
+                File.Delete(file);
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики");
+                Assert.Equal(new[] { "Датчик 1" }, Children(cfg));
+                Assert.Equal("120", cfg.Selected[0].GetParamByID("Distance").Value);
+                Assert.True(cfg.CanSave);
+            }
+        }
+
+        [Fact]
+        public void ConfigCommandImportsTheHardwareConfigurationAndSavesIt()
+        {
+            using (var rig = new Rig(t => Rig.SetParam(t, 2, "ConfigGUID", "old")))
+            using (var modals = new Modals())
+            {
+                rig.WaitEvent(208, 2);
+                int reloads = 0;
+                rig.WorkstationCore.ReloadRequested += id => reloads++;
+                modals.Answer(DialogResult.Yes);                     // update the driver configuration?
+                modals.Answer(f => f.DialogResult = DialogResult.Yes); // the import's change list
+                modals.Answer(f => { Cfg.Get<ToolStripButton>(f, "SaveAllButton").PerformClick(); f.Close(); });
+                Assert.True(rig.WorkstationClass.NetInstanceList[0].ControlDevice(0, 0, PunktirADrv.TParameters.cmdConfig, "op", Fors.Bastion.Com.TControlSource.User, ""));
+                Assert.Equal(3, modals.Dialogs.Count);
+                Assert.Equal("7d1c2f0e-5b7a-4c1e-9a53-2f1d0c9b8e71", rig.Tree.GetBySdn(2).Params.ReadStr("ConfigGUID", ""));
+                Assert.Equal(1, reloads);
+                Assert.Equal("1001", rig.Tree.GetBySdn(14).Params.ReadStr("Serial", ""));
+            }
+        }
+
+        [Fact]
+        public void GroupsTakeAndReleaseSensorsInOrder()
+        {
+            using (var cfg = new Cfg())
+            {
+                cfg.Select("Периметры", "Периметр 1");
+                var selected = cfg.Get<ListBox>("GroupSelectedListBox");
+                Assert.Equal(new[] { "Датчик 1", "Датчик 2" }, selected.Items.Cast<TDeviceNodeData>().Select(d => d.Name));
+                selected.SelectedIndex = 0;
+                cfg.Call("GroupOutButton_Click", null, System.EventArgs.Empty);
+                var available = cfg.Get<ListBox>("GroupAvailableListBox");
+                Assert.Equal(new[] { "Датчик 2" }, Perimeter(cfg).GroupedList.Select(d => d.Name));
+                available.SelectedItem = available.Items.Cast<TDeviceNodeData>().First(d => d.Name == "Датчик 1");
+                cfg.Call("GroupInButton_Click", null, System.EventArgs.Empty);
+                Assert.Equal(new[] { "Датчик 2", "Датчик 1" }, Perimeter(cfg).GroupedList.Select(d => d.Name));
+                cfg.Click("SaveAllButton");
+                var members = (TelnoLio.Bastion.IKDv2.IBUnknownList)cfg.Rig.Tree.GetBySdn(31).GetGroupChilds(10);
+                Assert.Equal(new[] { 15, 14 }, Enumerable.Range(0, members.Count).Select(i => ((Fors.Bastion.Com.IBSubDevice)members[i]).SDN));
+                Assert.Equal("1", cfg.Rig.Tree.GetBySdn(14).Params.ReadStr("IndexInGroup", ""));
+            }
+        }
+
+        [Fact]
+        public void ViewStyleAndToolbarTextAreRememberedAndTheLayoutOnClose()
+        {
+            using (var cfg = new Cfg())
+            {
+                cfg.Select("Сегменты охраны");
+                cfg.Get<TabControl>("TabControl").SelectedTab = cfg.Get<TabPage>("ChildTabPage");
+                Application.DoEvents();
+                cfg.Get<ToolStripMenuItem>("ToolStripViewList").PerformClick();
+                Assert.Equal(View.List, cfg.Get<ListView>("ChildListView").View);
+                cfg.Get<ToolStripMenuItem>("ToolStripShowText").PerformClick();
+                Assert.Equal(ToolStripItemDisplayStyle.ImageAndText, cfg.Get<ToolStripButton>("SaveAllButton").DisplayStyle);
+                cfg.Form.Close();
+            }
+            using (var cfg = new Cfg())
+            {
+                Assert.Equal(View.List, cfg.Get<ListView>("ChildListView").View);
+                Assert.True(cfg.Get<ToolStripMenuItem>("ToolStripShowText").Checked);
+                Assert.Equal("Сегменты охраны", cfg.Tree.SelectedNode.Text);
+                cfg.Get<TabControl>("TabControl").SelectedTab = cfg.Get<TabPage>("ChildTabPage");
+                Application.DoEvents();
+                cfg.Get<ToolStripMenuItem>("ToolStripViewBigIcons").PerformClick();
+                cfg.Get<ToolStripMenuItem>("ToolStripShowText").PerformClick();
+            }
+        }
+
+        [Fact]
+        public void CtrlSSavesAndClosingAsksAboutUnsavedChanges()
+        {
+            using (var cfg = new Cfg())
+            {
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики", "Датчик 2");
+                cfg.Edit("Distance", "250");
+                var msg = new Message();
+                cfg.Call("ProcessCmdKey", msg, Keys.S | Keys.Control);
+                Assert.False(cfg.CanSave);
+                Assert.Equal("250", cfg.Rig.Tree.GetBySdn(15).Params.ReadStr("Distance", ""));
+
+                cfg.Edit("Distance", "260");
+                cfg.Answer(DialogResult.Cancel);
+                cfg.Form.Close();
+                Assert.False(cfg.Form.IsDisposed);
+                cfg.Answer(DialogResult.No);
+                cfg.Form.Close();
+                Assert.True(cfg.Form.IsDisposed);
+                Assert.Equal("250", cfg.Rig.Tree.GetBySdn(15).Params.ReadStr("Distance", ""));
+            }
+        }
+    
+        [Fact]
+        public void CopiesParametersToDevicesOfTheSameType()
+        {
+            using (var cfg = new Cfg())
+            {
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики", "Датчик 1");
+                cfg.Answer(f =>
+                {
+                    var list = Cfg.Get<CheckedListBox>(f, "ParamListBox");
+                    for (int i = 0; i < list.Items.Count; i++)
+                        list.SetItemChecked(i, true);
+                    Cfg.Get<TreeView>(f, "CopyTreeView").Nodes.Cast<TreeNode>().SelectMany(Flatten).First(n => n.Text == "Датчик 2").Checked = true;
+                    Cfg.Get<Button>(f, "CopyParamsOKButton").PerformClick();
+                });
+                cfg.Call("CopyParamsButton_Click", null, System.EventArgs.Empty);
+                Assert.Single(cfg.Modals.Dialogs);
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики", "Датчик 2");
+                Assert.Equal("100", cfg.Selected.GetParamByID("Distance").Value);
+                Assert.Equal("ДИ-А", cfg.Selected.GetParamByID("Type").Value);
+                Assert.True(cfg.CanSave);
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<TreeNode> Flatten(TreeNode node) => new[] { node }.Concat(node.Nodes.Cast<TreeNode>().SelectMany(Flatten));
     }
 }
