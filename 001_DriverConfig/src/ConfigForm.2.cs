@@ -816,7 +816,7 @@ namespace DriverConfig
                     {
                         // Parameters that have no template and are not one of the four built-in
                         // IDs fall through to this branch.
-                        return;
+                        continue;
                     }
                     // Unmatched parameters are collected here and removed after the loop, so the
                     // forward index loop over Params is not shifted while it runs. The device is

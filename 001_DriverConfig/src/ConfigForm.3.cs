@@ -160,7 +160,7 @@ namespace DriverConfig
     {
       if (!AllNodesParamRequiredOK(TreeView.Nodes))
       {
-        if (MessageBox.Show("В конфигурации присутствуют обязательные, но незаполненные параметры устройств. Рекомендуется исправить конфигурацию во избежание некорректной работы драйвера." + Environment.NewLine + "Всё равно сохранить?", ActiveForm.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.No)
+        if (MessageBox.Show("В конфигурации присутствуют обязательные, но незаполненные параметры устройств. Рекомендуется исправить конфигурацию во избежание некорректной работы драйвера." + Environment.NewLine + "Всё равно сохранить?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.No)
         {
           return false;
         }

@@ -116,6 +116,9 @@ namespace Fors.Bastion.Host
 
         public void ProcessMessage(IBMsgRecord AMsg) => Tree.OnMessage((BMsgRecord)AMsg);
 
+        /// <summary>The time a message takes over the network, in ms.</summary>
+        public const int NetworkDelay = 20;
+
         // Net manager: delivery on another thread, as over a network
         public void SendMessage(string AMsg, int ASocket, int ADriverID, int APort)
         {
@@ -132,7 +135,7 @@ namespace Fors.Bastion.Host
             foreach (BCore LCore in Network.Cores.Where(c => c != this && ATarget(c)))
                 if (LCore.FDriverClasses.TryGetValue(ADriverID, out List<IBCustomDeviceClass> LClasses))
                     foreach (IBCustomDeviceClass LClass in LClasses)
-                        new Thread(() => LClass.ReceiveNetString(AMsg, APort)) { IsBackground = true }.Start();
+                        new Thread(() => { Thread.Sleep(NetworkDelay); LClass.ReceiveNetString(AMsg, APort); }) { IsBackground = true }.Start();
         }
 
         // Lock manager

@@ -95,7 +95,7 @@ namespace PunktirA.Tests
         public static object Call(object AObject, string AName, params object[] AArgs)
         {
             try { return AObject.GetType().GetMethods(All).First(m => m.Name == AName && m.GetParameters().Length == AArgs.Length).Invoke(AObject, AArgs); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
+            catch (TargetInvocationException ex) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
         }
 
         public TreeView Tree => Get<TreeView>("TreeView");
@@ -140,7 +140,9 @@ namespace PunktirA.Tests
         public void Edit(string AID, object AValue)
         {
             GridItem LItem = Item(AID);
-            Grid.SelectedGridItem = LItem;
+            // Mono's grid rebuilds its items on the Refresh that selecting triggers and selects the
+            // first one, so the edited item is made the selected one directly.
+            typeof(PropertyGrid).GetField("selected_grid_item", All).SetValue(Grid, LItem);
             object LOld = LItem.Value;
             LItem.PropertyDescriptor.SetValue(Grid.SelectedObject, AValue);
             Call(Grid, "OnPropertyValueChanged", new PropertyValueChangedEventArgs(LItem, LOld));
@@ -151,8 +153,7 @@ namespace PunktirA.Tests
         {
             if (!Form.IsDisposed)
             {
-                if (CanSave)
-                    Answer(DialogResult.No);
+                Answer(DialogResult.No);
                 Form.Close();
                 Form.Dispose();
             }

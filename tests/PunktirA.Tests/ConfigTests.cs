@@ -285,5 +285,84 @@ namespace PunktirA.Tests
         }
 
         private static System.Collections.Generic.IEnumerable<TreeNode> Flatten(TreeNode node) => new[] { node }.Concat(node.Nodes.Cast<TreeNode>().SelectMany(Flatten));
+    
+        [Fact]
+        public void StoredDevicesWithoutATemplateAreDroppedAndMissingDefaultNodesAdded()
+        {
+            var rig = new Rig(t =>
+            {
+                var devices = t.Descendants("Device").ToList();
+                devices.Single(d => (string)d.Attribute("SDN") == "13").Add(new System.Xml.Linq.XElement("Device", new System.Xml.Linq.XAttribute("SDN", 40), new System.Xml.Linq.XAttribute("DevType", 99), new System.Xml.Linq.XAttribute("Address", 3), new System.Xml.Linq.XAttribute("Name", "Чужой")));
+                devices.Single(d => (string)d.Attribute("SDN") == "32").Remove();
+            }, AStart: false);
+            using (var cfg = new Cfg(rig))
+            {
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики");
+                Assert.Equal(new[] { "Датчик 1", "Датчик 2" }, Children(cfg));
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Релейные модули", "РМ 1");
+                Assert.Equal(new[] { "Выходы", "Входы" }, Children(cfg));
+                Assert.Equal(new[] { 1 }, cfg.Form.IsNeedReSaveForChangedTemplateList);
+            }
+        }
+
+        [Fact]
+        public void ParameterChecksLockOutOfRangeDuplicateAndWarnOfMissingRequired()
+        {
+            using (var cfg = new Cfg())
+            {
+                cfg.Select("Сервер интеграции");
+                cfg.Edit("HTTPPort", "70000");
+                Assert.NotNull(cfg.Get<GridItem>("FFocusLockedProperty"));
+                Assert.Equal(cfg.Rig.Tree.GetBySdn(2).Params.ReadStr("HTTPPort", ""), cfg.Selected.GetParamByID("HTTPPort").Value);
+                cfg.Call("SetOldValueParam");
+                Assert.Null(cfg.Get<GridItem>("FFocusLockedProperty"));
+
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Контроллеры");
+                cfg.Answer(f => Cfg.Get<Button>(f, "AddButton").PerformClick());
+                cfg.Click("AddNodesButton");
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Контроллеры", "Контроллер 2");
+                cfg.Edit("IPAddress", "127.0.0.2");
+                Assert.NotNull(cfg.Get<GridItem>("FFocusLockedProperty"));
+                Assert.Equal("192.168.1.1", cfg.Selected.GetParamByID("IPAddress").Value);
+                cfg.Call("SetOldValueParam");
+
+                cfg.Select("Сервер интеграции");
+                cfg.Edit("SDKCode", "");
+                Assert.NotNull(cfg.Get<GridItem>("FFocusLockedProperty"));
+                cfg.Call("SetOldValueParam");
+            }
+            using (var cfg = new Cfg(new Rig(t => Rig.SetParam(t, 2, "SDKCode", ""), AStart: false)))
+            {
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики", "Датчик 2");
+                cfg.Edit("Distance", "250");
+                cfg.Answer(DialogResult.No);
+                cfg.Click("SaveAllButton");
+                Assert.Single(cfg.Modals.Dialogs);
+                Assert.True(cfg.CanSave);
+                Assert.Equal("150", cfg.Rig.Tree.GetBySdn(15).Params.ReadStr("Distance", ""));
+            }
+        }
+
+        private static System.Collections.Generic.List<string> Addresses(Cfg cfg)
+        {
+            GridItem item = cfg.Item("Address");
+            return item.PropertyDescriptor.Converter.GetStandardValues((System.ComponentModel.ITypeDescriptorContext)item).Cast<object>().Select(v => v.ToString()).ToList();
+        }
+
+        [Fact]
+        public void AddressPickListOffersTheFreeAddresses()
+        {
+            using (var cfg = new Cfg())
+            {
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики", "Датчик 1");
+                var values = Addresses(cfg);
+                Assert.Equal(98, values.Count);
+                Assert.Equal(new[] { "1", "3", "4" }, values.Take(3));
+                cfg.Edit("Address", "3");
+                Assert.Equal(3, cfg.Selected.BSubDevice.Address);
+                cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики", "Датчик 2");
+                Assert.Equal(new[] { "1", "2", "4" }, Addresses(cfg).Take(3));
+            }
+        }
     }
 }

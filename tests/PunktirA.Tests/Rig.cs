@@ -25,6 +25,12 @@ namespace PunktirA.Tests
         public readonly IBCustomDevice Inst;
         public readonly System.Collections.Generic.List<IBCustomDevice> Instances = new System.Collections.Generic.List<IBCustomDevice>();
 
+        static Rig()
+        {
+            // Each running exchange keeps a pool thread busy; the tests run several in a row.
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         public static string SampleTree => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-tree.xml");
 
         public Rig(Action<XDocument> AEdit = null, string APassword = "secret", bool AStart = true)

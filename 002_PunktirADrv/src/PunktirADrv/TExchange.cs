@@ -221,10 +221,12 @@ namespace PunktirADrv
         /// <param name="APort">порт</param>
         private async void TCPThreadExecute(TPunktirAInt FDrv, string AIP, int APort)
         {
+            // The loop keeps the token of the Run that started it, so a later Run cannot revive it.
+            CancellationTokenSource LCancel = FCancel;
             // Makes event 203 and the log entry happen once per outage. The flag clears after a
             // successful connect.
             bool IsDisconnectedMessageSent = false;
-            while (!FCancel.IsCancellationRequested)
+            while (!LCancel.IsCancellationRequested)
             {
                 try
                 {
@@ -253,7 +255,7 @@ namespace PunktirADrv
                     {
                         using (NetworkStream Stream = FTCPClient.GetStream())
                         {
-                            while (!FCancel.IsCancellationRequested)
+                            while (!LCancel.IsCancellationRequested)
                             {
                                 try
                                 {
@@ -323,7 +325,7 @@ namespace PunktirADrv
                                         }
                                         // Polls for new data every 20 ms. Cancellation throws here
                                         // and ends the read loop.
-                                        await Task.Delay(20, FCancel.Token);
+                                        await Task.Delay(20, LCancel.Token);
                                     }
 
                                     // Reached when the stream is no longer readable. Leaving the
@@ -340,7 +342,7 @@ namespace PunktirADrv
                         }
                     }
                     else
-                        await Task.Delay(1000, FCancel.Token);
+                        await Task.Delay(1000, LCancel.Token);
                 }
                 catch (Exception E)
                 {
@@ -393,10 +395,12 @@ namespace PunktirADrv
         /// </summary>
         private async void HTTPThreadExecute()
         {
+            // The loop keeps the token of the Run that started it, so a later Run cannot revive it.
+            CancellationTokenSource LCancel = FCancel;
             await Task.Run(() =>
             {
                 int CntMonSend = 0;
-                while (!FCancel.IsCancellationRequested)
+                while (!LCancel.IsCancellationRequested)
                 {
                     TCommand Comm = null;
 
@@ -439,7 +443,7 @@ namespace PunktirADrv
                         // poll is only generated during quiet periods.
                         CntMonSend = 0;
 
-                        if (FCancel.IsCancellationRequested)
+                        if (LCancel.IsCancellationRequested)
                             return;
 
                         byte[] Content = new byte[0];
@@ -469,9 +473,9 @@ namespace PunktirADrv
                             // Only "POST" sends the body. Any other method is sent as GET without
                             // data.
                             if (Comm.Method == "POST")
-                                HTTPAnswer = FHTTPConnect.PostAsync(Command, new StringContent(Comm.Data), FCancel.Token).Result;
+                                HTTPAnswer = FHTTPConnect.PostAsync(Command, new StringContent(Comm.Data), LCancel.Token).Result;
                             else
-                                HTTPAnswer = FHTTPConnect.GetAsync(Command, FCancel.Token).Result;
+                                HTTPAnswer = FHTTPConnect.GetAsync(Command, LCancel.Token).Result;
                         }
                         catch (Exception E)
                         {
@@ -484,7 +488,7 @@ namespace PunktirADrv
                                 THelpers.ToLog(TLogMessage.OfflineOrUnkErr + E.Message, FSDKIP);
                         }
 
-                        if (!FCancel.IsCancellationRequested)
+                        if (!LCancel.IsCancellationRequested)
                         {
                             if (HTTPAnswer != null)
                             {
@@ -527,7 +531,7 @@ namespace PunktirADrv
                                             Comm.SendTriedCount += 1;
                                             try
                                             {
-                                                Task.Delay(500, FCancel.Token)?.Wait(500, FCancel.Token);
+                                                Task.Delay(500, LCancel.Token)?.Wait(500, LCancel.Token);
                                             }
                                             catch { }
                                             break;
@@ -539,7 +543,7 @@ namespace PunktirADrv
                                             Comm.SendTriedCount += 1;
                                             try
                                             {
-                                                Task.Delay(500, FCancel.Token)?.Wait(500, FCancel.Token);
+                                                Task.Delay(500, LCancel.Token)?.Wait(500, LCancel.Token);
                                             }
                                             catch { }
                                             break;
@@ -551,7 +555,7 @@ namespace PunktirADrv
                                             Comm.SendTriedCount += 1;
                                             try
                                             {
-                                                Task.Delay(500, FCancel.Token)?.Wait(500, FCancel.Token);
+                                                Task.Delay(500, LCancel.Token)?.Wait(500, LCancel.Token);
                                             }
                                             catch { }
                                             break;
@@ -563,7 +567,7 @@ namespace PunktirADrv
                                             Comm.SendTriedCount += 1;
                                             try
                                             {
-                                                Task.Delay(500, FCancel.Token)?.Wait(500, FCancel.Token);
+                                                Task.Delay(500, LCancel.Token)?.Wait(500, LCancel.Token);
                                             }
                                             catch { }
                                             break;
@@ -580,7 +584,7 @@ namespace PunktirADrv
                                 THelpers.ToLog("Команда не выполнена, повторяем...", FSDKIP);
                                 try
                                 {
-                                    Task.Delay(500, FCancel.Token)?.Wait(500, FCancel.Token);
+                                    Task.Delay(500, LCancel.Token)?.Wait(500, LCancel.Token);
                                 }
                                 catch { }
                                 Comm.SendTriedCount += 1;
@@ -606,7 +610,7 @@ namespace PunktirADrv
                     {
                         try
                         {
-                            Task.Delay(50, FCancel.Token)?.Wait(50, FCancel.Token);
+                            Task.Delay(50, LCancel.Token)?.Wait(50, LCancel.Token);
                         }
                         catch { }
                     }
