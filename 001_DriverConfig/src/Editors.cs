@@ -10,15 +10,21 @@ using System.Windows.Forms.Design;
 namespace DriverConfig
 {
 	/// <summary>
-	/// Кнопка "..." у имени: возвращает имя по умолчанию из шаблона
+	/// Редактор с кнопкой "..." в ячейке
 	/// </summary>
-	public class TDefaultNameEditor : UITypeEditor
+	public abstract class TModalEditor : UITypeEditor
 	{
 		public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)
 		{
 			return UITypeEditorEditStyle.Modal;
 		}
+	}
 
+	/// <summary>
+	/// Кнопка "..." у имени: возвращает имя по умолчанию из шаблона
+	/// </summary>
+	public class TDefaultNameEditor : TModalEditor
+	{
 		public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
 		{
 			TEditorTypeAttribute LAttribute = context?.PropertyDescriptor?.Attributes[typeof(TEditorTypeAttribute)] as TEditorTypeAttribute;
@@ -33,13 +39,8 @@ namespace DriverConfig
 	/// <summary>
 	/// Выбор файла
 	/// </summary>
-	public class TFilePathEditor : UITypeEditor
+	public class TFilePathEditor : TModalEditor
 	{
-		public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)
-		{
-			return UITypeEditorEditStyle.Modal;
-		}
-
 		public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
 		{
 			using (OpenFileDialog LDialog = new OpenFileDialog { FileName = value as string ?? "" })
@@ -52,13 +53,8 @@ namespace DriverConfig
 	/// <summary>
 	/// Выбор папки
 	/// </summary>
-	public class TDirPathEditor : UITypeEditor
+	public class TDirPathEditor : TModalEditor
 	{
-		public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)
-		{
-			return UITypeEditorEditStyle.Modal;
-		}
-
 		public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
 		{
 			using (FolderBrowserDialog LDialog = new FolderBrowserDialog { SelectedPath = value as string ?? "" })
@@ -71,13 +67,8 @@ namespace DriverConfig
 	/// <summary>
 	/// Показ пароля: хранится зашифрованным, показывается расшифрованным
 	/// </summary>
-	public class TShowPassword : UITypeEditor
+	public class TShowPassword : TModalEditor
 	{
-		public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)
-		{
-			return UITypeEditorEditStyle.Modal;
-		}
-
 		public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
 		{
 			MessageBox.Show(BastionCommonConst.TEncryptorDecryptor.Decrypt(value as string ?? ""), "Пароль", MessageBoxButtons.OK, MessageBoxIcon.Information);
