@@ -94,11 +94,13 @@ namespace DriverConfig
 				FMainForm.RecurseSaveGroups(LRoot);
 				FMainForm.RecurseSaveParams(LRoot);
 			}
-			FMainForm.SaveAllParamsAsNodes();
+			// Saving gives the new devices their SDNs, which SaveAllParamsAsNodes then puts into
+			// the parameters that point to them.
 			foreach (TDeviceNodeData LRoot in ATree)
 			{
 				ACore.DeviceManager.SaveSubDevice(LRoot.BSubDevice);
 			}
+			FMainForm.SaveAllParamsAsNodes();
 			FMainForm.IsNeedReSaveForChangedTemplateList.Clear();
 			if (!FMainForm.ReloadDrvList.Contains(ATree.DrvID))
 			{

@@ -76,11 +76,11 @@ namespace PunktirA.Tests
         public readonly Rig Rig;
         public readonly ConfigForm Form;
 
-        public Cfg(Rig ARig = null, ConfigForm AForm = null)
+        public Cfg(Rig ARig = null, ConfigForm AForm = null, int ADriverID = 379)
         {
             Rig = ARig ?? new Rig(AStart: false);
             Form = AForm ?? new ConfigForm("");
-            Form.CreateTree(Rig.HostCore, 379);
+            Form.CreateTree(Rig.HostCore, ADriverID);
             Form.Show();
             Application.DoEvents();
         }

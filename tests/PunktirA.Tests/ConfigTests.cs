@@ -364,5 +364,37 @@ namespace PunktirA.Tests
                 Assert.Equal(new[] { "1", "2", "4" }, Addresses(cfg).Take(3));
             }
         }
+    
+        /// <summary>A driver whose template has a parameter that points to another node.</summary>
+        private const string DeviceListTemplate = @"<ConfigTemplate DrvClassName=""Тест"" TemplateVersion=""1""><Node DevType=""0"" Name=""Тест"" IsAddDel=""false"">
+  <Params><Param ID=""Версия шаблона"" Name=""Версия шаблона"" ReadOnly=""true"" /></Params>
+  <Node DevType=""6"" Name=""Датчик %A"" MaxAddr=""9"" AddressChange=""list"" NodeTypeID=""1""><Params /></Node>
+  <Node DevType=""10"" Name=""Выход %A"" MaxAddr=""9"" AddressChange=""list"">
+    <Params><Param ID=""Source"" Name=""Источник"" Type=""devicelist""><DeviceListItem NodeTypeID=""1"" SearchLevels=""AllDriver"" /></Param></Params>
+  </Node></Node></ConfigTemplate>";
+
+        [Fact]
+        public void DeviceListParameterPointsToANodeSavedInTheSameRun()
+        {
+            string template = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "9379.xml");
+            File.WriteAllText(template, DeviceListTemplate);
+            var rig = new Rig(t => t.Root.Add(System.Xml.Linq.XElement.Parse(@"<Device SDN=""50"" DevType=""0"" Address=""1"" Name=""Тест"" DriverID=""9379"" Port=""5"">
+  <Device SDN=""51"" DevType=""6"" Address=""1"" Name=""Датчик 1"" /><Device SDN=""52"" DevType=""10"" Address=""1"" Name=""Выход 1""><Param Name=""Source"" Value=""51"" /></Device></Device>")), AStart: false);
+            using (var cfg = new Cfg(rig, null, 9379))
+            {
+                cfg.Select();
+                cfg.Answer(f => { Cfg.Get<NumericUpDown>(f, "CountUpDown").Value = 1; Cfg.Get<Button>(f, "AddButton").PerformClick(); });
+                cfg.Get<ToolStripMenuItem>("AddMenuItem").DropDownItems[0].PerformClick();
+                cfg.Select("Выход 1");
+                Assert.Equal("51", cfg.Selected.GetParamByID("Source").Value);
+                TDeviceNodeData added = cfg.Form.GetTree()[0].Single(d => d.Name == "Датчик 2");
+                cfg.Edit("Source", added);
+                Assert.Equal("-1", cfg.Selected.GetParamByID("Source").Value);
+                cfg.Click("SaveAllButton");
+                Assert.Equal(added.BSubDevice.SDN.ToString(), cfg.Rig.Tree.GetBySdn(52).Params.ReadStr("Source", ""));
+                Assert.NotEqual("-1", cfg.Rig.Tree.GetBySdn(52).Params.ReadStr("Source", ""));
+            }
+            File.Delete(template);
+        }
     }
 }

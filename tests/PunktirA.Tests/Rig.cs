@@ -53,7 +53,7 @@ namespace PunktirA.Tests
             WorkstationClass.Core = WorkstationCore;
             WorkstationClass.InitDriverClass();
             WorkstationCore.RegisterDriverClass(379, WorkstationClass);
-            foreach (BSubDevice LDriver in Tree.DriverDevices)
+            foreach (BSubDevice LDriver in Tree.DriverDevices.Where(d => d.DriverID == 379))
             {
                 IBCustomDevice LInst = (IBCustomDevice)HostClass.CreateInst(LDriver.Port, LDriver.Port);
                 Instances.Add(LInst);
