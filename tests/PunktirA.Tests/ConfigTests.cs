@@ -156,6 +156,7 @@ namespace PunktirA.Tests
                 Assert.Equal(2, sensors.Count);
                 Assert.Equal("1", (string)xml.Descendants("Node").Single(n => (string)n.Attribute("DevType") == "13").Element("Groups").Element("Group").Attribute("ID"));
 
+                sensors[0].Parent.Add(new System.Xml.Linq.XElement("Node", new System.Xml.Linq.XAttribute("DevType", 6), new System.Xml.Linq.XAttribute("Address", 5), new System.Xml.Linq.XAttribute("Name", "Новый")));
                 sensors[1].Remove();
                 sensors[0].Descendants("Param").Single(p => (string)p.Attribute("ID") == "Distance").Value = "120";
                 xml.Save(file);
@@ -164,7 +165,8 @@ namespace PunktirA.Tests
                 cfg.Call("ImportButton_Click", null, System.EventArgs.Empty);
                 File.Delete(file);
                 cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики");
-                Assert.Equal(new[] { "Датчик 1" }, Children(cfg));
+                Assert.Equal(new[] { "Датчик 1", "Новый" }, Children(cfg));
+                Assert.Equal(5, cfg.Selected[1].BSubDevice.Address);
                 Assert.Equal("120", cfg.Selected[0].GetParamByID("Distance").Value);
                 Assert.True(cfg.CanSave);
             }
