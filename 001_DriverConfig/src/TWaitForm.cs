@@ -59,7 +59,7 @@ namespace DriverConfig
 				switch (FOperation)
 				{
 					case TLongOperationID.Load: LoadTree((IBCore)FArgs[0], (int)FArgs[1], (XmlDocument)FArgs[2], (string)FArgs[3]); break;
-					case TLongOperationID.Save: SaveTree((IBCore)FArgs[0], (TDrvsNodeData)FArgs[1], (List<TParamAsNode>)FArgs[2]); break;
+					case TLongOperationID.Save: SaveTree((IBCore)FArgs[0], (TDrvsNodeData)FArgs[1]); break;
 					case TLongOperationID.Add: Add((int)FArgs[0], (XmlNode)FArgs[1]); break;
 					case TLongOperationID.Delete: Delete((bool)FArgs[0]); break;
 					case TLongOperationID.DeleteFromChild: DeleteFromChild(); break;
@@ -86,8 +86,10 @@ namespace DriverConfig
 
 		/// <summary>
 		/// Groups are saved before params, so the IndexInGroup values they write are stored too.
+		/// The third argument, the form's list of parameters that point to nodes, is the one that
+		/// SaveAllParamsAsNodes works through.
 		/// </summary>
-		private void SaveTree(IBCore ACore, TDrvsNodeData ATree, List<TParamAsNode> AParamAsNodeList)
+		private void SaveTree(IBCore ACore, TDrvsNodeData ATree)
 		{
 			foreach (TDeviceNodeData LRoot in ATree)
 			{

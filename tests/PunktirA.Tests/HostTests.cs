@@ -13,7 +13,7 @@ namespace PunktirA.Tests
         public void StartRunsThroughTheLicenceRefusalAndSendsNothing()
         {
             int http = SdkServer.FreePort(), tcp = SdkServer.FreePort();
-            var sdk = new SdkServer(new SdkModel(File.ReadAllText("sample-config.xml")), http, tcp, "0123456789ABCDEFGHJKMNPQRSTVWXYZ", "secret");
+            var sdk = new SdkServer(new SdkModel(File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "sample-config.xml"))), http, tcp, "0123456789ABCDEFGHJKMNPQRSTVWXYZ", "secret");
             sdk.Start();
             string file = Path.GetTempFileName();
             try
