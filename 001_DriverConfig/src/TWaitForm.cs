@@ -17,19 +17,14 @@ namespace DriverConfig
 		private readonly ConfigForm FMainForm;
 		private readonly TLongOperationID FOperation;
 		private readonly object[] FArgs;
-		private readonly CancellationTokenSource FCancel = new CancellationTokenSource();
-		private readonly Label FLabel;
-		private readonly ProgressBar FProgressBar;
 
 		public TWaitForm(ConfigForm AMainForm, TLongOperationID AOperation, params object[] AArgs)
 		{
 			FMainForm = AMainForm;
 			FOperation = AOperation;
 			FArgs = AArgs;
-			FLabel = new Label { Dock = DockStyle.Top, Height = 30, TextAlign = ContentAlignment.MiddleCenter, Text = GetOperationText() };
-			FProgressBar = new ProgressBar { Dock = DockStyle.Bottom, Height = 20, Style = ProgressBarStyle.Marquee };
-			Controls.Add(FLabel);
-			Controls.Add(FProgressBar);
+			Controls.Add(new Label { Dock = DockStyle.Top, Height = 30, TextAlign = ContentAlignment.MiddleCenter, Text = GetOperationText() });
+			Controls.Add(new ProgressBar { Dock = DockStyle.Bottom, Height = 20, Style = ProgressBarStyle.Marquee });
 			Text = "Подождите...";
 			ClientSize = new Size(320, 60);
 			FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -75,7 +70,7 @@ namespace DriverConfig
 
 		private void LoadTree(IBCore ACore, int ADrvID, XmlDocument ATemplate, string ASelectedPath)
 		{
-			FMainForm.SetTree(new TDrvsNodeData(FMainForm, ACore, ADrvID, ATemplate, FCancel.Token));
+			FMainForm.SetTree(new TDrvsNodeData(FMainForm, ACore, ADrvID, ATemplate, CancellationToken.None));
 			FMainForm.UpdateAllTree(ASelectedPath);
 			FMainForm.ExpandNodes();
 			if ((FMainForm.TreeView.SelectedNode?.TreeView == null) && (FMainForm.TreeView.Nodes.Count > 0))
@@ -116,7 +111,7 @@ namespace DriverConfig
 			TDeviceNodeData LParent = (TDeviceNodeData)FMainForm.TreeView.SelectedNode.Tag;
 			for (int i = 0; i < ACount; i++)
 			{
-				new TDeviceNodeData(FMainForm, LParent, null, ANode, FCancel.Token, true);
+				new TDeviceNodeData(FMainForm, LParent, null, ANode, CancellationToken.None, true);
 			}
 			LParent.IsChanged = true;
 			RefreshSelected();

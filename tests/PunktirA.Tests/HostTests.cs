@@ -1,8 +1,6 @@
 using System.IO;
 using System.Threading;
-using System.Xml.Linq;
 using PunktirAHost;
-using PunktirASDK;
 using Xunit;
 
 namespace PunktirA.Tests
@@ -12,16 +10,10 @@ namespace PunktirA.Tests
         [Fact]
         public void StartRunsThroughTheLicenceRefusalAndSendsNothing()
         {
-            int http = SdkServer.FreePort(), tcp = SdkServer.FreePort();
-            var sdk = new SdkServer(new SdkModel(File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "sample-config.xml"))), http, tcp, "0123456789ABCDEFGHJKMNPQRSTVWXYZ", "secret");
-            sdk.Start();
             string file = Path.GetTempFileName();
+            var sdk = Rig.StartSdk(file);
             try
             {
-                var tree = XDocument.Load(Rig.SampleTree);
-                Rig.SetParam(tree, 2, "HTTPPort", http.ToString());
-                Rig.SetParam(tree, 2, "TCPPort", tcp.ToString());
-                tree.Save(file);
                 var output = new StringWriter();
                 var host = new Host(file, output);
                 host.Run();

@@ -35,14 +35,7 @@ namespace PunktirA.Tests
 
         public Rig(Action<XDocument> AEdit = null, string APassword = "secret", bool AStart = true)
         {
-            int LHttp = SdkServer.FreePort(), LTcp = SdkServer.FreePort();
-            Sdk = new SdkServer(new SdkModel(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-config.xml"))), LHttp, LTcp, "0123456789ABCDEFGHJKMNPQRSTVWXYZ", APassword);
-            Sdk.Start();
-            XDocument LTree = XDocument.Load(SampleTree);
-            SetParam(LTree, 2, "HTTPPort", LHttp.ToString());
-            SetParam(LTree, 2, "TCPPort", LTcp.ToString());
-            AEdit?.Invoke(LTree);
-            LTree.Save(TreeFile);
+            Sdk = StartSdk(TreeFile, AEdit, APassword);
             Tree = BDeviceTree.Load(TreeFile);
             BNetwork LNetwork = new BNetwork();
             HostCore = new BCore(Tree, LNetwork, true, "host");
@@ -63,6 +56,23 @@ namespace PunktirA.Tests
                     LInst.Restore();
             }
             Inst = Instances[0];
+        }
+
+        /// <summary>
+        /// Starts the SDK module stand-in on free loopback ports and writes the sample tree, pointed
+        /// at those ports, to ATreeFile.
+        /// </summary>
+        public static SdkServer StartSdk(string ATreeFile, Action<XDocument> AEdit = null, string APassword = "secret")
+        {
+            int LHttp = SdkServer.FreePort(), LTcp = SdkServer.FreePort();
+            SdkServer LSdk = new SdkServer(new SdkModel(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-config.xml"))), LHttp, LTcp, "0123456789ABCDEFGHJKMNPQRSTVWXYZ", APassword);
+            LSdk.Start();
+            XDocument LTree = XDocument.Load(SampleTree);
+            SetParam(LTree, 2, "HTTPPort", LHttp.ToString());
+            SetParam(LTree, 2, "TCPPort", LTcp.ToString());
+            AEdit?.Invoke(LTree);
+            LTree.Save(ATreeFile);
+            return LSdk;
         }
 
         public static void SetParam(XDocument ATree, int ASdn, string AName, string AValue)
