@@ -871,7 +871,17 @@ namespace DriverConfig
       {
         ((TDynamicObject)(PropertyGrid.SelectedObject)).ShowErrorIcon(PropertyGrid.SelectedGridItem, false);
       }
+      // Mono's Refresh rebuilds the grid items and selects the first, so the selected one is
+      // found again by its name and put back with the handler detached.
+      String selectedID = PropertyGrid.SelectedGridItem?.PropertyDescriptor?.Name;
+      PropertyGrid.SelectedGridItemChanged -= PropertyGrid_SelectedGridItemChanged;
       PropertyGrid.Refresh();
+      GridItem selected = FindParamByNameInGrid(selectedID);
+      if (selected != null)
+      {
+        PropertyGrid.SelectedGridItem = selected;
+      }
+      PropertyGrid.SelectedGridItemChanged += PropertyGrid_SelectedGridItemChanged;
       // While a value is locked as invalid, the tree, the toolbar and every tab except
       // ParamsTabPage are disabled. The user can only fix or revert the value.
       TreeView.Enabled = (FFocusLockedProperty == null);

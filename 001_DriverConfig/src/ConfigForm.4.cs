@@ -118,6 +118,8 @@ namespace DriverConfig
 			try
 			{
 				TreeView.Nodes.Clear();
+				// Mono keeps the cleared node selected; .NET has no selection after a clear.
+				TreeView.SelectedNode = null;
 				// Грузим все объекты
 				for (var i = 0; i < FTree.Count; i++)
 				{

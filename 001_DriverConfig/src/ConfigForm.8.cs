@@ -48,6 +48,18 @@ namespace DriverConfig {
 			NativeMethods.SetWindowTheme(Handle, "Explorer", null);
 			base.OnHandleCreated(e);
 		}
+
+		/// <summary>
+		/// Mono keeps a node selected before the handle exists and selects it again whenever the
+		/// tree gets the focus with nothing selected, even after a clear. It is taken over once,
+		/// as .NET does.
+		/// </summary>
+		protected override void CreateHandle() {
+			TreeNode LSelected = SelectedNode;
+			SelectedNode = null;
+			base.CreateHandle();
+			SelectedNode = LSelected;
+		}
 	}
 	#endregion
 

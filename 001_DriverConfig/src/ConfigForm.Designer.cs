@@ -76,8 +76,5 @@ namespace DriverConfig
 		private System.Windows.Forms.Label label1;
 		internal System.Windows.Forms.ImageList WaitImageList;
 		internal System.Windows.Forms.ImageList ParamImageList;
-		private System.Drawing.SizeF AutoScaleDimensions;
-		private System.Drawing.Size ClientSize;
-		private System.Drawing.Size MinimumSize;
 	}
 }

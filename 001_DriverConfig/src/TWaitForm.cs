@@ -73,7 +73,7 @@ namespace DriverConfig
 			FMainForm.SetTree(new TDrvsNodeData(FMainForm, ACore, ADrvID, ATemplate, CancellationToken.None));
 			FMainForm.UpdateAllTree(ASelectedPath);
 			FMainForm.ExpandNodes();
-			if ((FMainForm.TreeView.SelectedNode?.TreeView == null) && (FMainForm.TreeView.Nodes.Count > 0))
+			if ((FMainForm.TreeView.SelectedNode == null) && (FMainForm.TreeView.Nodes.Count > 0))
 			{
 				FMainForm.TreeView.SelectedNode = FMainForm.TreeView.Nodes[0];
 			}

@@ -10,7 +10,10 @@ namespace PunktirA.Tests
 {
     /// <summary>
     /// Answers the modal dialogs that the code under test opens, in order, from a timer that the
-    /// dialogs' own message loops run.
+    /// dialogs' own message loops run. The first form gives the test's thread a WinForms
+    /// synchronization context that nothing pumps after the test; the runner's awaits carry it on
+    /// to later tests on other threads, whose forms then post to it and wait for good. Dispose
+    /// drops it.
     /// </summary>
     public sealed class Modals : IDisposable
     {
@@ -62,7 +65,11 @@ namespace PunktirA.Tests
 
         private static IEnumerable<Control> Controls(Control AControl) => AControl.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
-        public void Dispose() => FTimer.Dispose();
+        public void Dispose()
+        {
+            FTimer.Dispose();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        }
     }
 
     /// <summary>
@@ -139,10 +146,8 @@ namespace PunktirA.Tests
         /// <summary>Edits a parameter in the grid, as the user does: the value, then the grid's PropertyValueChanged.</summary>
         public void Edit(string AID, object AValue)
         {
-            GridItem LItem = Item(AID);
-            // Mono's grid rebuilds its items on the Refresh that selecting triggers and selects the
-            // first one, so the edited item is made the selected one directly.
-            typeof(PropertyGrid).GetField("selected_grid_item", All).SetValue(Grid, LItem);
+            Grid.SelectedGridItem = Item(AID);
+            GridItem LItem = Grid.SelectedGridItem;
             object LOld = LItem.Value;
             LItem.PropertyDescriptor.SetValue(Grid.SelectedObject, AValue);
             Call(Grid, "OnPropertyValueChanged", new PropertyValueChangedEventArgs(LItem, LOld));
