@@ -183,12 +183,27 @@ namespace PunktirA.Tests
                 rig.WorkstationCore.ReloadRequested += id => reloads++;
                 modals.Answer(DialogResult.Yes);                     // update the driver configuration?
                 modals.Answer(f => f.DialogResult = DialogResult.Yes); // the import's change list
-                modals.Answer(f => { Cfg.Get<ToolStripButton>(f, "SaveAllButton").PerformClick(); f.Close(); });
+                Form form = null;
+                modals.Answer(f =>
+                {
+                    form = f;
+                    Cfg.Call(f, "SaveConfigParam", "FormWidth", "");
+                    Cfg.Get<ToolStripButton>(f, "SaveAllButton").PerformClick();
+                    f.Close();
+                });
                 Assert.True(rig.WorkstationClass.NetInstanceList[0].ControlDevice(0, 0, PunktirADrv.TParameters.cmdConfig, "op", Fors.Bastion.Com.TControlSource.User, ""));
                 Assert.Equal(3, modals.Dialogs.Count);
                 Assert.Equal("7d1c2f0e-5b7a-4c1e-9a53-2f1d0c9b8e71", rig.Tree.GetBySdn(2).Params.ReadStr("ConfigGUID", ""));
                 Assert.Equal(1, reloads);
                 Assert.Equal("1001", rig.Tree.GetBySdn(14).Params.ReadStr("Serial", ""));
+                Assert.Equal(form.Width.ToString(), Cfg.Call(form, "LoadConfigParam", "FormWidth"));
+
+                // The first form left this thread a WinForms synchronization context; a second
+                // config on it asks the host instance again and opens the configurator again.
+                modals.Answer(DialogResult.No);
+                modals.Answer(f => f.Close());
+                Assert.True(rig.WorkstationClass.NetInstanceList[0].ControlDevice(0, 0, PunktirADrv.TParameters.cmdConfig, "op", Fors.Bastion.Com.TControlSource.User, ""));
+                Assert.Equal(form.Text, modals.Dialogs[4]);
             }
         }
 

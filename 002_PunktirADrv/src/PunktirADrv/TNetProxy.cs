@@ -45,7 +45,8 @@ namespace PunktirADrv
             FMsgAwaitersTasks[ARequest] = TaskSource;
             await Task.WhenAny(
                 Task.Delay(ADuration),                         // Timeout
-                TaskSource.Task);                              // Result
+                TaskSource.Task)                               // Result
+                .ConfigureAwait(false);
             // On a timeout this returns null; a reply that arrives later still completes the
             // source but is not read.
             return TaskSource.Task.IsCompleted ? TaskSource.Task.Result : null;
