@@ -521,7 +521,7 @@ namespace DriverConfig
                                 separatorName = "'" + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + "'";
                                 break;
                         }
-                        str3 = "Дробное число, от " + str2.Replace(".", ",") + " до " + maxValue.Replace(".", ",") + ". Делитель дробной части - " + separatorName + ".";
+                        str3 = "Дробное число, от " + str2.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) + " до " + maxValue.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) + ". Делитель дробной части - " + separatorName + ".";
                         break;
                     }
                     case "bool":

@@ -776,7 +776,7 @@ namespace DriverConfig
               }
               ChangeAddr(controlInt);
             }
-            else if (param.XMLNode.Attributes != null && param.XMLNode.Attributes["Type"] != null)
+            else if (param.XMLNode?.Attributes != null && param.XMLNode.Attributes["Type"] != null)
             {
               if (param.XMLNode.Attributes["Type"].Value.ToLower() == "list")
               {
@@ -826,7 +826,10 @@ namespace DriverConfig
             if ((param.ID == "Name") && (select.Name != TreeView.SelectedNode.Text))
             {
               select.Name = TreeView.SelectedNode.Text;
-              select.BSubDevice.Name = select.Name;
+              if (select.BSubDevice != null)
+              {
+                select.BSubDevice.Name = select.Name;
+              }
             }
             OnChangedData();
           }
@@ -903,7 +906,8 @@ namespace DriverConfig
       if ((oldParam != null) && (selectNode != null))
       {
         // Reverses the comma storage of floats. "2,5" is shown as "2.5" in a culture using ".".
-        FFocusLockedProperty.PropertyDescriptor.SetValue(FFocusLockedProperty, oldParam.Value.Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator));
+        // Other values are put back as stored.
+        FFocusLockedProperty.PropertyDescriptor.SetValue(FFocusLockedProperty, oldParam.XMLNode?.Attributes?["Type"]?.Value.ToLower() == "float" ? oldParam.Value.Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) : oldParam.Value);
         if (oldParam.ID == "Address")
         {
           ChangeAddr(Int32.Parse(oldParam.Value));

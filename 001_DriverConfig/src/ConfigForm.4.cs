@@ -203,10 +203,14 @@ namespace DriverConfig
 			// the path is null.
 			SaveConfigParam(TConst.FocusedNodes + FTree.DrvID,
 				TreeView.SelectedNode?.FullPath);
-			SaveConfigParam("FormTop", Top.ToString());
-			SaveConfigParam("FormLeft", Left.ToString());
-			SaveConfigParam("FormHeight", Height.ToString());
-			SaveConfigParam("FormWidth", Width.ToString());
+			// A minimized window has off-screen bounds, so the stored ones are kept.
+			if (WindowState != FormWindowState.Minimized)
+			{
+				SaveConfigParam("FormTop", Top.ToString());
+				SaveConfigParam("FormLeft", Left.ToString());
+				SaveConfigParam("FormHeight", Height.ToString());
+				SaveConfigParam("FormWidth", Width.ToString());
+			}
 			SaveConfigParam("IsMaximized", (WindowState == FormWindowState.Maximized).ToString());
 			SaveConfigParam("FormSplitterLeft", SplitContainer.SplitterDistance.ToString());
 			SaveConfigParam("ShowTextOnToolbar", ToolStripShowText.Checked.ToString());
@@ -1034,8 +1038,8 @@ namespace DriverConfig
 				}
 			}
 
-			// Cleared so that a cancelled dialog leaves it empty, which stops the import a few
-			// lines below.
+			// Cleared so that a cancelled dialog leaves it empty, which stops the import or the
+			// export below.
 			FSelectedFilePath = "";
 
 			if ((FNewConfig == "") && (FAllDriversConfig == null))
@@ -1148,6 +1152,8 @@ namespace DriverConfig
 			}
 			else
 			{
+				if (FSelectedFilePath == "")
+					return;
 				try
 				{
 					// For export the file path goes where the import passes the file text.

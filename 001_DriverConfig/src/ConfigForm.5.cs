@@ -149,6 +149,7 @@ namespace DriverConfig
                                             // their progress step there, not here.
                                             AChangingList.Insert(0, AAddingList[i]); // отправляем их в LChangingList
                                             LIsAdded = false;
+                                            break;
                                         }
                                     }
                                 }
@@ -380,6 +381,7 @@ namespace DriverConfig
                                                         if (IdDse != null && Id != IdDse.Value)
                                                         {
                                                             IdDse.Value = Id;
+                                                            AIDs[Id] = AChangingList[i].DeviceNodeData;
                                                             AChangingList[i].DeviceNodeData.IsChanged = true;
                                                             LIsChanged = true;
                                                         }
@@ -590,9 +592,11 @@ namespace DriverConfig
                 DeleteDeviceFromParams(ADeviceNode);
                 LResult = true;
             }
-            for (int i = 0; i < ADeviceNode.Count; i++)
+            // Each child removes itself from this list, so the walk runs from the end; the call
+            // stands left of || so that every child is visited.
+            for (int i = ADeviceNode.Count - 1; i >= 0; i--)
             {
-                LResult = LResult || RecurseDeleteAllChilds(ADeviceNode[i]);
+                LResult = RecurseDeleteAllChilds(ADeviceNode[i]) || LResult;
             }
             // The parent is marked while the node still points to it.
             if (ADeviceNode.Parent != null) ADeviceNode.Parent.IsChanged = true;
@@ -620,7 +624,8 @@ namespace DriverConfig
 
                     // The root itself gets no Node element. Its Params and Groups go straight
                     // under Config.
-                    RecurseSaveTreeToFile(ADevice, 0, MaxCount, LExportNode, 0, ref LGroupList, ref LCorelesXMLandDeviceList);
+                    int LGroupID = 0;
+                    RecurseSaveTreeToFile(ADevice, 0, MaxCount, LExportNode, ref LGroupID, ref LGroupList, ref LCorelesXMLandDeviceList);
 
 
 
@@ -679,9 +684,10 @@ namespace DriverConfig
         }
         /// <summary>
         /// Writes Params, then Groups, then the child Nodes under the given element. The counter
-        /// and the group number are passed by value.
+        /// is passed by value; the group number is shared by the whole walk, so each set gets its
+        /// own.
         /// </summary>
-        void RecurseSaveTreeToFile(TDeviceNodeData ADevice, int ACounter, int AMaxCount, XElement AXMLTree, int AGroupID, ref List<Tuple<int, TDeviceNodeData>> AGroupList, ref List<Tuple<XElement, TDeviceNodeData>> AXMLNodeDevicesList)
+        void RecurseSaveTreeToFile(TDeviceNodeData ADevice, int ACounter, int AMaxCount, XElement AXMLTree, ref int AGroupID, ref List<Tuple<int, TDeviceNodeData>> AGroupList, ref List<Tuple<XElement, TDeviceNodeData>> AXMLNodeDevicesList)
         {
             bool LHasParams = false;
 
@@ -706,7 +712,7 @@ namespace DriverConfig
             if (ADevice.GroupedList.Count > 0)
             {
                 XElement LGroupNode = new XElement("Groups");
-                // The device's set number is one more than the number it received. Its members are
+                // The device's set number is one more than the last one given. Its members are
                 // recorded with that number so they can get GroupingID later.
                 AGroupID++;
                 LGroupNode.Add(new XElement("Group", new XAttribute("ID", AGroupID)));
@@ -728,7 +734,7 @@ namespace DriverConfig
 
                 ACounter++;
                 SetProgress(ACounter, AMaxCount);
-                RecurseSaveTreeToFile(ADevice[i], ACounter, AMaxCount, LNodeElement, AGroupID, ref AGroupList, ref AXMLNodeDevicesList);                                     // <Node></Node>
+                RecurseSaveTreeToFile(ADevice[i], ACounter, AMaxCount, LNodeElement, ref AGroupID, ref AGroupList, ref AXMLNodeDevicesList);                                     // <Node></Node>
                 // The child element is attached only after its own subtree has been filled.
                 AXMLTree.Add(LNodeElement);
             }
@@ -762,7 +768,7 @@ namespace DriverConfig
                             {
                                 AExport.DevicesXMLNodeList[j].Item1.SetAttributeValue("GroupingID", AExport.GroupList[i].Item1);
                             }
-                            LPos = i * j;
+                            LPos = i * AExport.DevicesXMLNodeList.Count + j + 1;
                             ACallback.SetProgress(LPos, LCurMax);
                         }
                     }
@@ -780,7 +786,7 @@ namespace DriverConfig
                                 AExport.DevicesXMLNodeList[j].Item1.SetAttributeValue("GUOAddr", AExport.GUOGroupList[i].Item2);
                                 AExport.DevicesXMLNodeList[j].Item1.SetAttributeValue("CanDisarmInGUO", AExport.GUOGroupList[i].Item3);
                             }
-                            LPos = LStep + i * j;
+                            LPos = LStep + i * AExport.DevicesXMLNodeList.Count + j + 1;
                             ACallback.SetProgress(LPos, LCurMax);
                         }
                     }

@@ -131,8 +131,9 @@ namespace DriverConfig {
 				        FMainForm.AddParam(LDeviceTree.Params, "Версия шаблона", FFullTemplate.DocumentElement.Attributes["TemplateVersion"].Value, "");
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    TLogCommonFunc.ErrorMes("Ошибка загрузки устройств драйвера с ID=" + DrvID + ": " + ex.Message);
                 }
 			}
 		}
@@ -285,6 +286,7 @@ public sealed partial class ConfigForm : Form, IExtConfigAsyncCallback
                                         // them.
                                         AChangingList.Insert(0, AAddingList[i]);
                                         LAdd = false;
+                                        break;
                                     }
                                 }
                             }
@@ -452,6 +454,7 @@ public sealed partial class ConfigForm : Form, IExtConfigAsyncCallback
                                                     TParam LTempParam = AChangingList[i].DeviceNodeData.GetParamByID(LParam.Attributes["ID"].Value);
                                                     if(LTempParam != null && (LStrID != LTempParam.Value)) {
                                                         LTempParam.Value = LStrID;
+                                                        AIDs[LStrID] = AChangingList[i].DeviceNodeData;
                                                         AChangingList[i].DeviceNodeData.IsChanged = true;
                                                         LIsChangedParams = true;
                                                     }
@@ -602,9 +605,8 @@ public sealed partial class ConfigForm : Form, IExtConfigAsyncCallback
                 List<Tuple<int, TDeviceNodeData>> LGroupStructure = new List<Tuple<int, TDeviceNodeData>> { };
                 List<Tuple<XElement, TDeviceNodeData>> LGroupNodeStructure = new List<Tuple<XElement, TDeviceNodeData>> { };
                 XElement LXNode = new XElement("Config");
-                // The counter is passed by value, so it stays 0 here; only the recursion sees its
-                // updates.
-                RecurseSaveTreeToFile(ADevice, 0, LAllNodesCount, LXNode, LPerformedNodesCount, ref LGroupStructure, ref LGroupNodeStructure);
+                // The set numbers count up from LPerformedNodesCount, 0 here.
+                RecurseSaveTreeToFile(ADevice, 0, LAllNodesCount, LXNode, ref LPerformedNodesCount, ref LGroupStructure, ref LGroupNodeStructure);
 
                 List<Tuple<int, int, bool>> LGUOStructure = new List<Tuple<int, int, bool>>();
                 IBHWOPSGroupInfo LHWOPSGroupInfo = ADevice.Driver.OPSGroupInfo;

@@ -171,7 +171,7 @@ namespace DriverConfig
                         // it as a missing template.
                         Text += " \"" + lXMLDoc.DocumentElement.Attributes["DrvClassName"].Value + "\"";
 
-                        float lConfiguratorCurrVersion = float.Parse(Assembly.GetExecutingAssembly().GetName().Version.Major + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + Assembly.GetExecutingAssembly().GetName().Version.MajorRevision);
+                        float lConfiguratorCurrVersion = float.Parse(Assembly.GetExecutingAssembly().GetName().Version.Major + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + Assembly.GetExecutingAssembly().GetName().Version.Minor);
                         if (lXMLDoc.DocumentElement.Attributes["ConfiguratorVersion"] != null &&
                             float.Parse(lXMLDoc.DocumentElement.Attributes["ConfiguratorVersion"].Value.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)) > lConfiguratorCurrVersion)
                         {
@@ -282,6 +282,7 @@ namespace DriverConfig
                         AddNodesButton.Click -= AddNodeClick;
                         AddNodesButton.Click -= AddNodesClick;
                         TreeContextMenu.Items[0].Click -= AddNodeClick;
+                        (AddNodesButton.Tag as ContextMenu)?.Dispose();
 
                         // передаем параметры добавляемых элементов в Tag кнопки
                         if (Node.AddingList.Count == 1)
@@ -349,7 +350,7 @@ namespace DriverConfig
                                     RegexOptions.Singleline);
                                 for (int j = 0; j < lStrings.Length; j++)
                                 {
-                                    if (lStrings[j][0] != '%')
+                                    if (lStrings[j] != "" && lStrings[j][0] != '%')
                                     {
                                         lName += lStrings[j] + " ";
                                     }
@@ -579,7 +580,7 @@ namespace DriverConfig
                                         lListItem.Add(AXMLNode.ChildNodes[i].Attributes["Value"].Value);
                                         if (AXMLNode.ChildNodes[i].Attributes["Value"].Value == lValue)
                                         {
-                                            lSelectItem = i;
+                                            lSelectItem = lListItem.Count - 1;
                                         }
                                         if (AXMLNode.ChildNodes[i].Attributes["IsDefault"] != null &&
                                             Boolean.Parse(AXMLNode.ChildNodes[i].Attributes["IsDefault"].Value))
@@ -588,7 +589,7 @@ namespace DriverConfig
                                             // IsDefault item wins and later ones are ignored.
                                             if (lDefaultSelectItem == 0)
                                             {
-                                                lDefaultSelectItem = i;
+                                                lDefaultSelectItem = lListItem.Count - 1;
                                             }
                                         }
                                     }

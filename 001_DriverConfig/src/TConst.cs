@@ -196,8 +196,11 @@ namespace DriverConfig
                      // zero steps taken and so yields 0.
                      var lCalcAddr = GetSomeParentAddr("ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(lTmpStr[1].ToString(), System.StringComparison.Ordinal), ADeviceNodeData);
                      // The whole bracketed text is replaced in lResult, so identical bracket
-                     // groups elsewhere in the string are rewritten at the same time.
-                     lResult = lResult.Replace(lNeedExpr, lNeedExpr.Replace(lTmpStr, lCalcAddr.ToString()));
+                     // groups elsewhere in the string are rewritten at the same time. The group
+                     // text is updated with it, so a second placeholder in the group still matches.
+                     var lNewExpr = lNeedExpr.Replace(lTmpStr, lCalcAddr.ToString());
+                     lResult = lResult.Replace(lNeedExpr, lNewExpr);
+                     lNeedExpr = lNewExpr;
                    }
               }
               else symPos++;
@@ -250,13 +253,13 @@ namespace DriverConfig
       var lHelperString = AName;
       try
       {
-        // lHelperString is cut after each processed group, so the scan always restarts near the
-        // start of the remaining text.
+        // lHelperString is cut after each processed group, and the scan restarts at the start of
+        // the remaining text.
         for (var istp = -1; lHelperString != "" && lHelperString.IndexOf("[", istp + 1, System.StringComparison.Ordinal) >= 0; istp++)
         {
           istp = lHelperString.IndexOf("[", istp + 1, System.StringComparison.Ordinal);
           // Найдем "конец" строки
-          var edp = System.Math.Min(lHelperString.IndexOf("]", istp + 1, System.StringComparison.Ordinal), (lHelperString.Length - istp + 1)) + 1;
+          var edp = System.Math.Min(lHelperString.IndexOf("]", istp + 1, System.StringComparison.Ordinal), (lHelperString.Length - 1)) + 1;
           // Участок строки, который надо вычислить
           var lCalcStr = lHelperString.Substring(istp, edp - istp);
           var lNeedExpr = (lCalcStr.Replace("[", "")).Replace("]", "");
@@ -276,6 +279,8 @@ namespace DriverConfig
             }
           }
           lHelperString = lHelperString.Substring(edp, (lHelperString.Length - edp));
+          // The loop's step then makes the next search start at index 0.
+          if (edp > 0) istp = -2;
         }
       }
       catch (System.Exception ex)
@@ -296,10 +301,10 @@ namespace DriverConfig
     /// <returns></returns>
     public static float GetFloatFromDBString(string ASourceString)
     {
-      // A clone is edited so that the shared current culture stays unchanged. With "," as decimal
-      // separator and NumberStyles.Any, both comma and dot forms stored in the database can be
-      // parsed.
-      var lDefaultThreadCurrentCulture = (System.Globalization.CultureInfo) System.Globalization.CultureInfo.CurrentCulture.Clone();
+      // A clone of the invariant culture is edited, so neither the current culture nor its group
+      // separator takes part. With "," as decimal separator and NumberStyles.Any, both comma and
+      // dot forms stored in the database can be parsed ("." as the currency decimal separator).
+      var lDefaultThreadCurrentCulture = (System.Globalization.CultureInfo) System.Globalization.CultureInfo.InvariantCulture.Clone();
       lDefaultThreadCurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
 
       return float.Parse(ASourceString, System.Globalization.NumberStyles.Any, lDefaultThreadCurrentCulture);

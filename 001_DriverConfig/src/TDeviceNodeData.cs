@@ -149,8 +149,7 @@ namespace DriverConfig
 				{
 					string tmp = Name;
 					int indexof = -1;
-					// The check is > 0, so a % at the very first character is never replaced.
-					while(Result.IndexOf("%", indexof + 1, StringComparison.Ordinal) > 0)
+					while(Result.IndexOf("%", indexof + 1, StringComparison.Ordinal) >= 0)
 					{
 						indexof = Result.IndexOf("%", indexof + 1, StringComparison.Ordinal);
 						int IndexOfSpace;
@@ -167,8 +166,8 @@ namespace DriverConfig
 							IndexOfSpace = Result.Length;
 						}
 						string ParamId = Result.Substring(indexof, IndexOfSpace - indexof).ToUpper();
-						// Lookup uses the letter after %, but the upper-cased token is what is
-						// replaced, so a lower-case token in the name is not matched.
+						// Lookup uses the upper-cased letter after %; the token is replaced as
+						// written in the name.
 						int AddrInt = TConst.GetSomeParentAddr("ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(ParamId[1].ToString(), StringComparison.Ordinal), this);
 						int CntSymb = 1;
 						while((ParamId.Length > CntSymb + 1) && (ParamId[CntSymb + 1] == ParamId[1]))
@@ -178,7 +177,7 @@ namespace DriverConfig
 						ParamId = ParamId.Substring(0, CntSymb + 1);
 						string Formatter = "0";
 						string AddrString = AddrInt.ToString().PadLeft(CntSymb, Formatter.ToCharArray()[0]);
-						tmp = tmp.Replace(ParamId, AddrString);
+						tmp = tmp.Replace(Result.Substring(indexof, ParamId.Length), AddrString);
 					}
 					Result = tmp;
 				}
@@ -186,8 +185,8 @@ namespace DriverConfig
 			else
 			{
 				// With an empty name, the fallback is type name plus address, for example "<type>
-				// 3".
-				Result = TConst.GetDevTypeByID(DevType) + " " + Addr;
+				// 3". The template's type is read, as DevType is set only after the name.
+				Result = TConst.GetDevTypeByID(ParsedElement.DevType) + " " + Addr;
 			}
 			return Result;
 		}
@@ -248,7 +247,7 @@ namespace DriverConfig
 		}
 
 		/// <summary>
-		/// Any exception while loading children, frames, params or groups is swallowed, leaving the
+		/// Any exception while loading children, frames, params or groups is logged, leaving the
 		/// node partly filled.
 		/// </summary>
 		private void GetData(XmlNode AXMLNode, CancellationToken ACancel)
@@ -285,8 +284,9 @@ namespace DriverConfig
                 // Загружаем группы
                 LoadGroups();
 			}
-			catch
+			catch(Exception ex)
 			{
+				BastionCommonConst.TLogCommonFunc.ErrorMes("Ошибка загрузки узла \"" + Name + "\": " + ex.Message);
 			}
 		}
 
@@ -377,8 +377,8 @@ namespace DriverConfig
 			{
 				if(xmlNode.Name == "DefaultNode")
 				{
-					// With Count, the default node is checked Count times, but the existence check
-					// below then finds the first copy and stops more being added.
+					// With Count, the default node is checked Count times; the i-th check looks
+					// past the first i children of its type, so Count copies are made.
 					if(AXMLNode.Attributes["Count"] == null)
 					{
 						AddDefaultNodeIfNotExists(xmlNode);
@@ -387,7 +387,7 @@ namespace DriverConfig
 					{
 						for(int i = 0; i < Int32.Parse(AXMLNode.Attributes["Count"].Value); i++)
 						{
-							AddDefaultNodeIfNotExists(xmlNode);
+							AddDefaultNodeIfNotExists(xmlNode, i);
 						}
 					}
 				}
@@ -409,11 +409,13 @@ namespace DriverConfig
 
 		/// <summary>
 		/// isExist is true when no child with this DevType (and Address, if the template gives one)
-		/// exists yet; only then is a default child created and marked changed.
+		/// exists yet, or, without Address, no more than ACopiesBefore such children; only then is a
+		/// default child created and marked changed.
 		/// </summary>
-		private void AddDefaultNodeIfNotExists(XmlNode AXMLNode)
+		private void AddDefaultNodeIfNotExists(XmlNode AXMLNode, int ACopiesBefore = 0)
 		{
 			bool isExist = true;
+			int LFound = 0;
 			if(AXMLNode.Attributes["DevType"] != null)
 			{
 				int devTypeFromXmlNode = Int32.Parse(AXMLNode.Attributes["DevType"].Value);
@@ -430,6 +432,7 @@ namespace DriverConfig
 							}
 						}
 						else
+						if(++LFound > ACopiesBefore)
 						{
 							isExist = false;
 							break;

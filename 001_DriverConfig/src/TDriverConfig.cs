@@ -28,6 +28,7 @@ namespace DriverConfig
           var lForm = new ConfigForm(ANewConfig);
           lForm.CreateTree(ACore, ADrvID);
           lForm.ShowDialog();
+          lForm.Dispose();
           lResult = true;
         }
         catch (Exception ex)
@@ -62,6 +63,7 @@ namespace DriverConfig
           var lForm = new ConfigForm(AAllDriversConfig);
           lForm.CreateTree(ACore, ADrvID);
           lForm.ShowDialog();
+          lForm.Dispose();
           lResult = true;
         }
         catch (Exception ex)

@@ -280,6 +280,7 @@ namespace DriverConfig
                         // Read after the dialog has closed, so it reflects the user's final
                         // choice.
                         renameSameValues = form.RenameCheckBox.Checked;
+                        form.Dispose();
 
                         ProgressBar.Value = 100;
 
@@ -332,7 +333,10 @@ namespace DriverConfig
                         // can be true even after a failure.
                         FIsAnyChanged = loadResult.Item2;
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        BastionCommonConst.TLogCommonFunc.ErrorMes("Ошибка загрузки конфигурации в дерево: " + ex.Message);
+                    }
 
                     //Если ошибка при импорте - откат
                     if (!result_ && MessageBox.Show(@"Ошибка обработки файла конфигурации." + Environment.NewLine + @"Возможны некорректное обновление данных и нестабильная работа." + Environment.NewLine + @"Отменить частично проведённые изменения?",
@@ -379,7 +383,10 @@ namespace DriverConfig
                     // remaining stages are skipped and no success message is shown.
                     result_ = export != null;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    BastionCommonConst.TLogCommonFunc.ErrorMes("Ошибка подготовки выгрузки в файл: " + ex.Message);
+                }
 
                 ////Меняем этапы
                 if (result_)
@@ -395,10 +402,13 @@ namespace DriverConfig
                     //Переходим к обработке выгрузки групп
                     try
                     {
-                        // An exception leaves result_ from the first stage unchanged.
                         result_ = await FMainForm.GetGroupsForSaveToFile(export, FCallbackObject, FCancelTokenSource.Token);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        result_ = false;
+                        BastionCommonConst.TLogCommonFunc.ErrorMes("Ошибка выгрузки групп в файл: " + ex.Message);
+                    }
                 }
 
                 ////Сохранение в xml
@@ -533,7 +543,6 @@ namespace DriverConfig
                     var parentNodeData = (TDeviceNodeData)childNode.Tag;
                     if (parentNodeData != null && pair.Key == parentNodeData.BSubDevice?.SDN)
                     {
-                        listBuildingResult = true;
                         try
                         {
                             var addingList = new List<TAddOrChangeItem>(); // Список добавляемых
@@ -564,7 +573,8 @@ namespace DriverConfig
                         catch (Exception)
                         {
                             // A driver whose XML fails to parse or match is left out of
-                            // childLists, so it shows no deletions and is not loaded.
+                            // childLists, so it shows no deletions; the flag stays false for
+                            // the later drivers, so nothing is loaded and the error is shown.
                             listBuildingResult = false;
                         }
                     }
@@ -629,6 +639,7 @@ namespace DriverConfig
 
                 result = form.ShowDialog() == DialogResult.Yes;
                 renameSameValues = form.RenameCheckBox.Checked;
+                form.Dispose();
             }
 
             if (listBuildingResult && result)

@@ -194,10 +194,13 @@ namespace PunktirASDK
 
         private static string Timestamp => DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
-        private void Send(JObject ADocument)
+        private void Send(JObject ADocument) => Write(ADocument.ToString(Newtonsoft.Json.Formatting.None) + "?");
+
+        /// <summary>Writes text to the TCP feed as it is, in UTF-8: whole documents or parts of them.</summary>
+        public void Write(string AText)
         {
-            byte[] LData = Encoding.ASCII.GetBytes(ADocument.ToString(Newtonsoft.Json.Formatting.None) + "?");
-            Log?.Invoke("TCP " + ADocument.ToString(Newtonsoft.Json.Formatting.None));
+            byte[] LData = Encoding.UTF8.GetBytes(AText);
+            Log?.Invoke("TCP " + AText);
             lock (FClients)
                 foreach (TcpClient LClient in FClients.ToList())
                     try { LClient.GetStream().Write(LData, 0, LData.Length); }

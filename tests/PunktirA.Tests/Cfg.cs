@@ -83,10 +83,12 @@ namespace PunktirA.Tests
         public readonly Rig Rig;
         public readonly ConfigForm Form;
 
-        public Cfg(Rig ARig = null, ConfigForm AForm = null, int ADriverID = 379)
+        /// <param name="AAnswers">Queues answers for the dialogs that the form opens while it loads.</param>
+        public Cfg(Rig ARig = null, ConfigForm AForm = null, int ADriverID = 379, Action<Modals> AAnswers = null)
         {
             Rig = ARig ?? new Rig(AStart: false);
             Form = AForm ?? new ConfigForm("");
+            AAnswers?.Invoke(Modals);
             Form.CreateTree(Rig.HostCore, ADriverID);
             Form.Show();
             Application.DoEvents();

@@ -44,9 +44,12 @@ namespace PunktirA.Tests
                 cfg.Rig.HostCore.ReloadRequested += id => reloads++;
                 cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики", "Датчик 2");
                 cfg.Edit("Distance", "250");
+                cfg.Edit("Name", "Датчик у ворот");
+                Assert.Equal("Датчик у ворот", cfg.Tree.SelectedNode.Text);
                 Assert.True(cfg.CanSave);
                 cfg.Click("SaveAllButton");
                 Assert.False(cfg.CanSave);
+                Assert.Equal("Датчик у ворот", cfg.Rig.Tree.GetBySdn(15).Name);
                 Assert.Contains("<Param Name=\"Distance\" Value=\"250\" />", File.ReadAllText(cfg.Rig.TreeFile));
                 Assert.Equal("250", cfg.Rig.Tree.GetBySdn(15).Params.ReadStr("Distance", ""));
                 cfg.Form.Close();
@@ -144,7 +147,9 @@ namespace PunktirA.Tests
         [Fact]
         public void ExportsToAFileAndImportsItsChangesBack()
         {
-            using (var cfg = new Cfg())
+            var rig = new Rig(t => t.Descendants("Device").Single(d => (string)d.Attribute("SDN") == "30").Add(System.Xml.Linq.XElement.Parse(
+                @"<Device SDN=""33"" DevType=""13"" Address=""2"" Name=""Периметр 2""><Group ID=""10""><Member SDN=""15"" /></Group></Device>")), AStart: false);
+            using (var cfg = new Cfg(rig))
             {
                 string file = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + ".xml");
                 cfg.Select();
@@ -154,7 +159,7 @@ namespace PunktirA.Tests
                 var xml = System.Xml.Linq.XDocument.Load(file);
                 var sensors = xml.Descendants("Node").Where(n => (string)n.Attribute("DevType") == "6").ToList();
                 Assert.Equal(2, sensors.Count);
-                Assert.Equal("1", (string)xml.Descendants("Node").Single(n => (string)n.Attribute("DevType") == "13").Element("Groups").Element("Group").Attribute("ID"));
+                Assert.Equal(new[] { "1", "2" }, xml.Descendants("Node").Where(n => (string)n.Attribute("DevType") == "13").Select(n => (string)n.Element("Groups").Element("Group").Attribute("ID")));
 
                 sensors[0].Parent.Add(new System.Xml.Linq.XElement("Node", new System.Xml.Linq.XAttribute("DevType", 6), new System.Xml.Linq.XAttribute("Address", 5), new System.Xml.Linq.XAttribute("Name", "Новый")));
                 sensors[1].Remove();
@@ -410,6 +415,97 @@ namespace PunktirA.Tests
                 cfg.Click("SaveAllButton");
                 Assert.Equal(added.BSubDevice.SDN.ToString(), cfg.Rig.Tree.GetBySdn(52).Params.ReadStr("Source", ""));
                 Assert.NotEqual("-1", cfg.Rig.Tree.GetBySdn(52).Params.ReadStr("Source", ""));
+            }
+            File.Delete(template);
+        }
+
+        [Fact]
+        public void CalculatedNamesAndStoredFloatsAreRead()
+        {
+            var grandparent = new TDeviceNodeData { Addr = 7 };
+            var parent = new TDeviceNodeData { Addr = 3, Parent = grandparent };
+            var node = new TDeviceNodeData { Addr = 5, Parent = parent };
+            Assert.Equal("Адрес [3.7]", TConst.GetBranchStringForCalc("Адрес [%B.%C]", node));
+            Assert.Equal("610 Зона 8", TConst.GetCalculatedStringForCalc("[%A+1][%A*2] Зона [%A+3]", 5));
+
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                foreach (string name in new[] { "ru-RU", "de-DE", "en-US" })
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
+                    Assert.Equal(2.5f, TConst.GetFloatFromDBString("2.5"));
+                    Assert.Equal(2.5f, TConst.GetFloatFromDBString("2,5"));
+                }
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void FullImportWithAnUnreadableDriverConfigurationLoadsNothingAndSaysSo()
+        {
+            var rig = new Rig(t =>
+            {
+                var copy = new System.Xml.Linq.XElement(t.Root.Element("Device"));
+                foreach (var attribute in System.Xml.Linq.Extensions.Attributes(copy.DescendantsAndSelf(), "SDN"))
+                    attribute.Value = (int.Parse(attribute.Value) + 100).ToString();
+                copy.SetAttributeValue("Port", 2);
+                t.Root.Add(copy);
+            }, AStart: false);
+            var configs = new System.Collections.Generic.Dictionary<int, string> { { 1, "<Config" }, { 101, "<Config />" } };
+            using (var cfg = new Cfg(rig, new ConfigForm(configs), AAnswers: m =>
+            {
+                m.Answer(f => f.DialogResult = DialogResult.Yes);   // the import's change list
+                m.Answer(DialogResult.OK);                          // the error
+            }))
+            {
+                Assert.Equal(2, cfg.Modals.Dialogs.Count);
+                Assert.Equal(2, cfg.Tree.Nodes.Count);
+            }
+        }
+
+        /// <summary>A driver whose template has a list with a comment, an unnamed node type and default nodes by count.</summary>
+        private const string RulesTemplate = @"<ConfigTemplate DrvClassName=""Тест"" TemplateVersion=""1""><Node DevType=""0"" Name=""Тест"" IsAddDel=""false"">
+  <Params><Param ID=""Версия шаблона"" Name=""Версия шаблона"" ReadOnly=""true"" /></Params>
+  <Node DevType=""10"" Name=""Выход %A"" MaxAddr=""9"" AddressChange=""list"">
+    <Params><Param ID=""Source"" Name=""Источник"" Type=""devicelist""><DeviceListItem NodeTypeID=""1"" SearchLevels=""AllDriver"" /></Param></Params>
+  </Node>
+  <Node DevType=""5"" Name="""" MaxAddr=""9"" AddressChange=""list"" Count=""2"">
+    <Params><Param ID=""Mode"" Name=""Режим"" Type=""list""><!-- режимы --><ListItem Value=""А"" /><ListItem Value=""Б"" /></Param></Params>
+    <DefaultNode DevType=""12"" Name=""Вход %A"" IsAddDel=""false""><Params /></DefaultNode>
+    <Node DevType=""6"" Name=""Датчик %A"" MaxAddr=""9"" AddressChange=""list"" NodeTypeID=""1""><Params /></Node>
+  </Node></Node></ConfigTemplate>";
+
+        [Fact]
+        public void TemplateRulesForListsNamesDefaultNodesAndDeletedReferences()
+        {
+            string template = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "9380.xml");
+            File.WriteAllText(template, RulesTemplate);
+            var rig = new Rig(t => t.Root.Add(System.Xml.Linq.XElement.Parse(@"<Device SDN=""60"" DevType=""0"" Address=""1"" Name=""Тест"" DriverID=""9380"" Port=""6"">
+  <Device SDN=""61"" DevType=""5"" Address=""1"" Name=""Контроллер 1""><Param Name=""Mode"" Value=""Б"" />
+    <Device SDN=""62"" DevType=""12"" Address=""1"" Name=""Вход 1"" /><Device SDN=""63"" DevType=""12"" Address=""2"" Name=""Вход 2"" />
+    <Device SDN=""64"" DevType=""6"" Address=""1"" Name=""Датчик 1"" /><Device SDN=""65"" DevType=""6"" Address=""2"" Name=""Датчик 2"" /></Device>
+  <Device SDN=""66"" DevType=""10"" Address=""1"" Name=""Выход 1""><Param Name=""Source"" Value=""65"" /></Device></Device>")), AStart: false);
+            using (var cfg = new Cfg(rig, null, 9380))
+            {
+                cfg.Select("Контроллер 1");
+                GridItem mode = cfg.Item("Mode");
+                Assert.Equal("Б", mode.PropertyDescriptor.Converter.ConvertTo((System.ComponentModel.ITypeDescriptorContext)mode, null, mode.Value, typeof(string)));
+
+                cfg.Select();
+                cfg.Answer(f => { Cfg.Get<NumericUpDown>(f, "CountUpDown").Value = 1; Cfg.Get<Button>(f, "AddButton").PerformClick(); });
+                cfg.Get<ToolStripMenuItem>("AddMenuItem").DropDownItems[1].PerformClick();
+                TDeviceNodeData added = cfg.Form.GetTree()[0].Single(d => d.DevType == 5 && d.Addr == 2);
+                Assert.Equal("Контроллер 2", added.Name);
+                Assert.Equal(new[] { "Вход 1", "Вход 2" }, added.Select(d => d.Name));
+
+                TDeviceNodeData controller = cfg.Form.GetTree()[0].Single(d => d.Name == "Контроллер 1");
+                cfg.Call("RecurseDeleteAllChilds", controller);
+                Assert.Empty(controller);
+                Assert.Equal("0", cfg.Form.GetTree()[0].Single(d => d.Name == "Выход 1").GetParamByID("Source").Value);
             }
             File.Delete(template);
         }

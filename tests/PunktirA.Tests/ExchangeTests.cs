@@ -49,6 +49,9 @@ namespace PunktirA.Tests
                 Assert.NotNull(rig.WaitEvent(2, 6));                   // controller online event
                 Assert.NotNull(rig.WaitEvent(102, 31));                // perimeter unarmed
             }
+            // Perimeter sensors without IndexInGroup keep their order in the group.
+            using (var rig = new Rig(t => t.Descendants("Param").Where(p => (string)p.Attribute("Name") == "IndexInGroup").Remove()))
+                Assert.NotNull(rig.WaitEvent(102, 31));
         }
 
         [Fact]
@@ -100,6 +103,15 @@ namespace PunktirA.Tests
 
                 rig.Sdk.Set(1, 7, 2130706434, "connect", 0);   // the controller itself, child 0
                 Assert.NotNull(rig.WaitEvent(1, 6));
+
+                // Text in Cyrillic, and a document cut across two reads.
+                rig.Sdk.Write("{\"doc_type\":\"notify\",\"comment\":\"Датчик 2\",\"notify_code\":120,\"item_type\":4,\"segment\":1,\"item_addr\":2,\"child_addr\":0}?");
+                Assert.NotNull(rig.WaitEvent(64, 15));
+                string change = "{\"doc_type\":\"changes\",\"segment\":1,\"changes\":[{\"item_type\":4,\"item_addr\":2,\"changed\":2,\"data\":22,\"child_addr\":0}]}?";
+                rig.Sdk.Write(change.Substring(0, 60));
+                Thread.Sleep(300);
+                rig.Sdk.Write(change.Substring(60));
+                Assert.NotNull(rig.WaitEvent(21, 15));
             }
         }
 
@@ -153,6 +165,14 @@ namespace PunktirA.Tests
                 rig.Inst.Wait();
                 rig.Inst.Restore();
                 Assert.True(Rig.Wait(() => rig.Requests.Count(r => r == "GET /guid.cgi") > before));
+
+                // A Restore without Wait leaves one exchange, which the next Wait stops.
+                rig.Inst.Restore();
+                rig.Inst.Wait();
+                Thread.Sleep(300);
+                int sent = rig.Requests.Length;
+                Thread.Sleep(3000);
+                Assert.Equal(sent, rig.Requests.Length);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -87,12 +88,17 @@ namespace PunktirADrv
             if (!FIsLicensed)
                 return;
 
+            // A Run that follows another without Stop first ends the loops of the earlier one, so
+            // one HTTP loop and one TCP loop serve the queue.
+            Stop();
+
             // Инициализиция токена остановки
             FCancel = new CancellationTokenSource();
 
-            // Создание и запуск отдельного потока для получения данных по TCP
+            // Создание и запуск отдельного потока для получения данных по TCP. The loop itself
+            // checks the token, so the task always runs and Stop can wait for it.
             if (FTCPClientTask == null)
-                FTCPClientTask = Task.Run(() => { TCPThreadExecute(FDrv, FSDKIP, FTCPPort); }, FCancel.Token);
+                FTCPClientTask = Task.Run(() => TCPThreadExecute(FDrv, FSDKIP, FTCPPort));
 
             // Запрос конфигурации SDK устройства
             lock (FCommandList)
@@ -121,7 +127,8 @@ namespace PunktirADrv
             IsNeedTCPData = false;
 
             // The token is cancelled before waiting on the TCP task, because the task's loops run
-            // until cancellation.
+            // until cancellation. The task stands for the whole TCP loop, so the client below is
+            // closed only after the loop has left it.
             FCancel?.Cancel();
 
             try
@@ -219,13 +226,15 @@ namespace PunktirADrv
         /// <param name="FDrv">Драйвер</param>
         /// <param name="AIP">IP-адрес</param>
         /// <param name="APort">порт</param>
-        private async void TCPThreadExecute(TPunktirAInt FDrv, string AIP, int APort)
+        private async Task TCPThreadExecute(TPunktirAInt FDrv, string AIP, int APort)
         {
             // The loop keeps the token of the Run that started it, so a later Run cannot revive it.
             CancellationTokenSource LCancel = FCancel;
             // Makes event 203 and the log entry happen once per outage. The flag clears after a
             // successful connect.
             bool IsDisconnectedMessageSent = false;
+            // The start of a document that the last read cut off; the next read continues it.
+            string LTail = "";
             while (!LCancel.IsCancellationRequested)
             {
                 try
@@ -233,6 +242,7 @@ namespace PunktirADrv
                     FTCPClient = new TcpClient { SendTimeout = 3000, ReceiveTimeout = 3000 };
                     FTCPClient.Connect(AIP, APort);
                     IsDisconnectedMessageSent = false;
+                    LTail = "";
                 }
                 catch (Exception E)
                 {
@@ -272,23 +282,26 @@ namespace PunktirADrv
                                         if (FTCPClient != null && Stream.DataAvailable)
                                         {
                                             // One read takes at most 5000 bytes. A longer message
-                                            // arrives over several reads and is parsed piece by
-                                            // piece.
+                                            // arrives over several reads; the cut-off end of one
+                                            // read is kept in LTail for the next.
                                             byte[] Result = new byte[5000];
                                             int Cnt = await Stream.ReadAsync(Result, 0, Result.Length);
                                             Array.Resize(ref Result, Cnt);
                                             // Moves the bytes from the first '{' to the front of
                                             // the buffer, so anything received before the JSON
-                                            // does not lead the decoded text.
-                                            for (int i = 0; i < Result.Length; i++)
+                                            // does not lead the decoded text. A read that continues
+                                            // LTail is kept whole.
+                                            for (int i = 0; LTail == "" && i < Result.Length; i++)
                                                 if (Result[i] == '{')
                                                 {
                                                     Array.Copy(Result, i, Result, 0, Result.Length - i);
+                                                    Cnt -= i;
                                                     break;
                                                 }
-                                            // Decoded as ASCII with NUL characters removed. The
-                                            // length used is the byte count of the read.
-                                            string Answer = Encoding.ASCII.GetString(Result, 0, Cnt).Replace("\0", "").Trim();
+                                            // Decoded as UTF-8, so text in other scripts stays
+                                            // whole, with NUL characters removed. The length used is
+                                            // the byte count from the first '{'.
+                                            string Answer = (LTail + Encoding.UTF8.GetString(Result, 0, Cnt).Replace("\0", "")).Trim();
 
                                             if (IsLogging)
                                                 THelpers.ToLog("Пришли данные по TCP: " + Answer, FSDKIP);
@@ -296,6 +309,13 @@ namespace PunktirADrv
                                             // Several messages can arrive in one read, separated
                                             // by '?'. Each piece is cut and dispatched on its own.
                                             string[] Commands = Answer.Split('?');
+                                            // A last piece with more '{' than '}' is a document cut
+                                            // off by the end of the read: it waits in LTail.
+                                            LTail = Commands[Commands.Length - 1];
+                                            if (LTail.Count(c => c == '{') > LTail.Count(c => c == '}'))
+                                                Commands[Commands.Length - 1] = "";
+                                            else
+                                                LTail = "";
                                             foreach (string LOne in Commands)
                                             {
                                                 // IndexOf returns -1 when "}]}" is absent, so Posit
@@ -424,7 +444,7 @@ namespace PunktirADrv
                     if (Comm?.Command == "/actions.cgi" && Comm?.Data == "")
                     {
                         lock (FCommandList)
-                            FCommandList.RemoveAt(0);
+                            FCommandList.Remove(Comm);
                         Comm = null;
                     }
 
@@ -432,7 +452,7 @@ namespace PunktirADrv
                     if (Comm != null && Comm.SendTriedCount > 4)
                     {
                         lock (FCommandList)
-                            FCommandList.RemoveAt(0);
+                            FCommandList.Remove(Comm);
                         Comm = null;
                     }
 
@@ -590,15 +610,18 @@ namespace PunktirADrv
                                 Comm.SendTriedCount += 1;
                             }
                         }
+                        HTTPAnswer?.Dispose();
                     }
                     else
                         CntMonSend += 1;
 
                     // The head is removed only after success. A failed command stays first and is
-                    // resent on the next pass, which keeps the order of commands.
+                    // resent on the next pass, which keeps the order of commands. It is removed as
+                    // the command itself, since a Run meanwhile may have taken it out and queued
+                    // others.
                     if (IsNeedDequeue)
                         lock (FCommandList)
-                            FCommandList.RemoveAt(0);
+                            FCommandList.Remove(Comm);
 
                     bool IsEmpty = false;
                     lock (FCommandList)

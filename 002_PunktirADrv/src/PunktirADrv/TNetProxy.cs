@@ -11,12 +11,11 @@ namespace PunktirADrv
     public class TNetProxy
     {
         /// <summary>
-        /// Shared by all proxies in the process. The ++ on a volatile field is not atomic.
+        /// Shared by all proxies in the process, and taken with Interlocked.Increment.
         /// </summary>
         private volatile static int FNetMsgID = 0;  // Идентификатор сообщения одного драйвера
         /// <summary>
-        /// Keyed by message ID, and an entry is removed when its reply arrives. Entries that time
-        /// out are never removed here.
+        /// Keyed by message ID, and an entry is removed when its reply arrives or its wait ends.
         /// </summary>
         private volatile static ConcurrentDictionary<long, TaskCompletionSource<string>> FMsgAwaitersTasks = new ConcurrentDictionary<long, TaskCompletionSource<string>>(); // Словарь ожидающий ответ запрос -> таск
         private IBNetManager FNetManager;
@@ -40,13 +39,13 @@ namespace PunktirADrv
         private async Task<string> GetResponseAsync(int ARequest, int ADuration)
         {
             var TaskSource = new TaskCompletionSource<string>();
-            // Registered after SendMessage in SendNetRequest, so a very fast reply could arrive
-            // before the awaiter exists.
+            // Registered before the first await, and so before SendNetRequest sends the request.
             FMsgAwaitersTasks[ARequest] = TaskSource;
             await Task.WhenAny(
                 Task.Delay(ADuration),                         // Timeout
                 TaskSource.Task)                               // Result
                 .ConfigureAwait(false);
+            FMsgAwaitersTasks.TryRemove(ARequest, out _);
             // On a timeout this returns null; a reply that arrives later still completes the
             // source but is not read.
             return TaskSource.Task.IsCompleted ? TaskSource.Task.Result : null;
@@ -57,12 +56,14 @@ namespace PunktirADrv
         /// </summary>
         public string SendNetRequest(int ASocket, int APort, TNetRequestType AMsgType, string AData = "", int AResponseTimeout = 5000)
         {
-            int MsgId = ++FNetMsgID;
+            int MsgId = Interlocked.Increment(ref FNetMsgID);
             var Data = new TNetMessage() { IsQuery = true, MsgID = MsgId, DataType = AMsgType, HostGUID = FHostGUID, Data = AData };
 
+            // The awaiter is registered before the request goes out, so a fast reply finds it.
+            var ResponseTask = GetResponseAsync(MsgId, AResponseTimeout);
             FNetManager.SendMessage(JsonConvert.SerializeObject(Data), ASocket, TParameters.DriverID, APort);
             // Blocks the calling thread for up to AResponseTimeout ms, 5000 by default.
-            var ResponseStr = GetResponseAsync(MsgId, AResponseTimeout).GetAwaiter().GetResult();
+            var ResponseStr = ResponseTask.GetAwaiter().GetResult();
             return ResponseStr;
         }
 
@@ -71,7 +72,7 @@ namespace PunktirADrv
         /// </summary>
         public void SendNetCommandWOAnswer(TNetRequestType AMsgType)
         {
-            int MsgId = ++FNetMsgID;
+            int MsgId = Interlocked.Increment(ref FNetMsgID);
             var Data = new TNetMessage() {IsQuery = true, MsgID = MsgId, DataType = AMsgType, HostGUID = FHostGUID, Data = "" };
             FNetManager.BroadcastMessage(JsonConvert.SerializeObject(Data), TParameters.DriverID, -1, false);
         }

@@ -101,7 +101,7 @@ namespace PunktirADrv
                     string LPassword = BastionCommonConst.TEncryptorDecryptor.Decrypt(SDKParams.ReadStr("Password", ""), null);
                     TSensorList AllSensors = new TSensorList();
                     IBUnknownList LSegmentList = GetChildDeviceList(LOwner, 27, 2);
-                    if (LSegmentList == null) new Exception("сегменты охраны is null");
+                    if (LSegmentList == null) throw new Exception("сегменты охраны is null");
                     for (int SS = 0; SS < LSegmentList.Count; SS++)
                     {
                         TController LMasterController = null;
@@ -113,7 +113,7 @@ namespace PunktirADrv
                         IBSubDevice LSegment = LSegmentList[SS] as IBSubDevice;
                         // контроллеры
                         IBUnknownList LControllerList = THelpers.GetDevTypes5ByListAddr(LSegment, 1);
-                        if (LControllerList == null) new Exception("контроллеры is null");
+                        if (LControllerList == null) throw new Exception("контроллеры is null");
                         for (int CC = 0; CC < LControllerList.Count; CC++)
                         {
                             TIn LIn1 = null;
@@ -126,7 +126,7 @@ namespace PunktirADrv
                             {
                                 // входы
                                 IBUnknownList LInList = GetChildDeviceList(LController, 12, 2);
-                                if (LInList == null) new Exception($"входы контроллера с SDN={LController.SDN} is null");
+                                if (LInList == null) throw new Exception($"входы контроллера с SDN={LController.SDN} is null");
                                 for (int II = 0; II < LInList.Count; II++)
                                 {
                                     IBSubDevice LIn = LInList[II] as IBSubDevice;
@@ -139,7 +139,7 @@ namespace PunktirADrv
                                 }
                                 // выходы
                                 LInList = GetChildDeviceList(LController, 10, 2);
-                                if (LInList == null) new Exception($"выходы контроллера с SDN={LController.SDN} is null");
+                                if (LInList == null) throw new Exception($"выходы контроллера с SDN={LController.SDN} is null");
                                 for (int II = 0; II < LInList.Count; II++)
                                 {
                                     IBSubDevice LOut = LInList[II] as IBSubDevice;
@@ -158,7 +158,7 @@ namespace PunktirADrv
                         }
                         // ИО "Пункт"
                         LControllerList = GetChildDeviceList(LSegment, 6, 2);
-                        if (LControllerList == null) new Exception("список ДД is null");
+                        if (LControllerList == null) throw new Exception("список ДД is null");
                         for (int SI = 0; SI < LControllerList.Count; SI++)
                         {
                             IBSubDevice LSensor = LControllerList[SI] as IBSubDevice;
@@ -175,7 +175,7 @@ namespace PunktirADrv
                             AllSensors.Add(LSensorObj);
                         }
                         LControllerList = GetChildDeviceList(LSegment, 23, 2);
-                        if (LControllerList == null) new Exception("список МВ is null");
+                        if (LControllerList == null) throw new Exception("список МВ is null");
                         for (int SI = 0; SI < LControllerList.Count; SI++)
                         {
                             TIn LIn1 = null;
@@ -199,7 +199,7 @@ namespace PunktirADrv
                             LMVList.Add(new TMV(LMV.Address, LMV.SDN, LMV.Name, LIn1, LIn2, LOut, LSerial));
                         }
                         LControllerList = GetChildDeviceList(LSegment, 17, 2);
-                        if (LControllerList == null) new Exception("список КЗ is null");
+                        if (LControllerList == null) throw new Exception("список КЗ is null");
                         for (int SI = 0; SI < LControllerList.Count; SI++)
                         {
                             IBSubDevice LKZ = LControllerList[SI] as IBSubDevice;
@@ -224,7 +224,7 @@ namespace PunktirADrv
                                     TOutList LOutList = new TOutList();
                                     // входы
                                     IBUnknownList LInList = GetChildDeviceList(LRM, 12, 2);
-                                    if (LInList == null) new Exception($"входы РМ с SDN={LRM.SDN} is null");
+                                    if (LInList == null) throw new Exception($"входы РМ с SDN={LRM.SDN} is null");
                                     for (int II = 0; II < LInList.Count; II++)
                                     {
                                         IBSubDevice LIn = LInList[II] as IBSubDevice;
@@ -235,7 +235,7 @@ namespace PunktirADrv
                                     }
                                     // выходы
                                     LInList = GetChildDeviceList(LRM, 10, 2);
-                                    if (LInList == null) new Exception($"выходы РМ с SDN={LRM.SDN} is null");
+                                    if (LInList == null) throw new Exception($"выходы РМ с SDN={LRM.SDN} is null");
                                     for (int II = 0; II < LInList.Count; II++)
                                     {
                                         IBSubDevice LOut = LInList[II] as IBSubDevice;
@@ -252,20 +252,19 @@ namespace PunktirADrv
                         FSegmentList.Add(new TSegment(LSegment.Address, LSegment.SDN, LSegment.Name, LMasterController, LSlaveController, LSensorList, LMVList, LKZList, LRMList));
                     }
                     IBUnknownList LPerimeterList = GetChildDeviceList(LOwner, 13, 2);
-                    if (LPerimeterList == null) new Exception("периметры is null");
+                    if (LPerimeterList == null) throw new Exception("периметры is null");
                     for (int PP = 0; PP < LPerimeterList.Count; PP++)
                     {
                         // сбрасываем состояния
                         (LPerimeterList[PP] as IBSubDevice as IBSubDeviceExtendedState).ClearState();
                         // сенсоры
                         IBUnknownList LSensorList = (LPerimeterList[PP] as IBSubDevice).GetGroupChilds(10) as IBUnknownList;
-                        // Perimeter sensors are ordered by IndexInGroup. Two sensors with the same
-                        // index make SortedList.Add throw, and the catch below stops the reload
-                        // partway.
+                        // Perimeter sensors are ordered by IndexInGroup, and sensors with the same
+                        // index (or none) by their place in the group.
                         SortedList LSortedList = new SortedList();
                         for (int SS = 0; SS < LSensorList.Count; SS++)
                         {
-                            LSortedList.Add(int.Parse(((LSensorList[SS] as IBSubDevice).SpecificParams as IBSpecificParams).ReadStr("IndexInGroup", "0")), LSensorList[SS]);
+                            LSortedList.Add(Tuple.Create(int.Parse(((LSensorList[SS] as IBSubDevice).SpecificParams as IBSpecificParams).ReadStr("IndexInGroup", "0")), SS), LSensorList[SS]);
                         }
                         TSensorList PSensorList = new TSensorList();
                         for (int SS = 0; SS < LSortedList.Count; SS++)
@@ -418,29 +417,29 @@ namespace PunktirADrv
             // gets the command.
             foreach (TSegment LSegment in FSegmentList)
             {
-                if (LSegment.MasterController.SDN == ASDN)
+                if (LSegment.MasterController?.SDN == ASDN)
                 {
                     // A controller is addressed without a parent object, while its inputs and
                     // outputs are addressed with the controller as parent.
                     FExchange.AddCommand((TCommandType)ACmdID, LSegment, null, LSegment.MasterController, 1);
                     return;
                 }
-                else if (LSegment.MasterController.In1 != null && LSegment.MasterController.In1.SDN == ASDN)
+                else if (LSegment.MasterController?.In1 != null && LSegment.MasterController.In1.SDN == ASDN)
                 {
                     FExchange.AddCommand((TCommandType)ACmdID, LSegment, LSegment.MasterController, LSegment.MasterController.In1, 1);
                     return;
                 }
-                else if (LSegment.MasterController.In2 != null && LSegment.MasterController.In2.SDN == ASDN)
+                else if (LSegment.MasterController?.In2 != null && LSegment.MasterController.In2.SDN == ASDN)
                 {
                     FExchange.AddCommand((TCommandType)ACmdID, LSegment, LSegment.MasterController, LSegment.MasterController.In2, 1);
                     return;
                 }
-                else if (LSegment.MasterController.Out1 != null && LSegment.MasterController.Out1.SDN == ASDN)
+                else if (LSegment.MasterController?.Out1 != null && LSegment.MasterController.Out1.SDN == ASDN)
                 {
                     FExchange.AddCommand((TCommandType)ACmdID, LSegment, LSegment.MasterController, LSegment.MasterController.Out1, 1);
                     return;
                 }
-                else if (LSegment.MasterController.Out2 != null && LSegment.MasterController.Out2.SDN == ASDN)
+                else if (LSegment.MasterController?.Out2 != null && LSegment.MasterController.Out2.SDN == ASDN)
                 {
                     FExchange.AddCommand((TCommandType)ACmdID, LSegment, LSegment.MasterController, LSegment.MasterController.Out2, 1);
                     return;
@@ -519,11 +518,10 @@ namespace PunktirADrv
                         if (LOut.SDN == ASDN)
                         {
                             byte LFormulaNo = LOut.FormulaNo;
-                            // For command 9, a non-empty parameter replaces the configured formula
-                            // number. If it does not parse as a byte, TryParse leaves 0 in
-                            // LFormulaNo.
-                            if (ACmdID == 9 && AParamValue != "")
-                                byte.TryParse(AParamValue, out LFormulaNo);
+                            // For command 9, a non-empty parameter that parses as a byte replaces
+                            // the configured formula number.
+                            if (ACmdID == 9 && AParamValue != "" && !byte.TryParse(AParamValue, out LFormulaNo))
+                                LFormulaNo = LOut.FormulaNo;
                             FExchange.AddCommand((TCommandType)ACmdID, LSegment, LRM, LOut, LFormulaNo);
                             return;
                         }
@@ -1197,9 +1195,9 @@ namespace PunktirADrv
                         // For an MV, change code 4 always resolves to its single output, whatever
                         // the child address is.
                         if (AChanged == 4)
-                            return (LObj as TMV).Out;
-                        else if (AChildAddr == 1) return (LObj as TMV).In1;
-                        else if (AChildAddr == 2) return (LObj as TMV).In2;
+                            return (LObj as TMV)?.Out;
+                        else if (AChildAddr == 1) return (LObj as TMV)?.In1;
+                        else if (AChildAddr == 2) return (LObj as TMV)?.In2;
                     }
                     break;
                 case 3: // ИО
