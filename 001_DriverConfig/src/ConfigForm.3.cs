@@ -776,7 +776,7 @@ namespace DriverConfig
               }
               ChangeAddr(controlInt);
             }
-            else if (param.XMLNode?.Attributes != null && param.XMLNode.Attributes["Type"] != null)
+            else if (param.XMLNode.Attributes != null && param.XMLNode.Attributes["Type"] != null)
             {
               if (param.XMLNode.Attributes["Type"].Value.ToLower() == "list")
               {
@@ -826,10 +826,7 @@ namespace DriverConfig
             if ((param.ID == "Name") && (select.Name != TreeView.SelectedNode.Text))
             {
               select.Name = TreeView.SelectedNode.Text;
-              if (select.BSubDevice != null)
-              {
-                select.BSubDevice.Name = select.Name;
-              }
+              select.BSubDevice.Name = select.Name;
             }
             OnChangedData();
           }
