@@ -827,6 +827,7 @@ namespace DriverConfig
             {
               select.Name = TreeView.SelectedNode.Text;
               select.BSubDevice.Name = select.Name;
+              param.Value = select.Name;
             }
             OnChangedData();
           }

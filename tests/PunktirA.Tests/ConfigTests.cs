@@ -44,9 +44,12 @@ namespace PunktirA.Tests
                 cfg.Rig.HostCore.ReloadRequested += id => reloads++;
                 cfg.Select("Сегменты охраны", "Сегмент 1", "Датчики", "Датчик 2");
                 cfg.Edit("Distance", "250");
+                cfg.Edit("Name", "Датчик у ворот");
+                Assert.Equal("Датчик у ворот", cfg.Selected.GetParamByID("Name").Value);   // what an export writes
                 Assert.True(cfg.CanSave);
                 cfg.Click("SaveAllButton");
                 Assert.False(cfg.CanSave);
+                Assert.Equal("Датчик у ворот", cfg.Rig.Tree.GetBySdn(15).Name);
                 Assert.Contains("<Param Name=\"Distance\" Value=\"250\" />", File.ReadAllText(cfg.Rig.TreeFile));
                 Assert.Equal("250", cfg.Rig.Tree.GetBySdn(15).Params.ReadStr("Distance", ""));
                 cfg.Form.Close();
