@@ -128,7 +128,7 @@ namespace PunktirADrv
 
             // The token is cancelled before waiting on the TCP task, because the task's loops run
             // until cancellation. The task stands for the whole TCP loop, so the client below is
-            // closed only after the loop has left it.
+            // dropped only after the loop has left it.
             FCancel?.Cancel();
 
             try
@@ -137,6 +137,9 @@ namespace PunktirADrv
             }
             catch { }
             
+            // Closing the client ends a connect in progress, so the wait does not last until the
+            // connect times out.
+            FTCPClient?.Close();
             if (FTCPClientTask != null)
                 FTCPClientTask.Wait();
             if (FTCPClient != null)
