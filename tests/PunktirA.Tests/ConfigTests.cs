@@ -387,6 +387,13 @@ namespace PunktirA.Tests
             }
         }
     
+        /// <summary>Writes a driver template beside the tests and a rig whose tree also holds that driver's device.</summary>
+        private static Rig TemplateRig(string ATemplateFile, string ATemplate, string ADriverDevice)
+        {
+            File.WriteAllText(ATemplateFile, ATemplate);
+            return new Rig(t => t.Root.Add(System.Xml.Linq.XElement.Parse(ADriverDevice)), AStart: false);
+        }
+
         /// <summary>A driver whose template has a parameter that points to another node.</summary>
         private const string DeviceListTemplate = @"<ConfigTemplate DrvClassName=""Тест"" TemplateVersion=""1""><Node DevType=""0"" Name=""Тест"" IsAddDel=""false"">
   <Params><Param ID=""Версия шаблона"" Name=""Версия шаблона"" ReadOnly=""true"" /></Params>
@@ -399,9 +406,8 @@ namespace PunktirA.Tests
         public void DeviceListParameterPointsToANodeSavedInTheSameRun()
         {
             string template = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "9379.xml");
-            File.WriteAllText(template, DeviceListTemplate);
-            var rig = new Rig(t => t.Root.Add(System.Xml.Linq.XElement.Parse(@"<Device SDN=""50"" DevType=""0"" Address=""1"" Name=""Тест"" DriverID=""9379"" Port=""5"">
-  <Device SDN=""51"" DevType=""6"" Address=""1"" Name=""Датчик 1"" /><Device SDN=""52"" DevType=""10"" Address=""1"" Name=""Выход 1""><Param Name=""Source"" Value=""51"" /></Device></Device>")), AStart: false);
+            var rig = TemplateRig(template, DeviceListTemplate, @"<Device SDN=""50"" DevType=""0"" Address=""1"" Name=""Тест"" DriverID=""9379"" Port=""5"">
+  <Device SDN=""51"" DevType=""6"" Address=""1"" Name=""Датчик 1"" /><Device SDN=""52"" DevType=""10"" Address=""1"" Name=""Выход 1""><Param Name=""Source"" Value=""51"" /></Device></Device>");
             using (var cfg = new Cfg(rig, null, 9379))
             {
                 cfg.Select();
@@ -447,14 +453,7 @@ namespace PunktirA.Tests
         [Fact]
         public void FullImportWithAnUnreadableDriverConfigurationLoadsNothingAndSaysSo()
         {
-            var rig = new Rig(t =>
-            {
-                var copy = new System.Xml.Linq.XElement(t.Root.Element("Device"));
-                foreach (var attribute in System.Xml.Linq.Extensions.Attributes(copy.DescendantsAndSelf(), "SDN"))
-                    attribute.Value = (int.Parse(attribute.Value) + 100).ToString();
-                copy.SetAttributeValue("Port", 2);
-                t.Root.Add(copy);
-            }, AStart: false);
+            var rig = new Rig(Rig.AddSecondDriver, AStart: false);
             var configs = new System.Collections.Generic.Dictionary<int, string> { { 1, "<Config" }, { 101, "<Config />" } };
             using (var cfg = new Cfg(rig, new ConfigForm(configs), AAnswers: m =>
             {
@@ -483,12 +482,11 @@ namespace PunktirA.Tests
         public void TemplateRulesForListsNamesDefaultNodesAndDeletedReferences()
         {
             string template = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "9380.xml");
-            File.WriteAllText(template, RulesTemplate);
-            var rig = new Rig(t => t.Root.Add(System.Xml.Linq.XElement.Parse(@"<Device SDN=""60"" DevType=""0"" Address=""1"" Name=""Тест"" DriverID=""9380"" Port=""6"">
+            var rig = TemplateRig(template, RulesTemplate, @"<Device SDN=""60"" DevType=""0"" Address=""1"" Name=""Тест"" DriverID=""9380"" Port=""6"">
   <Device SDN=""61"" DevType=""5"" Address=""1"" Name=""Контроллер 1""><Param Name=""Mode"" Value=""Б"" />
     <Device SDN=""62"" DevType=""12"" Address=""1"" Name=""Вход 1"" /><Device SDN=""63"" DevType=""12"" Address=""2"" Name=""Вход 2"" />
     <Device SDN=""64"" DevType=""6"" Address=""1"" Name=""Датчик 1"" /><Device SDN=""65"" DevType=""6"" Address=""2"" Name=""Датчик 2"" /></Device>
-  <Device SDN=""66"" DevType=""10"" Address=""1"" Name=""Выход 1""><Param Name=""Source"" Value=""65"" /></Device></Device>")), AStart: false);
+  <Device SDN=""66"" DevType=""10"" Address=""1"" Name=""Выход 1""><Param Name=""Source"" Value=""65"" /></Device></Device>");
             using (var cfg = new Cfg(rig, null, 9380))
             {
                 cfg.Select("Контроллер 1");

@@ -72,14 +72,7 @@ namespace PunktirA.Tests
         [Fact]
         public void WorkstationGetsConfigFromEachDriverDevice()
         {
-            using (var rig = new Rig(t =>
-            {
-                var copy = new XElement(t.Root.Element("Device"));
-                foreach (var attribute in copy.DescendantsAndSelf().Attributes("SDN"))
-                    attribute.Value = (int.Parse(attribute.Value) + 100).ToString();
-                copy.SetAttributeValue("Port", 2);
-                t.Root.Add(copy);
-            }))
+            using (var rig = new Rig(Rig.AddSecondDriver))
             {
                 rig.WaitEvent(206, 102);
                 Assert.NotNull(GetConfig(rig, 1));

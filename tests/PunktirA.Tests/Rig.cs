@@ -75,6 +75,16 @@ namespace PunktirA.Tests
             return LSdk;
         }
 
+        /// <summary>Adds a copy of the first driver device on port 2, its SDNs raised by 100.</summary>
+        public static void AddSecondDriver(XDocument ATree)
+        {
+            XElement LCopy = new XElement(ATree.Root.Element("Device"));
+            foreach (XAttribute LAttribute in LCopy.DescendantsAndSelf().Attributes("SDN"))
+                LAttribute.Value = (int.Parse(LAttribute.Value) + 100).ToString();
+            LCopy.SetAttributeValue("Port", 2);
+            ATree.Root.Add(LCopy);
+        }
+
         public static void SetParam(XDocument ATree, int ASdn, string AName, string AValue)
         {
             XElement LDevice = ATree.Descendants("Device").First(d => (int)d.Attribute("SDN") == ASdn);
