@@ -13,11 +13,11 @@ namespace DriverConfig
             this.PropertyGrid.SelectedObject = null;
             if (this.TreeView.SelectedNode != null)
             {
-                TDeviceNodeData tag = this.TreeView.SelectedNode.Tag as TDeviceNodeData;
-                bool[] flagArray = new bool[4];
-                for (int i = 0; i < tag.ParsedElement.XMLNode.ChildNodes.Count; i++)
+                TDeviceNodeData device = this.TreeView.SelectedNode.Tag as TDeviceNodeData;
+                bool[] isPageShown = new bool[4];
+                for (int i = 0; i < device.ParsedElement.XMLNode.ChildNodes.Count; i++)
                 {
-                    XmlNode childNode = tag.ParsedElement.XMLNode.ChildNodes[i];
+                    XmlNode childNode = device.ParsedElement.XMLNode.ChildNodes[i];
                     string str = childNode.Name.ToLower();
                     switch (str)
                     {
@@ -28,51 +28,51 @@ namespace DriverConfig
                             // binds each param to its template node and drops params without one.
                             // The grid object is filled only in that last step.
                             TDynamicObject propertyGridObject = new TDynamicObject(this);
-                            this.GetParamsFromTemplate(tag, childNode);
-                            this.BuildStandardParams(tag);
-                            this.GetParamsData(propertyGridObject, tag);
+                            this.GetParamsFromTemplate(device, childNode);
+                            this.BuildStandardParams(device);
+                            this.GetParamsData(propertyGridObject, device);
                             this.PropertyGrid.SelectedObject = propertyGridObject;
                             this.PropertyGrid.Site = propertyGridObject.GetSite();
                             // Walks to the root item, then looks for a "Name" property one level
                             // inside each category, and expands and selects it.
-                            GridItem item = this.PropertyGrid.SelectedGridItem;
-                            if (item != null)
+                            GridItem gridItem = this.PropertyGrid.SelectedGridItem;
+                            if (gridItem != null)
                             {
-                                while (item.Parent != null)
+                                while (gridItem.Parent != null)
                                 {
-                                    item = item.Parent;
+                                    gridItem = gridItem.Parent;
                                 }
-                                foreach (GridItem item2 in item.GridItems)
+                                foreach (GridItem categoryItem in gridItem.GridItems)
                                 {
-                                    foreach (GridItem item3 in item2.GridItems)
+                                    foreach (GridItem propertyItem in categoryItem.GridItems)
                                     {
-                                        if (item3.PropertyDescriptor.Name == "Name")
+                                        if (propertyItem.PropertyDescriptor.Name == "Name")
                                         {
                                             this.PropertyGrid.ExpandAllGridItems();
-                                            this.PropertyGrid.SelectedGridItem = item3;
+                                            this.PropertyGrid.SelectedGridItem = propertyItem;
                                             break;
                                         }
                                     }
                                 }
                             }
                             this.CopyParamEnable();
-                            for (int num2 = 0; num2 < tag.Params.Count; num2++)
+                            for (int j = 0; j < device.Params.Count; j++)
                             {
                                 // The Params tab is shown only if some parameter is visible. No
                                 // IsVisible attribute means visible, and "true"/"false" are taken
                                 // as they are. Any other text is handed to ParamIsVisible for
                                 // evaluation against the device.
-                                bool flag1 = tag.Params[num2].XMLNode.Attributes?["IsVisible"] == null;
-                                if (!flag1)
+                                bool isVisible = device.Params[j].XMLNode.Attributes?["IsVisible"] == null;
+                                if (!isVisible)
                                 {
-                                    if (!bool.TryParse(tag.Params[num2].XMLNode.Attributes?["IsVisible"]?.Value, out flag1))
+                                    if (!bool.TryParse(device.Params[j].XMLNode.Attributes?["IsVisible"]?.Value, out isVisible))
                                     {
-                                        flag1 = this.ParamIsVisible(tag.Params[num2].XMLNode.Attributes, tag);
+                                        isVisible = this.ParamIsVisible(device.Params[j].XMLNode.Attributes, device);
                                     }
                                 }
-                                if (flag1)
+                                if (isVisible)
                                 {
-                                    flagArray[0] = true;
+                                    isPageShown[0] = true;
                                     break;
                                 }
                             }
@@ -80,51 +80,51 @@ namespace DriverConfig
                         }
                         case "config":
                         {
-                            bool flag2 = false;
+                            bool hasLoadOrSave = false;
                             this.ImportClearLink.Visible = false;
                             this.ImportGroupBox.Visible = false;
                             this.ExportGroupBox.Visible = false;
-                            for (int num5 = 0; num5 < childNode.ChildNodes.Count; num5++)
+                            for (int j = 0; j < childNode.ChildNodes.Count; j++)
                             {
                                 // Unlike the outer switch, these child names are matched
                                 // case-sensitively, so only "Load" and "Save" are recognised.
-                                switch (childNode.ChildNodes[num5].Name)
+                                switch (childNode.ChildNodes[j].Name)
                                 {
                                     case "Load":
-                                        if (childNode.ChildNodes[num5].Attributes["Description"] != null)
+                                        if (childNode.ChildNodes[j].Attributes["Description"] != null)
                                         {
-                                            this.ImportLabel.Text = childNode.ChildNodes[num5].Attributes["Description"].Value;
+                                            this.ImportLabel.Text = childNode.ChildNodes[j].Attributes["Description"].Value;
                                         }
-                                        if (childNode.ChildNodes[num5].Attributes["ShowClear"] != null)
+                                        if (childNode.ChildNodes[j].Attributes["ShowClear"] != null)
                                         {
                                             // bool.Parse accepts only true/false in any letter
                                             // case and throws on any other text.
-                                            this.ImportClearLink.Visible = bool.Parse(childNode.ChildNodes[num5].Attributes["ShowClear"].Value);
+                                            this.ImportClearLink.Visible = bool.Parse(childNode.ChildNodes[j].Attributes["ShowClear"].Value);
                                         }
                                         this.ImportGroupBox.Visible = true;
-                                        flag2 = true;
+                                        hasLoadOrSave = true;
                                         break;
 
                                     case "Save":
-                                        if (childNode.ChildNodes[num5].Attributes["Description"] != null)
+                                        if (childNode.ChildNodes[j].Attributes["Description"] != null)
                                         {
-                                            this.ExportLabel.Text = childNode.ChildNodes[num5].Attributes["Description"].Value;
+                                            this.ExportLabel.Text = childNode.ChildNodes[j].Attributes["Description"].Value;
                                         }
                                         this.ExportGroupBox.Visible = true;
-                                        flag2 = true;
+                                        hasLoadOrSave = true;
                                         break;
                                 }
                             }
-                            if (flag2)
+                            if (hasLoadOrSave)
                             {
-                                flagArray[1] = true;
+                                isPageShown[1] = true;
                             }
                             break;
                         }
                         case "group":
-                            this.GroupExistsPanel.Visible = !tag.ParsedElement.GroupReadOnly;
-                            this.GroupButtonPanel.Visible = !tag.ParsedElement.GroupReadOnly;
-                            if (tag.ParsedElement.GroupReadOnly)
+                            this.GroupExistsPanel.Visible = !device.ParsedElement.GroupReadOnly;
+                            this.GroupButtonPanel.Visible = !device.ParsedElement.GroupReadOnly;
+                            if (device.ParsedElement.GroupReadOnly)
                             {
                                 this.GroupUpButton.Visible = false;
                                 this.GroupDownButton.Visible = false;
@@ -140,46 +140,46 @@ namespace DriverConfig
                             {
                                 this.GroupLayoutPanel.ColumnCount = 3;
                                 this.GroupSelectedListBox.Tag = 1;
-                                bool flag3 = tag.ParsedElement.GroupIsShowSort;
-                                this.GroupUpButton.Visible = flag3;
-                                this.GroupDownButton.Visible = flag3;
-                                if (flag3)
+                                bool isShowSort = device.ParsedElement.GroupIsShowSort;
+                                this.GroupUpButton.Visible = isShowSort;
+                                this.GroupDownButton.Visible = isShowSort;
+                                if (isShowSort)
                                 {
                                     // The two layouts reposition the In/Out buttons depending on
                                     // whether Up/Down are visible.
-                                    this.GroupButtonsPanel.Height = 0x88;
-                                    this.GroupButtonsPanel.Top = 0x8b;
+                                    this.GroupButtonsPanel.Height = 136;
+                                    this.GroupButtonsPanel.Top = 139;
                                     this.GroupInButton.Top = 70;
-                                    this.GroupOutButton.Top = 0x68;
+                                    this.GroupOutButton.Top = 104;
                                 }
                                 else
                                 {
-                                    this.GroupButtonsPanel.Height = 0x4a;
-                                    this.GroupButtonsPanel.Top = 0xa5;
+                                    this.GroupButtonsPanel.Height = 74;
+                                    this.GroupButtonsPanel.Top = 165;
                                     this.GroupInButton.Top = 3;
-                                    this.GroupOutButton.Top = 0x25;
+                                    this.GroupOutButton.Top = 37;
                                 }
-                                this.GroupUpButton.Tag = flag3;
-                                this.GroupDownButton.Tag = flag3;
+                                this.GroupUpButton.Tag = isShowSort;
+                                this.GroupDownButton.Tag = isShowSort;
                                 // Manual ordering with Up/Down is offered only when the list is
                                 // not auto-sorted. A sorted ListBox would re-sort the items and
                                 // undo the user's order.
-                                this.GroupSelectedListBox.Sorted = !flag3;
+                                this.GroupSelectedListBox.Sorted = !isShowSort;
                             }
-                            this.FillAllGroups(tag);
-                            flagArray[2] = true;
+                            this.FillAllGroups(device);
+                            isPageShown[2] = true;
                             break;
                     }
                 }
                 // The children page is shown only when the node has child devices.
-                flagArray[3] = tag.Count > 0;
+                isPageShown[3] = device.Count > 0;
                 // The control stays hidden while pages are added and removed. The finally block
                 // restores it even if a page operation throws, and the next line hides it again
                 // when no page is left.
                 this.TabControl.Visible = false;
                 try
                 {
-                    if (flagArray[0])
+                    if (isPageShown[0])
                     {
                         this.ShowPage(this.ParamsTabPage);
                     }
@@ -187,7 +187,7 @@ namespace DriverConfig
                     {
                         this.HidePage(this.ParamsTabPage);
                     }
-                    if (flagArray[1])
+                    if (isPageShown[1])
                     {
                         this.ShowPage(this.ConfigTabPage);
                     }
@@ -195,7 +195,7 @@ namespace DriverConfig
                     {
                         this.HidePage(this.ConfigTabPage);
                     }
-                    if (flagArray[2])
+                    if (isPageShown[2])
                     {
                         this.ShowPage(this.GroupTabPage);
                     }
@@ -203,7 +203,7 @@ namespace DriverConfig
                     {
                         this.HidePage(this.GroupTabPage);
                     }
-                    if (flagArray[3])
+                    if (isPageShown[3])
                     {
                         this.ShowPage(this.ChildTabPage);
                     }
@@ -218,19 +218,19 @@ namespace DriverConfig
                         this.TabControl.TabPages["ChildTabPage"].TabIndex = this.TabControl.TabCount;
                     }
                     // Tab selection priority is params, then config, then group, then children.
-                    if (flagArray[0])
+                    if (isPageShown[0])
                     {
                         this.TabControl.SelectedTab = this.ParamsTabPage;
                     }
-                    else if (flagArray[1])
+                    else if (isPageShown[1])
                     {
                         this.TabControl.SelectedTab = this.ConfigTabPage;
                     }
-                    else if (flagArray[2])
+                    else if (isPageShown[2])
                     {
                         this.TabControl.SelectedTab = this.GroupTabPage;
                     }
-                    else if (flagArray[3])
+                    else if (isPageShown[3])
                     {
                         this.TabControl.SelectedTab = this.ChildTabPage;
                     }
@@ -253,17 +253,17 @@ namespace DriverConfig
         /// </summary>
         private void CopyParamEnable()
         {
-            TDeviceNodeData tag = this.TreeView.SelectedNode.Tag as TDeviceNodeData;
+            TDeviceNodeData device = this.TreeView.SelectedNode.Tag as TDeviceNodeData;
             bool enabled = false;
-            if ((this.FFocusLockedProperty == null) && (tag.Parent != null))
+            if ((this.FFocusLockedProperty == null) && (device.Parent != null))
             {
-                enabled = this.FindAnotherDevTypeFromDevTree(tag.GetDriver(), tag);
+                enabled = this.FindAnotherDevTypeFromDevTree(device.GetDriver(), device);
                 if (enabled)
                 {
                     enabled = false;
-                    for (int i = 0; i < tag.Params.Count; i++)
+                    for (int i = 0; i < device.Params.Count; i++)
                     {
-                        if (((tag.Params[i].XMLNode != null) && (tag.Params[i].XMLNode.Attributes != null)) && ((tag.Params[i].XMLNode.Attributes["IsCopyParam"] != null) && (tag.Params[i].XMLNode.Attributes["IsCopyParam"].Value.ToLower() == "true")))
+                        if (((device.Params[i].XMLNode != null) && (device.Params[i].XMLNode.Attributes != null)) && ((device.Params[i].XMLNode.Attributes["IsCopyParam"] != null) && (device.Params[i].XMLNode.Attributes["IsCopyParam"].Value.ToLower() == "true")))
                         {
                             enabled = true;
                             break;
@@ -312,8 +312,8 @@ namespace DriverConfig
             // A negative GroupID leaves the filter combo and the available list untouched.
             if (ADeviceNodeData.ParsedElement.GroupID >= 0)
             {
-                List<TDeviceNodeData> AFilterGroupList = new List<TDeviceNodeData>();
-                this.GetAllDevicesWithFilterGroupID(ADeviceNodeData.Driver, ADeviceNodeData.ParsedElement.GroupID, ref AFilterGroupList);
+                List<TDeviceNodeData> filterGroupList = new List<TDeviceNodeData>();
+                this.GetAllDevicesWithFilterGroupID(ADeviceNodeData.Driver, ADeviceNodeData.ParsedElement.GroupID, ref filterGroupList);
                 this.GroupFilterСomboBox.BeginUpdate();
                 try
                 {
@@ -321,9 +321,9 @@ namespace DriverConfig
                     // Index 0 is the "all devices" entry, and selecting it means no filter. The
                     // real filter devices start at index 1.
                     this.GroupFilterСomboBox.Items.Add("<все устройства>");
-                    for (int i = 0; i < AFilterGroupList.Count; i++)
+                    for (int i = 0; i < filterGroupList.Count; i++)
                     {
-                        this.GroupFilterСomboBox.Items.Add(AFilterGroupList[i]);
+                        this.GroupFilterСomboBox.Items.Add(filterGroupList[i]);
                     }
                     this.GroupFilterСomboBox.SelectedIndex = 0;
                 }
@@ -343,30 +343,30 @@ namespace DriverConfig
         /// </summary>
         private void FillAvailableDevicesFromGroup(TDeviceNodeData ADeviceNodeData, TDeviceNodeData AParentDeviceFromFilter = null)
         {
-            List<TDeviceNodeData> AAvailableList = new List<TDeviceNodeData>();
+            List<TDeviceNodeData> availableList = new List<TDeviceNodeData>();
             if (AParentDeviceFromFilter == null)
             {
-                this.GetRecurseAvailableToGroup(ADeviceNodeData.Driver, ADeviceNodeData.ParsedElement.GroupID, ref AAvailableList);
+                this.GetRecurseAvailableToGroup(ADeviceNodeData.Driver, ADeviceNodeData.ParsedElement.GroupID, ref availableList);
             }
             else
             {
-                this.GetRecurseAvailableToGroup(AParentDeviceFromFilter, ADeviceNodeData.ParsedElement.GroupID, ref AAvailableList);
+                this.GetRecurseAvailableToGroup(AParentDeviceFromFilter, ADeviceNodeData.ParsedElement.GroupID, ref availableList);
             }
             // Iterates backwards so RemoveAt does not shift elements still to be checked.
-            for (int i = AAvailableList.Count - 1; i >= 0; i--)
+            for (int i = availableList.Count - 1; i >= 0; i--)
             {
-                if (ADeviceNodeData.GroupedList.Contains(AAvailableList[i]))
+                if (ADeviceNodeData.GroupedList.Contains(availableList[i]))
                 {
-                    AAvailableList.RemoveAt(i);
+                    availableList.RemoveAt(i);
                 }
             }
             if (ADeviceNodeData.ParsedElement.IsMonopolyInGroup)
             {
-                for (int j = AAvailableList.Count - 1; j >= 0; j--)
+                for (int j = availableList.Count - 1; j >= 0; j--)
                 {
-                    if (this.IsExistInAnyGroups(AAvailableList[j], ADeviceNodeData.ParsedElement.GroupID))
+                    if (this.IsExistInAnyGroups(availableList[j], ADeviceNodeData.ParsedElement.GroupID))
                     {
-                        AAvailableList.RemoveAt(j);
+                        availableList.RemoveAt(j);
                     }
                 }
             }
@@ -374,9 +374,9 @@ namespace DriverConfig
             try
             {
                 this.GroupAvailableListBox.Items.Clear();
-                for (int i = 0; i < AAvailableList.Count; i++)
+                for (int i = 0; i < availableList.Count; i++)
                 {
-                    this.GroupAvailableListBox.Items.Add(AAvailableList[i]);
+                    this.GroupAvailableListBox.Items.Add(availableList[i]);
                 }
             }
             finally
@@ -406,11 +406,11 @@ namespace DriverConfig
         /// </summary>
         private bool IsExistInAnyGroups(TDeviceNodeData ADeviceNodeData, int AGroupID)
         {
-            List<TDeviceNodeData> AGroupList = new List<TDeviceNodeData>();
-            this.GetAllGroupsByID(ADeviceNodeData.Driver, AGroupID, ref AGroupList);
-            for (int i = 0; i < AGroupList.Count; i++)
+            List<TDeviceNodeData> groupList = new List<TDeviceNodeData>();
+            this.GetAllGroupsByID(ADeviceNodeData.Driver, AGroupID, ref groupList);
+            for (int i = 0; i < groupList.Count; i++)
             {
-                if (AGroupList[i].GroupedList.Contains(ADeviceNodeData))
+                if (groupList[i].GroupedList.Contains(ADeviceNodeData))
                 {
                     return true;
                 }
@@ -455,51 +455,51 @@ namespace DriverConfig
         /// </summary>
         private string GetHintText(XmlNode AXMLNode, string AParamID = "", bool IsReadOnlyWithoutTemplate = false)
         {
-            string str3 = "";
+            string hint = "";
             if (AXMLNode != null)
             {
-                bool flag = false;
+                bool isReadOnly = false;
                 if ((AXMLNode.Attributes != null) && (AXMLNode.Attributes["ReadOnly"] != null))
                 {
                     // ReadOnly and IsRequired go through bool.Parse, so text other than true/false
                     // throws.
-                    flag = bool.Parse(AXMLNode.Attributes["ReadOnly"].Value.ToLower());
+                    isReadOnly = bool.Parse(AXMLNode.Attributes["ReadOnly"].Value.ToLower());
                 }
-                bool flag2 = false;
+                bool isRequired = false;
                 if ((AXMLNode.Attributes != null) && (AXMLNode.Attributes["IsRequired"] != null))
                 {
-                    flag2 = bool.Parse(AXMLNode.Attributes["IsRequired"].Value.ToLower());
+                    isRequired = bool.Parse(AXMLNode.Attributes["IsRequired"].Value.ToLower());
                 }
-                string str = "string";
+                string type = "string";
                 if ((AXMLNode.Attributes != null) && (AXMLNode.Attributes["Type"] != null))
                 {
-                    str = AXMLNode.Attributes["Type"].Value.ToLower();
+                    type = AXMLNode.Attributes["Type"].Value.ToLower();
                 }
                 // The defaults are Min "0", or "1" when required, and Max "99". Example:
                 // Type="int" IsRequired="true" with no Min/Max gives "Целое число, от 1 до
                 // 99.\nОбязательный параметр".
-                string str2 = "0";
-                if (flag2)
+                string minValue = "0";
+                if (isRequired)
                 {
-                    str2 = "1";
+                    minValue = "1";
                 }
                 if ((AXMLNode.Attributes != null) && (AXMLNode.Attributes["Min"] != null))
                 {
-                    str2 = AXMLNode.Attributes["Min"].Value;
+                    minValue = AXMLNode.Attributes["Min"].Value;
                 }
                 string maxValue = "99";
                 if ((AXMLNode.Attributes != null) && (AXMLNode.Attributes["Max"] != null))
                 {
                     maxValue = AXMLNode.Attributes["Max"].Value;
                 }
-                switch (str)
+                switch (type)
                 {
                     case "string":
-                        str3 = "Строка, от " + str2 + " до " + maxValue + " символов.";
+                        hint = "Строка, от " + minValue + " до " + maxValue + " символов.";
                         break;
 
                     case "int":
-                        str3 = "Целое число, от " + str2 + " до " + maxValue + ".";
+                        hint = "Целое число, от " + minValue + " до " + maxValue + ".";
                         break;
 
                     case "float":
@@ -521,31 +521,31 @@ namespace DriverConfig
                                 separatorName = "'" + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + "'";
                                 break;
                         }
-                        str3 = "Дробное число, от " + str2.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) + " до " + maxValue.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) + ". Делитель дробной части - " + separatorName + ".";
+                        hint = "Дробное число, от " + minValue.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) + " до " + maxValue.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) + ". Делитель дробной части - " + separatorName + ".";
                         break;
                     }
                     case "bool":
-                        str3 = "Двоичное значение.";
+                        hint = "Двоичное значение.";
                         break;
 
                     case "list":
-                        str3 = "Список значений.";
+                        hint = "Список значений.";
                         break;
 
                     case "devicelist":
-                        str3 = "Список узлов.";
+                        hint = "Список узлов.";
                         break;
 
                     case "pass":
-                        str3 = "Пароль, от " + str2 + " до " + maxValue + " символов.";
+                        hint = "Пароль, от " + minValue + " до " + maxValue + " символов.";
                         break;
 
                     case "filepath":
-                        str3 = "Путь к файлу.";
+                        hint = "Путь к файлу.";
                         break;
 
                     case "dirpath":
-                        str3 = "Путь к папке.";
+                        hint = "Путь к папке.";
                         break;
 
                     case "calc":
@@ -555,22 +555,22 @@ namespace DriverConfig
                         {
                             formula = " Формула: " + AXMLNode.Attributes["Default"].Value.ToLower();
                         }
-                        str3 = "Высчитываемое поле. " + formula;
+                        hint = "Высчитываемое поле. " + formula;
                         break;
                     }
                 }
                 if ((AXMLNode.Attributes["IsUnique"] != null) && (AXMLNode.Attributes["IsUnique"].Value.ToLower() == "true"))
                 {
-                    str3 = str3 + " Поле должно быть уникальным в пределах этого уровня.";
+                    hint = hint + " Поле должно быть уникальным в пределах этого уровня.";
                 }
-                if (flag)
+                if (isReadOnly)
                 {
-                    str3 = str3 + "\nТолько для чтения";
+                    hint = hint + "\nТолько для чтения";
                 }
                 // The required note is left off for bool and list types.
-                if (flag2 && (str != "bool") && (str != "list"))
+                if (isRequired && (type != "bool") && (type != "list"))
                 {
-                    str3 = str3 + "\nОбязательный параметр";
+                    hint = hint + "\nОбязательный параметр";
                 }
             }
             else
@@ -578,64 +578,64 @@ namespace DriverConfig
                 switch (AParamID)
                 {
                     case "Name":
-                        str3 = "Строка, от 1 до 255 символов.\nОбязательный параметр";
+                        hint = "Строка, от 1 до 255 символов.\nОбязательный параметр";
                         break;
 
                     case "DevType":
-                        str3 = "Описание типа устройства.";
+                        hint = "Описание типа устройства.";
                         if (IsReadOnlyWithoutTemplate)
                         {
-                            str3 = str3 + "\nТолько для чтения";
+                            hint = hint + "\nТолько для чтения";
                         }
                         break;
 
                     case "Address":
-                        str3 = "Адрес устройства. Должен быть уникальным в пределах этого уровня.";
+                        hint = "Адрес устройства. Должен быть уникальным в пределах этого уровня.";
                         if (IsReadOnlyWithoutTemplate)
                         {
-                            str3 = str3 + "\nТолько для чтения";
+                            hint = hint + "\nТолько для чтения";
                         }
                         break;
 
                     case "ID":
-                        str3 = "Уникальный идентификатор устройства.\nТолько для чтения.";
+                        hint = "Уникальный идентификатор устройства.\nТолько для чтения.";
                         break;
                 }
             }
-            return str3;
+            return hint;
         }
 
         private void GetParamsData(TDynamicObject ADynamicObject, TDeviceNodeData ADeviceNodeData)
         {
-            List<TParam> list = new List<TParam>();
+            List<TParam> unmatchedParams = new List<TParam>();
             for (int i = 0; i < ADeviceNodeData.Params.Count; i++)
             {
                 TParam param = ADeviceNodeData.Params[i];
-                string str = "";
+                string groupName = "";
                 // The template node replaces any node already on the param, so attributes always
                 // come from the current template.
-                XmlNode templateFromDBParam = this.GetTemplateFromDBParam(param, ADeviceNodeData.ParsedElement.XMLNode, out str);
+                XmlNode templateFromDBParam = this.GetTemplateFromDBParam(param, ADeviceNodeData.ParsedElement.XMLNode, out groupName);
                 if (templateFromDBParam != null)
                 {
                     param.XMLNode = templateFromDBParam;
-                    bool flag = templateFromDBParam.Attributes?["IsVisible"] == null;
-                    if (!flag)
+                    bool isVisible = templateFromDBParam.Attributes?["IsVisible"] == null;
+                    if (!isVisible)
                     {
-                        if (!bool.TryParse(templateFromDBParam.Attributes?["IsVisible"]?.Value, out flag))
+                        if (!bool.TryParse(templateFromDBParam.Attributes?["IsVisible"]?.Value, out isVisible))
                         {
-                            flag = this.ParamIsVisible(templateFromDBParam.Attributes, ADeviceNodeData);
+                            isVisible = this.ParamIsVisible(templateFromDBParam.Attributes, ADeviceNodeData);
                         }
                     }
                     // When ADynamicObject is null, only binding and pruning happen and nothing is
                     // shown.
-                    if (flag && (ADynamicObject != null))
+                    if (isVisible && (ADynamicObject != null))
                     {
-                        if (str != "")
+                        if (groupName != "")
                         {
                             // Template groups get one tab more than the escapes in their name. The
                             // common category below uses ten tabs, and "Прочие параметры" uses
                             // none, so the tab count sets the category order.
-                            this.ShowParamInFrame(ADynamicObject, param, templateFromDBParam, "\t" + str, ADeviceNodeData);
+                            this.ShowParamInFrame(ADynamicObject, param, templateFromDBParam, "\t" + groupName, ADeviceNodeData);
                         }
                         else if (param.ID == "ID")
                         {
@@ -675,15 +675,15 @@ namespace DriverConfig
                                 else
                                 {
                                     List<string> items = new List<string>();
-                                    int num4 = 0;
+                                    int selectedIndex = 0;
                                     for (int k = 0; k < ADeviceNodeData.Parent.AddingList.Count; k++)
                                     {
-                                        int num5 = 0;
+                                        int sameTypeCount = 0;
                                         for (int m = 0; m < ADeviceNodeData.Parent.Count; m++)
                                         {
                                             if (ADeviceNodeData.Parent[m].DevType == ADeviceNodeData.Parent.AddingList[k].DevType)
                                             {
-                                                num5++;
+                                                sameTypeCount++;
                                             }
                                         }
                                         // A type is offered while its sibling count is below its
@@ -692,18 +692,18 @@ namespace DriverConfig
                                         // (MaxAddr 2) and T2 (MaxAddr 1), with this T1 and one T2
                                         // sibling. T2 has 1 of 1 and is dropped, T1 remains, and
                                         // with a single item the field becomes read-only.
-                                        if ((num5 < ADeviceNodeData.Parent.AddingList[k].MaxAddr) || (ADeviceNodeData.Parent.AddingList[k].DevType == ADeviceNodeData.DevType))
+                                        if ((sameTypeCount < ADeviceNodeData.Parent.AddingList[k].MaxAddr) || (ADeviceNodeData.Parent.AddingList[k].DevType == ADeviceNodeData.DevType))
                                         {
                                             items.Add(TConst.GetDevTypeByID(ADeviceNodeData.Parent.AddingList[k].DevType));
                                             if (ADeviceNodeData.Parent.AddingList[k].DevType == ADeviceNodeData.DevType)
                                             {
-                                                num4 = items.Count - 1;
+                                                selectedIndex = items.Count - 1;
                                             }
                                         }
                                     }
                                     if (items.Count > 1)
                                     {
-                                        ADynamicObject.AddListProperty(param.ID, param.VisibleName, items, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, items[num4], this.GetHintText(null, param.ID, false), num4);
+                                        ADynamicObject.AddListProperty(param.ID, param.VisibleName, items, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, items[selectedIndex], this.GetHintText(null, param.ID, false), selectedIndex);
                                     }
                                     else
                                     {
@@ -714,63 +714,63 @@ namespace DriverConfig
 
                             case "Address":
                             {
-                                string str2 = "false";
+                                string addressChange = "false";
                                 if ((ADeviceNodeData.ParsedElement.XMLNode.Attributes != null) && (ADeviceNodeData.ParsedElement.XMLNode.Attributes["AddressChange"] != null))
                                 {
-                                    str2 = ADeviceNodeData.ParsedElement.XMLNode.Attributes["AddressChange"].Value.ToLower();
+                                    addressChange = ADeviceNodeData.ParsedElement.XMLNode.Attributes["AddressChange"].Value.ToLower();
                                 }
                                 // AddressChange is lowercased. "true" and "list" give a pick list,
                                 // "int" gives a free edit field, and anything else, including a
                                 // missing attribute, gives a read-only value.
-                                switch (str2)
+                                switch (addressChange)
                                 {
                                     case "true":
                                     case "list":
                                     {
-                                        int num6 = 0x63;
+                                        int maxAddr = 99;
                                         if ((ADeviceNodeData.ParsedElement.XMLNode.Attributes != null) && (ADeviceNodeData.ParsedElement.XMLNode.Attributes["MaxAddr"] != null))
                                         {
-                                            num6 = int.Parse(ADeviceNodeData.ParsedElement.XMLNode.Attributes["MaxAddr"].Value);
+                                            maxAddr = int.Parse(ADeviceNodeData.ParsedElement.XMLNode.Attributes["MaxAddr"].Value);
                                         }
-                                        List<string> list2 = new List<string>();
-                                        int num7 = 0;
-                                        for (int n = 1; n <= num6; n++)
+                                        List<string> freeAddrs = new List<string>();
+                                        int selectedIndex = 0;
+                                        for (int addr = 1; addr <= maxAddr; addr++)
                                         {
-                                            bool flag2 = false;
-                                            for (int num8 = 0; num8 < ADeviceNodeData.Parent.Count; num8++)
+                                            bool isTaken = false;
+                                            for (int j = 0; j < ADeviceNodeData.Parent.Count; j++)
                                             {
                                                 // An address counts as taken only by a sibling whose
                                                 // address differs from this device's own. This keeps
                                                 // the current address in the list. Example: MaxAddr
                                                 // 5, a sibling at 1, this device at 3 gives
                                                 // "2","3","4","5", and the selected index is 1.
-                                                if ((ADeviceNodeData.Parent[num8].Addr == n) && (ADeviceNodeData.Parent[num8].Addr != ADeviceNodeData.Addr))
+                                                if ((ADeviceNodeData.Parent[j].Addr == addr) && (ADeviceNodeData.Parent[j].Addr != ADeviceNodeData.Addr))
                                                 {
-                                                    flag2 = true;
+                                                    isTaken = true;
                                                     break;
                                                 }
                                             }
-                                            if (!flag2)
+                                            if (!isTaken)
                                             {
-                                                list2.Add(n.ToString());
+                                                freeAddrs.Add(addr.ToString());
                                             }
                                         }
-                                        for (int num9 = 0; num9 < list2.Count; num9++)
+                                        for (int j = 0; j < freeAddrs.Count; j++)
                                         {
-                                            if (list2[num9] == ADeviceNodeData.Addr.ToString())
+                                            if (freeAddrs[j] == ADeviceNodeData.Addr.ToString())
                                             {
                                                 // If the current address is not in the list (for
                                                 // example, above MaxAddr), the selection stays at
                                                 // index 0.
-                                                num7 = num9;
+                                                selectedIndex = j;
                                                 break;
                                             }
                                         }
                                         // With one free address or none there is nothing to
                                         // choose, so a read-only integer is shown instead.
-                                        if (list2.Count > 1)
+                                        if (freeAddrs.Count > 1)
                                         {
-                                            ADynamicObject.AddListProperty(param.ID, param.VisibleName, list2, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, list2[num7], this.GetHintText(null, param.ID, false), num7);
+                                            ADynamicObject.AddListProperty(param.ID, param.VisibleName, freeAddrs, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, freeAddrs[selectedIndex], this.GetHintText(null, param.ID, false), selectedIndex);
                                         }
                                         else
                                         {
@@ -780,9 +780,9 @@ namespace DriverConfig
                                     }
                                     case "int":
                                     {
-                                        string aHintText = this.GetHintText(null, param.ID, false);
+                                        string hintText = this.GetHintText(null, param.ID, false);
                                         int minAddr = 1;
-                                        int maxAddr = 0x63;
+                                        int maxAddr = 99;
                                         if (ADeviceNodeData.ParsedElement.XMLNode.Attributes != null)
                                         {
                                             if (ADeviceNodeData.ParsedElement.XMLNode.Attributes["MaxAddr"] != null)
@@ -794,11 +794,11 @@ namespace DriverConfig
                                                 minAddr = int.Parse(ADeviceNodeData.ParsedElement.XMLNode.Attributes["MinAddr"].Value);
                                             }
                                         }
-                                        aHintText = aHintText + Environment.NewLine + "Целое число, от " + minAddr + " до " + maxAddr + ".";
+                                        hintText = hintText + Environment.NewLine + "Целое число, от " + minAddr + " до " + maxAddr + ".";
                                         // Value is reset to the current address so the edited
                                         // field starts from Addr rather than from a stored text.
                                         param.Value = ADeviceNodeData.Addr.ToString();
-                                        ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, ADeviceNodeData.Addr.ToString(), "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, ADeviceNodeData.Addr.ToString(), true, aHintText);
+                                        ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, ADeviceNodeData.Addr.ToString(), "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, ADeviceNodeData.Addr.ToString(), true, hintText);
                                         break;
                                     }
                                     default:
@@ -822,15 +822,15 @@ namespace DriverConfig
                     // forward index loop over Params is not shifted while it runs. The device is
                     // marked changed and its driver is queued for re-save, because its stored
                     // parameters no longer match the template.
-                    list.Add(param);
+                    unmatchedParams.Add(param);
                     ADeviceNodeData.IsChanged = true;
                     this.AddToListIsNeedReSaveForChangedTemplate(ADeviceNodeData.Driver);
                 }
             }
-            for (int j = list.Count - 1; j >= 0; j--)
+            for (int j = unmatchedParams.Count - 1; j >= 0; j--)
             {
-                ADeviceNodeData.Params.Remove(list[j]);
-                list[j] = null;
+                ADeviceNodeData.Params.Remove(unmatchedParams[j]);
+                unmatchedParams[j] = null;
             }
         }
 
@@ -840,33 +840,33 @@ namespace DriverConfig
         /// </summary>
         private void BuildStandardParams(TDeviceNodeData ADeviceNodeData)
         {
-            bool flag = false;
-            bool flag2 = false;
-            bool flag3 = false;
+            bool hasName = false;
+            bool hasDevType = false;
+            bool hasAddress = false;
             for (int i = 0; i < ADeviceNodeData.Params.Count; i++)
             {
                 if (ADeviceNodeData.Params[i].ID == "Name")
                 {
-                    flag = true;
+                    hasName = true;
                 }
                 if (ADeviceNodeData.Params[i].ID == "DevType")
                 {
-                    flag2 = true;
+                    hasDevType = true;
                 }
                 if (ADeviceNodeData.Params[i].ID == "Address")
                 {
-                    flag3 = true;
+                    hasAddress = true;
                 }
             }
-            if (!flag)
+            if (!hasName)
             {
                 ADeviceNodeData.Params.Add(new TParam("Name", ADeviceNodeData.Name, "Название"));
             }
-            if (!flag2)
+            if (!hasDevType)
             {
                 ADeviceNodeData.Params.Add(new TParam("DevType", TConst.GetDevTypeByID(ADeviceNodeData.DevType), "Тип устройства"));
             }
-            if (!flag3)
+            if (!hasAddress)
             {
                 ADeviceNodeData.Params.Add(new TParam("Address", ADeviceNodeData.Addr.ToString(), "Адрес"));
             }
@@ -879,7 +879,7 @@ namespace DriverConfig
         /// </summary>
         private XmlNode GetTemplateFromDBParam(TParam AParam, XmlNode AXMLNode, out string AGroupName)
         {
-            XmlNode node = null;
+            XmlNode templateNode = null;
             AGroupName = "";
             for (int i = 0; i < AXMLNode.ChildNodes.Count; i++)
             {
@@ -887,25 +887,25 @@ namespace DriverConfig
                 {
                     for (int j = 0; j < AXMLNode.ChildNodes[i].ChildNodes.Count; j++)
                     {
-                        XmlNode node2 = AXMLNode.ChildNodes[i].ChildNodes[j];
-                        switch (node2.Name.ToLower())
+                        XmlNode childNode = AXMLNode.ChildNodes[i].ChildNodes[j];
+                        switch (childNode.Name.ToLower())
                         {
                             case "param":
-                                if (((node2.Attributes != null) && (node2.Attributes["ID"] != null)) && (node2.Attributes["ID"].Value == AParam.ID))
+                                if (((childNode.Attributes != null) && (childNode.Attributes["ID"] != null)) && (childNode.Attributes["ID"].Value == AParam.ID))
                                 {
-                                    node = node2;
+                                    templateNode = childNode;
                                 }
                                 break;
 
                             case "paramgroup":
-                                for (int index = 0; index < node2.ChildNodes.Count; index++)
+                                for (int index = 0; index < childNode.ChildNodes.Count; index++)
                                 {
-                                    if (((node2.ChildNodes[index].Attributes != null) && (node2.ChildNodes[index].Attributes["ID"] != null)) && (node2.ChildNodes[index].Attributes["ID"].Value == AParam.ID))
+                                    if (((childNode.ChildNodes[index].Attributes != null) && (childNode.ChildNodes[index].Attributes["ID"] != null)) && (childNode.ChildNodes[index].Attributes["ID"].Value == AParam.ID))
                                     {
-                                        node = node2.ChildNodes[index];
-                                        if (node2.Attributes["Name"] != null)
+                                        templateNode = childNode.ChildNodes[index];
+                                        if (childNode.Attributes["Name"] != null)
                                         {
-                                            AGroupName = node2.Attributes["Name"].Value;
+                                            AGroupName = childNode.Attributes["Name"].Value;
                                             // Each literal backslash-t pair in the group name is
                                             // removed and a real tab is prepended instead.
                                             // Example: a name of "\t\tLink" written with escapes
@@ -923,7 +923,7 @@ namespace DriverConfig
                                 }
                                 break;
                         }
-                        if (node != null)
+                        if (templateNode != null)
                         {
                             break;
                         }
@@ -931,7 +931,7 @@ namespace DriverConfig
                     break;
                 }
             }
-            return node;
+            return templateNode;
         }
 
         private bool IsExistParamOnDevice(List<TParam> AParamList, string AParamID)
@@ -953,15 +953,15 @@ namespace DriverConfig
         /// </summary>
         private void GetParamsFromTemplate(TDeviceNodeData ADeviceNodeData, XmlNode AXMLFrameData)
         {
-            List<XmlNode> list = new List<XmlNode>();
+            List<XmlNode> templateParams = new List<XmlNode>();
             foreach (XmlNode node in AXMLFrameData.ChildNodes)
             {
-                string str = node.Name.ToLower();
-                if (str != null)
+                string elementName = node.Name.ToLower();
+                if (elementName != null)
                 {
-                    if (!(str == "param"))
+                    if (!(elementName == "param"))
                     {
-                        if (str != "paramgroup")
+                        if (elementName != "paramgroup")
                         {
                             continue;
                         }
@@ -970,7 +970,7 @@ namespace DriverConfig
                         {
                             if (((node.ChildNodes[index].Attributes != null) && (node.ChildNodes[index].Attributes["ID"] != null)) && !this.IsExistParamOnDevice(ADeviceNodeData.Params, node.ChildNodes[index].Attributes["ID"].Value))
                             {
-                                list.Add(node.ChildNodes[index]);
+                                templateParams.Add(node.ChildNodes[index]);
                             }
                             index++;
                         }
@@ -978,62 +978,62 @@ namespace DriverConfig
                     }
                     if (((node.Attributes != null) && (node.Attributes["ID"] != null)) && !this.IsExistParamOnDevice(ADeviceNodeData.Params, node.Attributes["ID"].Value))
                     {
-                        list.Add(node);
+                        templateParams.Add(node);
                     }
                 }
             }
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < templateParams.Count; i++)
             {
-                string str3 = "";
-                if ((list[i].Attributes != null) && (list[i].Attributes["Name"] != null))
+                string visibleName = "";
+                if ((templateParams[i].Attributes != null) && (templateParams[i].Attributes["Name"] != null))
                 {
-                    str3 = list[i].Attributes["Name"].Value;
+                    visibleName = templateParams[i].Attributes["Name"].Value;
                 }
-                string str4 = "";
-                if ((list[i].Attributes != null) && (list[i].Attributes["ID"] != null))
+                string id = "";
+                if ((templateParams[i].Attributes != null) && (templateParams[i].Attributes["ID"] != null))
                 {
-                    str4 = list[i].Attributes["ID"].Value;
+                    id = templateParams[i].Attributes["ID"].Value;
                 }
-                string str5 = "";
-                if (((list[i].Attributes != null) && (list[i].Attributes["Type"] != null)) && (list[i].Attributes["Type"].Value.ToLower() == "list"))
+                string value = "";
+                if (((templateParams[i].Attributes != null) && (templateParams[i].Attributes["Type"] != null)) && (templateParams[i].Attributes["Type"].Value.ToLower() == "list"))
                 {
-                    if (list[i].ChildNodes.Count > 0)
+                    if (templateParams[i].ChildNodes.Count > 0)
                     {
                         int index = 0;
-                        for (int j = 0; j < list[i].ChildNodes.Count; j++)
+                        for (int j = 0; j < templateParams[i].ChildNodes.Count; j++)
                         {
                             // A list default is the first item marked IsDefault="true", or the
                             // first item if none is marked.
-                            if (((list[i].ChildNodes[j].Attributes != null) && (list[i].ChildNodes[j].Attributes["IsDefault"] != null)) && bool.Parse(list[i].ChildNodes[j].Attributes["IsDefault"].Value))
+                            if (((templateParams[i].ChildNodes[j].Attributes != null) && (templateParams[i].ChildNodes[j].Attributes["IsDefault"] != null)) && bool.Parse(templateParams[i].ChildNodes[j].Attributes["IsDefault"].Value))
                             {
                                 index = j;
                                 break;
                             }
                         }
-                        str5 = list[i].ChildNodes[index].Attributes["Value"].Value;
+                        value = templateParams[i].ChildNodes[index].Attributes["Value"].Value;
                     }
                     else
                     {
                         // A list with no items gets an empty visible name and an empty value.
-                        str3 = "";
+                        visibleName = "";
                     }
                 }
-                else if (list[i].Attributes["Default"] != null)
+                else if (templateParams[i].Attributes["Default"] != null)
                 {
-                    if ((list[i].Attributes["Type"] != null) && (list[i].Attributes["Type"].Value.ToLower() == "float"))
+                    if ((templateParams[i].Attributes["Type"] != null) && (templateParams[i].Attributes["Type"].Value.ToLower() == "float"))
                     {
                         // Float defaults are stored with a comma as the decimal separator.
-                        str5 = list[i].Attributes["Default"].Value.Replace(".", ",");
+                        value = templateParams[i].Attributes["Default"].Value.Replace(".", ",");
                     }
                     else
                     {
-                        str5 = list[i].Attributes["Default"].Value;
+                        value = templateParams[i].Attributes["Default"].Value;
                     }
                 }
                 // An entry with an empty ID is skipped.
-                if (str4 != "")
+                if (id != "")
                 {
-                    ADeviceNodeData.Params.Add(new TParam(str4, str5, str3) { XMLNode = list[i] });
+                    ADeviceNodeData.Params.Add(new TParam(id, value, visibleName) { XMLNode = templateParams[i] });
                 }
             }
         }
