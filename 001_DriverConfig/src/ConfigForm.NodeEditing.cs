@@ -21,7 +21,7 @@ namespace DriverConfig
       Boolean result = false;
       for (int i = 0; i < ADeviceNodeData.Count; i++)
       {
-        if ((ADeviceNodeData[i].ParsedElement.IsDefaultNode == false) && (ADeviceNodeData[i].ParsedElement.IsAddDel == true))
+        if (!ADeviceNodeData[i].ParsedElement.IsDefaultNode && ADeviceNodeData[i].ParsedElement.IsAddDel)
         {
           result = true;
           break;
@@ -32,18 +32,18 @@ namespace DriverConfig
 
     private void AddNodeClick(object sender, EventArgs e)
     {
-      TAddingElementFromMenu node;
+      TAddingElementFromMenu addingElement;
       ToolStripButton item = sender as ToolStripButton;
       if (item != null)
       {
         // The sender's Tag must hold a TAddingElementFromMenu.
-        node = (TAddingElementFromMenu)(item.Tag);
+        addingElement = (TAddingElementFromMenu)(item.Tag);
       }
       else
       {
-        node = (TAddingElementFromMenu)(((ToolStripItem)(sender)).Tag);
+        addingElement = (TAddingElementFromMenu)(((ToolStripItem)(sender)).Tag);
       }
-      ShowMultipleAddForm(node.Node, node.MaxCount);
+      ShowMultipleAddForm(addingElement.Node, addingElement.MaxCount);
     }
 
     private void AddNodesClick(object sender, EventArgs e)
@@ -53,17 +53,17 @@ namespace DriverConfig
 
     private void AddNodeClickFromMenu(object sender, EventArgs e)
     {
-      TAddingElementFromMenu node;
+      TAddingElementFromMenu addingElement;
       MenuItem item = sender as MenuItem;
       if (item != null)
       {
-        node = (TAddingElementFromMenu)(item.Tag);
+        addingElement = (TAddingElementFromMenu)(item.Tag);
       }
       else
       {
-        node = (TAddingElementFromMenu)((sender as ToolStripItem).Tag);
+        addingElement = (TAddingElementFromMenu)((sender as ToolStripItem).Tag);
       }
-      ShowMultipleAddForm(node.Node, node.MaxCount);
+      ShowMultipleAddForm(addingElement.Node, addingElement.MaxCount);
     }
 
     /// <summary>
@@ -72,20 +72,20 @@ namespace DriverConfig
     private Boolean AllNodesParamRequiredOK(TreeNodeCollection ANodes)
     {
       Boolean required;
-      List<TParam> Params;
+      List<TParam> nodeParams;
       for (int i = 0; i < ANodes.Count; i++)
       {
-        Params = ((TDeviceNodeData)(ANodes[i].Tag)).Params;
-        for (int j = 0; j < Params.Count; j++)
+        nodeParams = ((TDeviceNodeData)(ANodes[i].Tag)).Params;
+        for (int j = 0; j < nodeParams.Count; j++)
         {
           required = false;
-          if ((Params[j].XMLNode != null) && (Params[j].XMLNode.Attributes != null) && (Params[j].XMLNode.Attributes["IsRequired"] != null))
+          if ((nodeParams[j].XMLNode != null) && (nodeParams[j].XMLNode.Attributes != null) && (nodeParams[j].XMLNode.Attributes["IsRequired"] != null))
           {
             // IsRequired must read "true" or "false" in any case, since anything else makes
             // Boolean.Parse throw. An empty value counts as missing.
-            required = Boolean.Parse(Params[j].XMLNode.Attributes["IsRequired"].Value.ToLower());
+            required = Boolean.Parse(nodeParams[j].XMLNode.Attributes["IsRequired"].Value.ToLower());
           }
-          if ((required) && (Params[j].Value == ""))
+          if ((required) && (nodeParams[j].Value == ""))
           {
             return false;
           }
@@ -100,13 +100,12 @@ namespace DriverConfig
 
     private void ShowMultipleAddForm(XmlNode ANode, int AMaxCount)
     {
-      MultipleAddForm form = new MultipleAddForm()
+      new MultipleAddForm()
       {
         MainForm = this,
         Node = ANode,
         MaxCount = AMaxCount
-      };
-      form.ShowDialog();
+      }.ShowDialog();
     }
 
     /// <summary>
@@ -128,21 +127,19 @@ namespace DriverConfig
     {
       if (TreeView.SelectedNode != null)
       {
-        TDeviceNodeData selectData = TreeView.SelectedNode.Tag as TDeviceNodeData;
-        if ((selectData.Count > 0) && IsChildDeleting(selectData))
+        TDeviceNodeData device = TreeView.SelectedNode.Tag as TDeviceNodeData;
+        if ((device.Count > 0) && IsChildDeleting(device))
         {
           if (MessageBox.Show("Удалить всё содержимое \"" + TreeView.SelectedNode.Text + "\"?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.Yes)
           {
             // true is passed when the confirmation covered the whole contents, false when it
             // covered the node alone.
-            TWaitForm form = new TWaitForm(this, TLongOperationID.Delete, new object[] { true });
-            form.ShowDialog();
+            new TWaitForm(this, TLongOperationID.Delete, new object[] { true }).ShowDialog();
           }
         }
         else if (MessageBox.Show("Удалить \"" + TreeView.SelectedNode.Text + "\"?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.Yes)
         {
-          TWaitForm form2 = new TWaitForm(this, TLongOperationID.Delete, new object[] { false });
-          form2.ShowDialog();
+          new TWaitForm(this, TLongOperationID.Delete, new object[] { false }).ShowDialog();
         }
       }
     }
@@ -165,14 +162,13 @@ namespace DriverConfig
           return false;
         }
       }
-      TWaitForm form = new TWaitForm(this, TLongOperationID.Save, new object[] { FCore, FTree, FParamAsNodeList });
-      form.ShowDialog();
+      new TWaitForm(this, TLongOperationID.Save, new object[] { FCore, FTree, FParamAsNodeList }).ShowDialog();
       return true;
     }
 
     public void SaveAllParamsAsNodes()
     {
-      List<TDeviceNodeData> changedDevice = new List<TDeviceNodeData>();
+      List<TDeviceNodeData> changedDrivers = new List<TDeviceNodeData>();
       for (int i = 0; i < FParamAsNodeList.Count; i++)
       {
         // Only entries whose value is still "-1" are resolved to the target's SDN here. Each
@@ -182,18 +178,18 @@ namespace DriverConfig
           FParamAsNodeList[i].Param.Value = FParamAsNodeList[i].ValueNode.BSubDevice.SDN.ToString();
           FParamAsNodeList[i].Node.SaveXMLParams();
           FParamAsNodeList[i].Node.IsChanged = true;
-          if (!changedDevice.Contains(FParamAsNodeList[i].Node.Driver))
+          if (!changedDrivers.Contains(FParamAsNodeList[i].Node.Driver))
           {
-            changedDevice.Add(FParamAsNodeList[i].Node.Driver);
+            changedDrivers.Add(FParamAsNodeList[i].Node.Driver);
           }
         }
       }
       // The list is cleared for every entry, resolved or not, and the whole tree is then marked
       // unchanged.
       FParamAsNodeList.Clear();
-      for (int i = 0; i < changedDevice.Count; i++)
+      for (int i = 0; i < changedDrivers.Count; i++)
       {
-        FCore.DeviceManager.SaveSubDevice(changedDevice[i].BSubDevice);
+        FCore.DeviceManager.SaveSubDevice(changedDrivers[i].BSubDevice);
       }
       for (int i = 0; i < FTree.Count; i++)
       {
@@ -310,19 +306,19 @@ namespace DriverConfig
     /// </summary>
     public Boolean IsNodeChangeExists(TDeviceNodeData ANode)
     {
-      Boolean res = ANode.IsChanged;
-      if (!res)
+      Boolean isChanged = ANode.IsChanged;
+      if (!isChanged)
       {
         for (int i = 0; i < ANode.Count; i++)
         {
-          res = IsNodeChangeExists(ANode[i]);
-          if (res)
+          isChanged = IsNodeChangeExists(ANode[i]);
+          if (isChanged)
           {
             break;
           }
         }
       }
-      return res;
+      return isChanged;
     }
 
     private Boolean IsTreeChanged()
@@ -366,7 +362,7 @@ namespace DriverConfig
       }
     }
 
-    private void TreeView1_NodeMouseHover(object sender, TreeNodeMouseHoverEventArgs e)
+    private void TreeView_NodeMouseHover(object sender, TreeNodeMouseHoverEventArgs e)
     {
       StatusLabel.Text = (e.Node.Tag as TDeviceNodeData).Description;
     }
@@ -380,16 +376,16 @@ namespace DriverConfig
     {
       if (TreeView.SelectedNode != null)
       {
-        TDeviceNodeData select = (TDeviceNodeData)(TreeView.SelectedNode.Tag);
-        select.DevType = ADevType;
-        select.ParsedElement.DevType = ADevType;
+        TDeviceNodeData device = (TDeviceNodeData)(TreeView.SelectedNode.Tag);
+        device.DevType = ADevType;
+        device.ParsedElement.DevType = ADevType;
         // The icon index is the device type itself, so the image list is ordered by device type.
-        select.ParsedElement.IconIndex = ADevType;
+        device.ParsedElement.IconIndex = ADevType;
         TreeView.SelectedNode.ImageIndex = ADevType;
         TreeView.SelectedNode.SelectedImageIndex = ADevType;
-        if (select.BSubDevice != null)
+        if (device.BSubDevice != null)
         {
-          select.BSubDevice.DevType = ADevType;
+          device.BSubDevice.DevType = ADevType;
         }
       }
     }
@@ -428,11 +424,11 @@ namespace DriverConfig
     {
       if (TreeView.SelectedNode != null)
       {
-        TDeviceNodeData select = (TDeviceNodeData)(TreeView.SelectedNode.Tag);
-        select.Addr = AAddr;
-        if (select.BSubDevice != null)
+        TDeviceNodeData device = (TDeviceNodeData)(TreeView.SelectedNode.Tag);
+        device.Addr = AAddr;
+        if (device.BSubDevice != null)
         {
-          select.BSubDevice.Address = AAddr;
+          device.BSubDevice.Address = AAddr;
         }
         GridItem itemName = FindParamByNameInGrid("Name");
         if (itemName != null)
@@ -457,7 +453,7 @@ namespace DriverConfig
 
     private void PropertyGrid_PropertyValueChanged(Object AObject, PropertyValueChangedEventArgs e)
     {
-      String controlId;
+      String controlText;
       Boolean isNeedResetGrid = false;
       Int32 controlInt;
       Single controlFloat;
@@ -469,7 +465,7 @@ namespace DriverConfig
         // Each edit starts unlocked. Any failed check below stores the edited grid item here, and
         // CheckParamOnError then marks it and blocks navigation.
         FFocusLockedProperty = null;
-        TDeviceNodeData select = (TDeviceNodeData)(TreeView.SelectedNode.Tag);
+        TDeviceNodeData device = (TDeviceNodeData)(TreeView.SelectedNode.Tag);
         TParam param;
         // The device type arrives under its display name, not an ID, so a parameter with ID
         // "DevType" is built for it here.
@@ -481,9 +477,9 @@ namespace DriverConfig
         {
           param = new TParam("Address", "", "Адрес");
           String addressChange = "false";
-          if ((select.ParsedElement.XMLNode != null) && (select.ParsedElement.XMLNode.Attributes != null) && (select.ParsedElement.XMLNode.Attributes["AddressChange"] != null))
+          if ((device.ParsedElement.XMLNode != null) && (device.ParsedElement.XMLNode.Attributes != null) && (device.ParsedElement.XMLNode.Attributes["AddressChange"] != null))
           {
-            addressChange = select.ParsedElement.XMLNode.Attributes["AddressChange"].Value;
+            addressChange = device.ParsedElement.XMLNode.Attributes["AddressChange"].Value;
           }
           if ((param.ID == "Address") && (addressChange == "int"))
           {
@@ -491,15 +487,15 @@ namespace DriverConfig
             // Out-of-range values only lock the item and do not return early.
             Int32 minAddr = 1;
             Int32 maxAddr = 99;
-            if ((select.ParsedElement.XMLNode != null) && (select.ParsedElement.XMLNode.Attributes != null))
+            if ((device.ParsedElement.XMLNode != null) && (device.ParsedElement.XMLNode.Attributes != null))
             {
-              if (select.ParsedElement.XMLNode.Attributes["MinAddr"] != null)
+              if (device.ParsedElement.XMLNode.Attributes["MinAddr"] != null)
               {
-                minAddr = Int32.Parse(select.ParsedElement.XMLNode.Attributes["MinAddr"].Value);
+                minAddr = Int32.Parse(device.ParsedElement.XMLNode.Attributes["MinAddr"].Value);
               }
-              if (select.ParsedElement.XMLNode.Attributes["MaxAddr"] != null)
+              if (device.ParsedElement.XMLNode.Attributes["MaxAddr"] != null)
               {
-                maxAddr = Int32.Parse(select.ParsedElement.XMLNode.Attributes["MaxAddr"].Value);
+                maxAddr = Int32.Parse(device.ParsedElement.XMLNode.Attributes["MaxAddr"].Value);
               }
             }
             Int32 addrValue = Int32.Parse(e.ChangedItem.Value.ToString());
@@ -510,9 +506,9 @@ namespace DriverConfig
           }
           // Addresses must be unique among siblings and are compared as text. A duplicate locks
           // the item and returns before anything is applied.
-          foreach (TDeviceNodeData itemSibling in select.Parent)
+          foreach (TDeviceNodeData itemSibling in device.Parent)
           {
-            if ((itemSibling != select) && (itemSibling.Addr.ToString() == e.ChangedItem.Value.ToString()))
+            if ((itemSibling != device) && (itemSibling.Addr.ToString() == e.ChangedItem.Value.ToString()))
             {
               FFocusLockedProperty = PropertyGrid.SelectedGridItem;
               CheckParamOnError(false);
@@ -528,9 +524,9 @@ namespace DriverConfig
         // same text value.
         if ((param != null) && (param.XMLNode != null) && (param.XMLNode.Attributes["IsUnique"] != null) && (param.XMLNode.Attributes["IsUnique"].Value.ToLower() == "true"))
         {
-          foreach (TDeviceNodeData itemSibling in select.Parent)
+          foreach (TDeviceNodeData itemSibling in device.Parent)
           {
-            if (itemSibling != select)
+            if (itemSibling != device)
             {
               foreach (TParam itemParam in itemSibling.Params)
               {
@@ -546,7 +542,7 @@ namespace DriverConfig
         }
         // Proceeds when the new text differs from the stored value, the device name or the node
         // text, or when a device was picked from a list.
-        if ((param != null) && ((e.ChangedItem.Value.ToString() != param.Value) || (e.ChangedItem.Value.ToString() != select.Name) || (e.ChangedItem.Value.ToString() != TreeView.SelectedNode.Text)) || (e.ChangedItem.Value is List<TDeviceNodeData>))
+        if ((param != null) && ((e.ChangedItem.Value.ToString() != param.Value) || (e.ChangedItem.Value.ToString() != device.Name) || (e.ChangedItem.Value.ToString() != TreeView.SelectedNode.Text)) || (e.ChangedItem.Value is List<TDeviceNodeData>))
         {
           // Parameters without a Type attribute are treated as "string".
           String type = "string";
@@ -574,14 +570,14 @@ namespace DriverConfig
               }
             case "filepath":
               {
-                controlId = e.ChangedItem.Value.ToString();
+                controlText = e.ChangedItem.Value.ToString();
                 // An empty path is accepted. Otherwise the file must exist, and an
                 // ArgumentException while checking also counts as invalid.
-                if (controlId.Length > 0)
+                if (controlText.Length > 0)
                 {
                   try
                   {
-                    if (!File.Exists(controlId))
+                    if (!File.Exists(controlText))
                     {
                       FFocusLockedProperty = PropertyGrid.SelectedGridItem;
                     }
@@ -595,18 +591,18 @@ namespace DriverConfig
               }
             case "dirpath":
               {
-                controlId = e.ChangedItem.Value.ToString();
-                if (controlId.Length > 0)
+                controlText = e.ChangedItem.Value.ToString();
+                if (controlText.Length > 0)
                 {
                   // Only the local copy gets a trailing separator for the existence check, so
                   // "C:\Data" is checked as "C:\Data\". The stored value keeps the text as typed.
-                  if (controlId[controlId.Length - 1] != Path.DirectorySeparatorChar)
+                  if (controlText[controlText.Length - 1] != Path.DirectorySeparatorChar)
                   {
-                    controlId = controlId + Path.DirectorySeparatorChar;
+                    controlText = controlText + Path.DirectorySeparatorChar;
                   }
                   try
                   {
-                    if (!Directory.Exists(controlId))
+                    if (!Directory.Exists(controlText))
                     {
                       FFocusLockedProperty = PropertyGrid.SelectedGridItem;
                     }
@@ -695,18 +691,18 @@ namespace DriverConfig
                 {
                   // Float limits default to 0..99 and are parsed in the current culture, like the
                   // value itself.
-                  Single min2 = 0;
+                  Single minFloat = 0;
                   if ((param.XMLNode != null) && (param.XMLNode.Attributes != null) && (param.XMLNode.Attributes["Min"] != null))
                   {
-                    Single.TryParse(param.XMLNode.Attributes["Min"].Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out min2);
+                    Single.TryParse(param.XMLNode.Attributes["Min"].Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out minFloat);
                   }
-                  Single max2 = 99;
+                  Single maxFloat = 99;
                   if ((param.XMLNode != null) && (param.XMLNode.Attributes != null) && (param.XMLNode.Attributes["Max"] != null))
                   {
-                    Single.TryParse(param.XMLNode.Attributes["Max"].Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out max2);
+                    Single.TryParse(param.XMLNode.Attributes["Max"].Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out maxFloat);
                   }
-                  Single floatValue2 = Single.Parse(e.ChangedItem.Value.ToString());
-                  if ((floatValue2 > max2) || (floatValue2 < min2))
+                  Single floatValue = Single.Parse(e.ChangedItem.Value.ToString());
+                  if ((floatValue > maxFloat) || (floatValue < minFloat))
                   {
                     FFocusLockedProperty = PropertyGrid.SelectedGridItem;
                   }
@@ -716,23 +712,23 @@ namespace DriverConfig
           }
           if (param.ID == "Name")
           {
-            controlId = e.ChangedItem.Value.ToString();
+            controlText = e.ChangedItem.Value.ToString();
             // A value picked from a list arrives as List<String>, and only its first element is
             // used.
             if (!(e.ChangedItem.Value.GetType().Name == "String"))
             {
-              controlId = ((List<String>)e.ChangedItem.Value)[0];
+              controlText = ((List<String>)e.ChangedItem.Value)[0];
             }
-            if (controlId.Length > 255)
+            if (controlText.Length > 255)
             {
               // Names longer than 255 characters keep their first 255.
-              controlId = controlId.Remove(255);
+              controlText = controlText.Remove(255);
             }
             // An empty name leaves the node text as it was and puts the old value back into the
             // grid.
-            if (controlId != "")
+            if (controlText != "")
             {
-              TreeView.SelectedNode.Text = controlId;
+              TreeView.SelectedNode.Text = controlText;
             }
             else
             {
@@ -740,17 +736,17 @@ namespace DriverConfig
             }
           }
           // Проверка параметров на видимость
-          foreach (TParam itemParam in select.Params)
+          foreach (TParam itemParam in device.Params)
           {
             // Only a conditional rule of the form "ParamID=values" forces the grid to be rebuilt.
             // A plain true or false does not, and any such rule on this device triggers it
             // whatever was edited.
-            String isVisible = itemParam.XMLNode?.Attributes?["IsVisible"]?.Value.ToLower();
-            Boolean isVisibleFlag;
-            if (!String.IsNullOrEmpty(isVisible) && !Boolean.TryParse(isVisible, out isVisibleFlag))
+            String visibleText = itemParam.XMLNode?.Attributes?["IsVisible"]?.Value.ToLower();
+            Boolean isVisible;
+            if (!String.IsNullOrEmpty(visibleText) && !Boolean.TryParse(visibleText, out isVisible))
             {
-              String[] s = isVisible.Split(new Char[] { '=' });
-              if ((s[0] != "") && (s[1] != ""))
+              String[] ruleParts = visibleText.Split(new Char[] { '=' });
+              if ((ruleParts[0] != "") && (ruleParts[1] != ""))
               {
                 isNeedResetGrid = true;
                 break;
@@ -796,19 +792,19 @@ namespace DriverConfig
                 {
                   param.Value = childNode.BSubDevice.SDN.ToString();
                 }
-                var f = false;
+                var isTracked = false;
                 for (int i = 0; i < FParamAsNodeList.Count; i++)
                 {
-                  if ((FParamAsNodeList[i].Node == select) && (FParamAsNodeList[i].Param == param))
+                  if ((FParamAsNodeList[i].Node == device) && (FParamAsNodeList[i].Param == param))
                   {
                     FParamAsNodeList[i].ValueNode = childNode;
-                    f = true;
+                    isTracked = true;
                     break;
                   }
                 }
-                if (!f)
+                if (!isTracked)
                 {
-                  FParamAsNodeList.Add(new TParamAsNode(select, param, childNode));
+                  FParamAsNodeList.Add(new TParamAsNode(device, param, childNode));
                 }
               }
               else if (param.XMLNode.Attributes["Type"].Value.ToLower() == "float")
@@ -822,12 +818,12 @@ namespace DriverConfig
                 param.Value = e.ChangedItem.Value.ToString();
               }
             }
-            select.IsChanged = true;
-            if ((param.ID == "Name") && (select.Name != TreeView.SelectedNode.Text))
+            device.IsChanged = true;
+            if ((param.ID == "Name") && (device.Name != TreeView.SelectedNode.Text))
             {
-              select.Name = TreeView.SelectedNode.Text;
-              select.BSubDevice.Name = select.Name;
-              param.Value = select.Name;
+              device.Name = TreeView.SelectedNode.Text;
+              device.BSubDevice.Name = device.Name;
+              param.Value = device.Name;
             }
             OnChangedData();
           }
@@ -837,10 +833,10 @@ namespace DriverConfig
         {
           // The grid object is rebuilt so visibility rules are evaluated again. This also drops
           // any error lock.
-          TDynamicObject res = new TDynamicObject(this);
-          GetParamsData(res, select);
-          PropertyGrid.SelectedObject = res;
-          PropertyGrid.Site = res.GetSite();
+          TDynamicObject gridObject = new TDynamicObject(this);
+          GetParamsData(gridObject, device);
+          PropertyGrid.SelectedObject = gridObject;
+          PropertyGrid.Site = gridObject.GetSite();
           FFocusLockedProperty = null;
         }
       }
@@ -900,8 +896,8 @@ namespace DriverConfig
     public void SetOldValueParam()
     {
       TParam oldParam = GetParamByID(FFocusLockedProperty.PropertyDescriptor.Name);
-      TDeviceNodeData selectNode = (TDeviceNodeData)(TreeView.SelectedNode.Tag);
-      if ((oldParam != null) && (selectNode != null))
+      TDeviceNodeData device = (TDeviceNodeData)(TreeView.SelectedNode.Tag);
+      if ((oldParam != null) && (device != null))
       {
         // Reverses the comma storage of floats. "2,5" is shown as "2.5" in a culture using ".".
         // Other values are put back as stored.
@@ -910,7 +906,7 @@ namespace DriverConfig
         {
           ChangeAddr(Int32.Parse(oldParam.Value));
         }
-        TreeView.SelectedNode.Text = selectNode.Name;
+        TreeView.SelectedNode.Text = device.Name;
         FFocusLockedProperty = null;
         CheckParamOnError(false);
       }
@@ -1010,16 +1006,16 @@ namespace DriverConfig
     /// </summary>
     public Boolean ParamIsVisible(XmlAttributeCollection AAttributes, TDeviceNodeData ADevice)
     {
-      String[] strParamID = AAttributes?["IsVisible"]?.Value.Split(new Char[] { '=' });
-      if (strParamID[0] != "")
+      String[] rule = AAttributes?["IsVisible"]?.Value.Split(new Char[] { '=' });
+      if (rule[0] != "")
       {
-        TParam param = ADevice.GetParamByID(strParamID[0]);
+        TParam param = ADevice.GetParamByID(rule[0]);
         if (param != null)
         {
-          String[] strParamValue = strParamID[1].Split(new Char[] { ';' });
-          foreach (String valueStr in strParamValue)
+          String[] values = rule[1].Split(new Char[] { ';' });
+          foreach (String value in values)
           {
-            if (param.Value == valueStr)
+            if (param.Value == value)
             {
               return true;
             }
@@ -1041,17 +1037,17 @@ namespace DriverConfig
       DelListMenuItem.Enabled = (ChildListView.SelectedItems.Count > 0);
       if (DelListMenuItem.Enabled)
       {
-        Boolean notDefault = false;
+        Boolean isDeletable = false;
         for (int i = 0; i < ChildListView.SelectedItems.Count; i++)
         {
           TDeviceNodeData data = (TDeviceNodeData)ChildListView.SelectedItems[i].Tag;
           if ((!data.ParsedElement.IsDefaultNode) && (data.ParsedElement.IsAddDel))
           {
-            notDefault = true;
+            isDeletable = true;
             break;
           }
         }
-        DelListMenuItem.Enabled = notDefault;
+        DelListMenuItem.Enabled = isDeletable;
       }
     }
 
@@ -1069,8 +1065,7 @@ namespace DriverConfig
         if (MessageBox.Show(text, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.Yes)
         {
           DelListMenuItem.Enabled = false;
-          TWaitForm form = new TWaitForm(this, TLongOperationID.DeleteFromChild, new Object[] { });
-          form.ShowDialog();
+          new TWaitForm(this, TLongOperationID.DeleteFromChild, new Object[] { }).ShowDialog();
         }
       }
     }
