@@ -256,7 +256,7 @@ namespace DriverConfig
 		/// </summary>
 		private void ToolStripMenuItem_Click(object sender, EventArgs e)
 		{
-			SetTooolbarTextView(ToolStripShowText.Checked);
+			SetToolbarTextView(ToolStripShowText.Checked);
 			var Item = (ToolStripMenuItem)sender;
 			for (var i = 0; i < Item.Owner.Items.Count; i++)
 			{
@@ -358,14 +358,14 @@ namespace DriverConfig
 		private string CreateConfigFile()
 		{
 			// Берем путь для папки конфигурации
-			var ConfigFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TELNOLIO");
+			var ConfigFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), TConst.ConfigFilePath);
 			if (!Directory.Exists(ConfigFile))
 			{
 				Directory.CreateDirectory(ConfigFile);
 			}
 			// Берем путь файла конфигурации
-			ConfigFile = Path.Combine(ConfigFile, "BastionConfigurator.xml");
-			var Create = true;
+			ConfigFile = Path.Combine(ConfigFile, TConst.ConfigFileName);
+			var IsLoadable = true;
 			try
 			{
 				var check = new XmlDocument();
@@ -373,13 +373,13 @@ namespace DriverConfig
 			}
 			catch
 			{
-				Create = false;
+				IsLoadable = false;
 			}
 
 			// Create is false when the file exists but is not loadable XML. In that case it is
 			// overwritten with an empty root, and every saved setting is lost. A missing file gets
 			// the same empty root.
-			if (!File.Exists(ConfigFile) || !Create)
+			if (!File.Exists(ConfigFile) || !IsLoadable)
 			{
 				var Writer = new XmlTextWriter(ConfigFile, null);
 				Writer.WriteStartDocument();
@@ -502,7 +502,7 @@ namespace DriverConfig
 		/// <summary>
 		/// Смена надписей на панели иструментов
 		/// </summary>
-		private void SetTooolbarTextView(bool AIsShowText)
+		private void SetToolbarTextView(bool AIsShowText)
 		{
 			for (var i = 0; i < ToolStrip.Items.Count; i++)
 			{
@@ -664,7 +664,7 @@ namespace DriverConfig
 				// Marks the positions the moved items land on, so they can be selected again after
 				// the list box is rebuilt. This relies on the list box showing GroupedList in the
 				// same order.
-				var ReselSel = new bool[DeviceData.GroupedList.Count];
+				var IsReselected = new bool[DeviceData.GroupedList.Count];
 				if (AIsUp)
 				{
 					// Selected indices ascend, so only the first one can be 0. That early return
@@ -678,7 +678,7 @@ namespace DriverConfig
 							var Item = DeviceData.GroupedList[Index];
 							DeviceData.GroupedList.Remove(Item);
 							DeviceData.GroupedList.Insert(Index - 1, Item);
-							ReselSel[Index - 1] = true;
+							IsReselected[Index - 1] = true;
 						}
 						else
 						{
@@ -699,7 +699,7 @@ namespace DriverConfig
 							var Item = DeviceData.GroupedList[Index];
 							DeviceData.GroupedList.Remove(Item);
 							DeviceData.GroupedList.Insert(Index + 1, Item);
-							ReselSel[Index + 1] = true;
+							IsReselected[Index + 1] = true;
 						}
 						else
 						{
@@ -721,7 +721,7 @@ namespace DriverConfig
 					for (var i = 0; i < DeviceData.GroupedList.Count; i++)
 					{
 						GroupSelectedListBox.Items.Add(DeviceData.GroupedList[i]);
-						if (ReselSel[i])
+						if (IsReselected[i])
 						{
 							GroupSelectedListBox.SelectedItems.Add(DeviceData.GroupedList[i]);
 						}
@@ -962,10 +962,10 @@ namespace DriverConfig
 
 			var ExtensionPath = "";
 			var DeleteMissed = true;
-			var AttrStr = "load";
+			var ElementName = "load";
 			if (!AIsImport)
 			{
-				AttrStr = "save";
+				ElementName = "save";
 			}
 			var Cnt = 0;
 			var DataNode = TreeView.SelectedNode.Tag as TDeviceNodeData;
@@ -983,7 +983,7 @@ namespace DriverConfig
 						for (var k = 0; k < SettingsNode.ChildNodes.Count; k++)
 						{
 							var LoadNode = SettingsNode.ChildNodes[k];
-							if ((LoadNode.Name.ToLower() == AttrStr) && (LoadNode.Attributes != null))
+							if ((LoadNode.Name.ToLower() == ElementName) && (LoadNode.Attributes != null))
 							{
 								if (LoadNode.Attributes["ExtensionPath"] != null)
 								{
@@ -1048,7 +1048,7 @@ namespace DriverConfig
 				{
 					// The dialog object is only constructed here. The chosen path arrives through
 					// the SetFilePath callback passed to it.
-					var Dialog = new TDialogThread(SetFilePath, AIsImport);
+					new TDialogThread(SetFilePath, AIsImport);
 				}
 				catch (Exception)
 				{
@@ -1059,7 +1059,7 @@ namespace DriverConfig
 
 			if (AIsImport)
 			{
-				string ConfigFile;
+				string ConfigText;
 				if ((FNewConfig == "") && (FAllDriversConfig == null))
 				{
 					try
@@ -1073,7 +1073,7 @@ namespace DriverConfig
 							return;
 						}
 						// Encoding.Default is the system ANSI code page, not UTF-8.
-						ConfigFile = File.ReadAllText(FSelectedFilePath, Encoding.Default);
+						ConfigText = File.ReadAllText(FSelectedFilePath, Encoding.Default);
 					}
 					catch (Exception)
 					{
@@ -1083,11 +1083,11 @@ namespace DriverConfig
 				}
 				else
 				{
-					ConfigFile = FNewConfig;
+					ConfigText = FNewConfig;
 				}
 				// An empty text is accepted only when a full-system configuration supplies the
 				// data instead.
-				if (ConfigFile == "" && FAllDriversConfig == null)
+				if (ConfigText == "" && FAllDriversConfig == null)
 				{
 					MessageBox.Show("Выбранный файл пустой", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					return;
@@ -1095,7 +1095,7 @@ namespace DriverConfig
 
 				try
 				{
-					FImportWaitForm = new TImportWaitForm(this, ExtensionPath, ConfigFile, FAllDriversConfig, true,
+					FImportWaitForm = new TImportWaitForm(this, ExtensionPath, ConfigText, FAllDriversConfig, true,
 					                                      DeleteMissed);
 					
 					// Грузим информацию об объектах в дерево

@@ -63,21 +63,21 @@ namespace DriverConfig
 
             // A missing stored setting reads as "", which falls back to style 1. A stored value
             // that is not an integer makes Int32.Parse throw.
-            String lStr = LoadConfigParam("ChildViewStyle");
-            if (lStr == "")
+            String lViewStyle = LoadConfigParam("ChildViewStyle");
+            if (lViewStyle == "")
             {
-                lStr = "1";
+                lViewStyle = "1";
             }
-            ChangeChildViewStyle(Int32.Parse(lStr), false);
+            ChangeChildViewStyle(Int32.Parse(lViewStyle), false);
 
             // A missing value means the toolbar text is hidden. Anything other than "true" or
             // "false" makes bool.Parse throw.
-            String lStr1 = LoadConfigParam("ShowTextOnToolbar");
-            if (lStr1 == "")
+            String lShowText = LoadConfigParam("ShowTextOnToolbar");
+            if (lShowText == "")
             {
-                lStr1 = "false";
+                lShowText = "false";
             }
-            SetTooolbarTextView(bool.Parse(lStr1));
+            SetToolbarTextView(bool.Parse(lShowText));
         }
 
         protected override bool ProcessCmdKey(ref Message AMsg, Keys AKeyData)
@@ -148,7 +148,7 @@ namespace DriverConfig
                     {
                         lXMLDoc.Load(lConfigFilePath[0]);
                         
-                        Text = "Конфигуратор драйверов";
+                        Text = TConst.ConfigCaptionMany;
                         if (FCore != null)
                         {
                             // в системе есть доступные экстеры
@@ -159,7 +159,7 @@ namespace DriverConfig
                                 if ((FCore.DeviceManager.LogicDeviceListByDriverID(FDrvID) as IBUnknownList).Count == 1)
                                 {
                                     // найдено одно физическое устройство - указываем, что работаем только с этим драйвером.
-                                    Text = "Конфигуратор драйвера";
+                                    Text = TConst.ConfigCaptionOne;
                                 }
                             }
                             catch
@@ -242,35 +242,35 @@ namespace DriverConfig
             {
 
                 // Every tree node's Tag must be a TDeviceNodeData, or this cast throws.
-                TDeviceNodeData Node = (TDeviceNodeData)TreeView.SelectedNode.Tag;
+                TDeviceNodeData lNode = (TDeviceNodeData)TreeView.SelectedNode.Tag;
 
                 AddMenuItem.DropDownItems.Clear();
 
-                if (Node.AddingList.Count > 0)
+                if (lNode.AddingList.Count > 0)
                 {
                     int lMaxAddr = 0;
 
                     // 1. Ищем кол-во возможных узлов
-                    for (int i = 0; i < Node.AddingList.Count; i++)
+                    for (int i = 0; i < lNode.AddingList.Count; i++)
                     {
                         // The total capacity is the sum of MaxAddr across all addable types,
                         // capped by MaxChildCount when that is positive. For example, types with
                         // MaxAddr 8 and 4 give 12, and MaxChildCount 10 caps it at 10. With 10
                         // children already present, adding is disabled.
-                        lMaxAddr += Node.AddingList[i].MaxAddr;
+                        lMaxAddr += lNode.AddingList[i].MaxAddr;
                     }
 
                     // если есть ограничение на кол-во дочерних элементов
-                    if (Node.ParsedElement.MaxChildCount > 0 && lMaxAddr > Node.ParsedElement.MaxChildCount)
+                    if (lNode.ParsedElement.MaxChildCount > 0 && lMaxAddr > lNode.ParsedElement.MaxChildCount)
                     {
                         // то больше добавить не даем
-                        lMaxAddr = Node.ParsedElement.MaxChildCount;
+                        lMaxAddr = lNode.ParsedElement.MaxChildCount;
                     }
-                    if (lMaxAddr > Node.Count)
+                    if (lMaxAddr > lNode.Count)
                     {
                         // 2 Разрешаем добавление
                         isAdd = true;
-                        FAddingList = Node.AddingList;
+                        FAddingList = lNode.AddingList;
 
                         // 3 Сбрасываем обработчики события Click
 
@@ -285,26 +285,26 @@ namespace DriverConfig
                         (AddNodesButton.Tag as ContextMenu)?.Dispose();
 
                         // передаем параметры добавляемых элементов в Tag кнопки
-                        if (Node.AddingList.Count == 1)
+                        if (lNode.AddingList.Count == 1)
                         {
                             // у элемента только один тип добавляемых узлов
-                            TAddingElementFromMenu lTAddingElementFromMenu = new TAddingElementFromMenu { MaxCount = FAddingList[0].MaxAddr };
-                            if (Node.ParsedElement.MaxChildCount > 0 &&
-                                Node.ParsedElement.MaxChildCount < lTAddingElementFromMenu.MaxCount)
+                            TAddingElementFromMenu lAddingElement = new TAddingElementFromMenu { MaxCount = FAddingList[0].MaxAddr };
+                            if (lNode.ParsedElement.MaxChildCount > 0 &&
+                                lNode.ParsedElement.MaxChildCount < lAddingElement.MaxCount)
                             {
-                                lTAddingElementFromMenu.MaxCount = Node.ParsedElement.MaxChildCount;
+                                lAddingElement.MaxCount = lNode.ParsedElement.MaxChildCount;
                             }
                             // The remaining count is min(MaxAddr, MaxChildCount) minus the
                             // existing children. MaxAddr 16, MaxChildCount 8 and 3 children leave
                             // 5.
-                            lTAddingElementFromMenu.MaxCount -= Node.Count;
-                            lTAddingElementFromMenu.Node = FAddingList[0].XMLNode;
+                            lAddingElement.MaxCount -= lNode.Count;
+                            lAddingElement.Node = FAddingList[0].XMLNode;
 
                             AddNodesButton.Click += AddNodeClick;
                             TreeContextMenu.Items[0].Click += AddNodeClick;
 
-                            AddNodesButton.Tag = lTAddingElementFromMenu;
-                            TreeContextMenu.Items[0].Tag = lTAddingElementFromMenu;
+                            AddNodesButton.Tag = lAddingElement;
+                            TreeContextMenu.Items[0].Tag = lAddingElement;
                         }
                         else
                         {
@@ -313,12 +313,12 @@ namespace DriverConfig
                             ContextMenu lMenu = new ContextMenu();
 
                             AddNodesButton.Click += AddNodesClick;
-                            for (int i = 0; i < Node.AddingList.Count; i++)
+                            for (int i = 0; i < lNode.AddingList.Count; i++)
                             {
                                 int lMax = 0;
-                                for (int j = 0; j < Node.Count; j++)
+                                for (int j = 0; j < lNode.Count; j++)
                                 {
-                                    if (Node[j].DevType == Node.AddingList[i].DevType)
+                                    if (lNode[j].DevType == lNode.AddingList[i].DevType)
                                     {
                                         lMax++;
                                     }
@@ -327,26 +327,26 @@ namespace DriverConfig
                                 // that DevType, then capped by the free slots overall. For
                                 // example, MaxAddr 8 with 3 of this type gives 5. If MaxChildCount
                                 // is 6 and there are 5 children in total, the cap makes it 1.
-                                lMax = Node.AddingList[i].MaxAddr - lMax;
+                                lMax = lNode.AddingList[i].MaxAddr - lMax;
 
                                 // если есть ограничение на кол-во дочерних элементов
-                                if (Node.ParsedElement.MaxChildCount > 0 &&
-                                    lMax > Node.ParsedElement.MaxChildCount - Node.Count)
+                                if (lNode.ParsedElement.MaxChildCount > 0 &&
+                                    lMax > lNode.ParsedElement.MaxChildCount - lNode.Count)
                                 {
                                     // то больше добавить не даем
-                                    lMax = Node.ParsedElement.MaxChildCount - Node.Count;
+                                    lMax = lNode.ParsedElement.MaxChildCount - lNode.Count;
                                 }
 
-                                TAddingElementFromMenu lTAddingElementFromMenu = new TAddingElementFromMenu
+                                TAddingElementFromMenu lAddingElement = new TAddingElementFromMenu
                                 {
                                     MaxCount = lMax,
-                                    Node = Node.AddingList[i].XMLNode
+                                    Node = lNode.AddingList[i].XMLNode
                                 };
 
                                 string lName = "";
                                 // Words starting with '%' are dropped from the menu caption, so
                                 // "Zone %N" is shown as "Zone".
-                                string[] lStrings = Regex.Split(Node.AddingList[i].Name, @"\s",
+                                string[] lStrings = Regex.Split(lNode.AddingList[i].Name, @"\s",
                                     RegexOptions.Singleline);
                                 for (int j = 0; j < lStrings.Length; j++)
                                 {
@@ -357,11 +357,11 @@ namespace DriverConfig
                                 }
                                 lName = lName.Trim();
 
-                                MenuItem lMenuItem = new MenuItem { Text = lName, Tag = lTAddingElementFromMenu };
+                                MenuItem lMenuItem = new MenuItem { Text = lName, Tag = lAddingElement };
                                 lMenuItem.Click += AddNodeClickFromMenu;
                                 lMenu.MenuItems.Add(lMenuItem);
 
-                                ToolStripMenuItem lToolStripMenuItem = new ToolStripMenuItem { Text = lName, Tag = lTAddingElementFromMenu };
+                                ToolStripMenuItem lToolStripMenuItem = new ToolStripMenuItem { Text = lName, Tag = lAddingElement };
                                 lToolStripMenuItem.Click += AddNodeClickFromMenu;
                                 AddMenuItem.DropDownItems.Add(lToolStripMenuItem);
 
@@ -380,10 +380,10 @@ namespace DriverConfig
                 // A node can be deleted directly only if it is not a default node and its template
                 // allows add and delete. Otherwise the button is still enabled when
                 // IsChildDeleting reports a deletable child.
-                DelNodesButton.Enabled = !Node.ParsedElement.IsDefaultNode && Node.ParsedElement.IsAddDel;
-                if (!DelNodesButton.Enabled && Node.Count > 0)
+                DelNodesButton.Enabled = !lNode.ParsedElement.IsDefaultNode && lNode.ParsedElement.IsAddDel;
+                if (!DelNodesButton.Enabled && lNode.Count > 0)
                 {
-                    DelNodesButton.Enabled = IsChildDeleting(Node);
+                    DelNodesButton.Enabled = IsChildDeleting(lNode);
                 }
                 DelMenuItem.Enabled = DelNodesButton.Enabled;
 
@@ -634,7 +634,7 @@ namespace DriverConfig
 
                             // Index 0 is a blank entry with no BSubDevice. It acts as the "none"
                             // choice and is what an empty, zero or unknown SDN falls back to.
-                            List<TDeviceNodeData> lDNList = new List<TDeviceNodeData>
+                            List<TDeviceNodeData> lDeviceList = new List<TDeviceNodeData>
                                                                 {
                                                                     new TDeviceNodeData()
                                                                 };
@@ -683,13 +683,13 @@ namespace DriverConfig
                                         }
                                         // The selected node is passed as the excluded node, so a
                                         // device can never be offered as a reference to itself.
-                                        RecurseFindNodesByNodeTypeID(TreeView.SelectedNode.Tag as TDeviceNodeData, lDeviceNode, Int32.Parse(AXMLNode.ChildNodes[i].Attributes["NodeTypeID"].Value), ref lDNList, lIsNeedRecurseLevels);
+                                        RecurseFindNodesByNodeTypeID(TreeView.SelectedNode.Tag as TDeviceNodeData, lDeviceNode, Int32.Parse(AXMLNode.ChildNodes[i].Attributes["NodeTypeID"].Value), ref lDeviceList, lIsNeedRecurseLevels);
                                     }
                                 }
                             }
                             // значение из разметки это SDN выбранного узла. Нам нужно найти ID выбранного элемента
                             // ID выбранного элемента по умолчанию равно 0
-                            int lId = -1;
+                            int lSelectedIndex = -1;
                             int lSdn;
 
                             // TryParse leaves lSdn at 0 on failure, so a non-numeric stored value
@@ -697,43 +697,43 @@ namespace DriverConfig
                             Int32.TryParse(lValue, out lSdn);
                             if (lSdn == 0)
                             {
-                                lId = 0;
+                                lSelectedIndex = 0;
                             }
                             else
                             {
-                                for (int i = 0; i < lDNList.Count; i++) // ищем SDN
+                                for (int i = 0; i < lDeviceList.Count; i++) // ищем SDN
                                 {
-                                    if (lDNList[i].BSubDevice != null && lDNList[i].BSubDevice.SDN == lSdn)
+                                    if (lDeviceList[i].BSubDevice != null && lDeviceList[i].BSubDevice.SDN == lSdn)
                                     {
-                                        lId = i;
+                                        lSelectedIndex = i;
                                         break;
                                     }
                                 }
                             }
 
-                            if (lId > lDNList.Count || lId == -1)
+                            if (lSelectedIndex > lDeviceList.Count || lSelectedIndex == -1)
                             {
                                 //BSubDevice не был найден, выбираем None
-                                lId = 0;
+                                lSelectedIndex = 0;
                             }
 
 
                             // The default shown is the blank entry's Name when "none" is chosen.
                             // Otherwise it is the chosen device's SDN as text, because the stored
                             // value is an SDN, not a list index.
-                            if (lDNList[lId].BSubDevice == null)
+                            if (lDeviceList[lSelectedIndex].BSubDevice == null)
                             {
-                                lDefaultValue = lDNList[lId].Name;
+                                lDefaultValue = lDeviceList[lSelectedIndex].Name;
                             }
                             else
                             {
-                                lDefaultValue = lDNList[lId].BSubDevice.SDN.ToString();
+                                lDefaultValue = lDeviceList[lSelectedIndex].BSubDevice.SDN.ToString();
                             }
 
 
-                            AParamObject.AddDevListProperty(AParam.ID, lVisibleName, lDNList, AGroupName, lReadOnly,
+                            AParamObject.AddDevListProperty(AParam.ID, lVisibleName, lDeviceList, AGroupName, lReadOnly,
                                 lDefaultValue, GetHintText(AXMLNode),
-                                lId);
+                                lSelectedIndex);
                         }
                         break;
 
@@ -777,7 +777,7 @@ namespace DriverConfig
                 }
             }
 
-            if (AIsNeedRecurse == true)
+            if (AIsNeedRecurse)
             {
                 for (int i = 0; i < AParentNode.Count; i++)
                 {
@@ -840,7 +840,7 @@ namespace DriverConfig
                     }
                     break;
             }
-            if (TabControl.TabPages.Contains(ATabPage) == false)
+            if (!TabControl.TabPages.Contains(ATabPage))
             {
                 // An empty tab control gets Add, because Insert needs a valid index.
                 if (TabControl.TabPages.Count == 0)
