@@ -78,10 +78,10 @@ namespace DriverConfig
                 // на совести обработчика TPropertyGrid_SelectedGridItemChanged 
                 // - он не может допустить, чтобы в правом окне отображались параметры, 
                 // отличные от текущих параметров конфигурируемого устройства
-                TDynamicObject obj = new TDynamicObject(this);
-                GetParamsData(obj, device);
-                PropertyGrid.SelectedObject = obj;
-                PropertyGrid.Site = obj.GetSite();
+                TDynamicObject gridObject = new TDynamicObject(this);
+                GetParamsData(gridObject, device);
+                PropertyGrid.SelectedObject = gridObject;
+                PropertyGrid.Site = gridObject.GetSite();
 
                 ShowChildOnRightFrame();
 
@@ -138,12 +138,12 @@ namespace DriverConfig
         }
 
         // для Address, DevType входные параметры тегов не трогаем
-        private void SetParamToDefaultValue(TParam AParam, bool AIsNameResetToo = false)
+        private void SetParamToDefaultValue(TParam AParam, bool AIsNameKept = false)
         {
             if (AParam.ID == "Address" || AParam.ID == "DevType") 
                 return;
 
-            if (AIsNameResetToo && AParam.ID == "Name") 
+            if (AIsNameKept && AParam.ID == "Name") 
                 return;
 
             // Parameters without a Type attribute keep their current value.

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Timers;
 using Microsoft.Win32;
 
-using Timer = System.Timers.Timer;
 
 namespace DriverConfig
 {
@@ -165,13 +164,13 @@ namespace DriverConfig
                                         // A separate source that is never cancelled, so building
                                         // the node does not depend on the import's token.
                                         CancellationTokenSource LFakeSource = new CancellationTokenSource();
-                                        string name = "";
+                                        string LName = "";
                                         if(AAddingList[i].XMLNode.Attributes["Name"] != null)
                                         {
-                                            name = AAddingList[i].XMLNode.Attributes["Name"].Value;
+                                            LName = AAddingList[i].XMLNode.Attributes["Name"].Value;
                                         }
                                         TDeviceNodeData LAddedDevice = new TDeviceNodeData(this, AAddingList[i].DeviceNodeData, null, LLinkXmlItem, LFakeSource.Token, true,
-                                            int.Parse(AAddingList[i].XMLNode.Attributes["Address"].Value),name, AIsLoadConfigOnStart);
+                                            int.Parse(AAddingList[i].XMLNode.Attributes["Address"].Value),LName, AIsLoadConfigOnStart);
                                         AAddingList[i].DeviceNodeData = LAddedDevice;
 
                                         // GroupingID marks this device as a member of the set with
@@ -181,21 +180,21 @@ namespace DriverConfig
                                             LGroupList.Add(new Tuple<int, TDeviceNodeData>(int.Parse(AAddingList[i].XMLNode.Attributes["GroupingID"].Value), LAddedDevice));
                                         }
 
-                                        bool LDiarmFormGUO = false;
+                                        bool LCanDisarmInGUO = false;
 
                                         if (AAddingList[i].XMLNode.Attributes["CanDisarmInGUO"] != null)
                                         {
                                             // bool.Parse accepts only "true" or "false", in any
                                             // case. Any other text throws and aborts the whole
                                             // import through the catch below.
-                                            LDiarmFormGUO = bool.Parse(AAddingList[i].XMLNode.Attributes["CanDisarmInGUO"].Value);
+                                            LCanDisarmInGUO = bool.Parse(AAddingList[i].XMLNode.Attributes["CanDisarmInGUO"].Value);
                                         }
 
                                         if (AAddingList[i].XMLNode.Attributes["GUOAddr"] != null)
                                         {
                                             // Collected here and applied to hardware groups only
                                             // after all adds and changes, when every node exists.
-                                            LDeviceList.Add(new Tuple<int, TDeviceNodeData, bool>(int.Parse(AAddingList[i].XMLNode.Attributes["GUOAddr"].Value), LAddedDevice , LDiarmFormGUO));
+                                            LDeviceList.Add(new Tuple<int, TDeviceNodeData, bool>(int.Parse(AAddingList[i].XMLNode.Attributes["GUOAddr"].Value), LAddedDevice , LCanDisarmInGUO));
                                         }
 
                                         // Добавление Params и Groups элемента
@@ -259,16 +258,16 @@ namespace DriverConfig
                                 LGroupList.Add(new Tuple<int, TDeviceNodeData>(int.Parse(AChangingList[i].XMLNode.Attributes["GroupingID"].Value), AChangingList[i].DeviceNodeData));
                             }
 
-                            bool LDiarmFormGUO = false;
+                            bool LCanDisarmInGUO = false;
 
                             if (AChangingList[i].XMLNode.Attributes["CanDisarmInGUO"] != null)
                             {
-                                LDiarmFormGUO = bool.Parse(AChangingList[i].XMLNode.Attributes["CanDisarmInGUO"].Value);
+                                LCanDisarmInGUO = bool.Parse(AChangingList[i].XMLNode.Attributes["CanDisarmInGUO"].Value);
                             }
 
                             if (AChangingList[i].XMLNode.Attributes != null &&  AChangingList[i].XMLNode.Attributes["GUOAddr"] != null)
                             {
-                                LDeviceList.Add(new Tuple<int, TDeviceNodeData, bool>(int.Parse(AChangingList[i].XMLNode.Attributes["GUOAddr"].Value), AChangingList[i].DeviceNodeData, LDiarmFormGUO));
+                                LDeviceList.Add(new Tuple<int, TDeviceNodeData, bool>(int.Parse(AChangingList[i].XMLNode.Attributes["GUOAddr"].Value), AChangingList[i].DeviceNodeData, LCanDisarmInGUO));
                             }
 
                             // A node whose parent was created in this import is moved under that
@@ -310,7 +309,7 @@ namespace DriverConfig
                                                 if (LXMLSubItem.Attributes["ID"].Value == "Name" && AIsNeedToRename &&  LXMLSubItem.InnerText != "" && LXMLSubItem.InnerText != AChangingList[i].DeviceNodeData.Name)
                                                 {
                                                     AChangingList[i].DeviceNodeData.Name = LXMLSubItem.InnerText;
-                                                    AChangingList[i].DeviceNodeData.BSubDevice.Name = LXMLSubItem.InnerText;;
+                                                    AChangingList[i].DeviceNodeData.BSubDevice.Name = LXMLSubItem.InnerText;
                                                     AChangingList[i].DeviceNodeData.IsChanged = true;
                                                     LIsChanged = true;
                                                 }
@@ -371,17 +370,17 @@ namespace DriverConfig
                                                         AChangingList[i].DeviceNodeData.ParsedElement.IconIndex = LDevType ;
                                                     }
 
-                                                    string Id = AChangingList[i].GetID();
+                                                    string LID = AChangingList[i].GetID();
                                                     // An empty ID, or one already held in AIDs, is
                                                     // skipped. Two devices never receive the same ID
                                                     // this way.
-                                                    if (Id != "" && !AIDs.ContainsKey(Id))
+                                                    if (LID != "" && !AIDs.ContainsKey(LID))
                                                     {
-                                                        var IdDse = AChangingList[i].DeviceNodeData.GetParamByID(LXMLSubItem.Attributes["ID"].Value);
-                                                        if (IdDse != null && Id != IdDse.Value)
+                                                        var LIDParam = AChangingList[i].DeviceNodeData.GetParamByID(LXMLSubItem.Attributes["ID"].Value);
+                                                        if (LIDParam != null && LID != LIDParam.Value)
                                                         {
-                                                            IdDse.Value = Id;
-                                                            AIDs[Id] = AChangingList[i].DeviceNodeData;
+                                                            LIDParam.Value = LID;
+                                                            AIDs[LID] = AChangingList[i].DeviceNodeData;
                                                             AChangingList[i].DeviceNodeData.IsChanged = true;
                                                             LIsChanged = true;
                                                         }
@@ -449,38 +448,38 @@ namespace DriverConfig
                             // Each listed address gets a group: the existing one, or a new one.
                             for (int i = 0; i < AGUOList.Count; i++)
                             {
-                                IBHWOPSGroup LBHWOPSGroupOther = null;
+                                IBHWOPSGroup LHWOPSGroup = null;
                                 for (int j = 0; j < ADevice.Driver.OPSGroupInfo.HWOPSGroupList.Count; j++)
                                 {
                                     if (ADevice.Driver.OPSGroupInfo.HWOPSGroupList[j].Address == AGUOList[i].Item1)
                                     {
-                                        LBHWOPSGroupOther = ADevice.Driver.OPSGroupInfo.HWOPSGroupList[j];
-                                        LHWOPSGroupListBefore.Add(LBHWOPSGroupOther);
+                                        LHWOPSGroup = ADevice.Driver.OPSGroupInfo.HWOPSGroupList[j];
+                                        LHWOPSGroupListBefore.Add(LHWOPSGroup);
                                         break;
                                     }
                                 }
-                                if (LBHWOPSGroupOther == null)
+                                if (LHWOPSGroup == null)
                                 {
-                                    LBHWOPSGroupOther = ADevice.Driver.OPSGroupInfo.HWOPSGroupList.Add(AGUOList[i].Item1, AGUOList[i].Item2);
+                                    LHWOPSGroup = ADevice.Driver.OPSGroupInfo.HWOPSGroupList.Add(AGUOList[i].Item1, AGUOList[i].Item2);
                                     // The default name ends with the address, for example
                                     // "Аппаратная группа 3" for address 3.
-                                    LBHWOPSGroupOther.Name = "Аппаратная группа " + AGUOList[i].Item1;
+                                    LHWOPSGroup.Name = "Аппаратная группа " + AGUOList[i].Item1;
 
-                                    LHWOPSGroupListBefore.Add(LBHWOPSGroupOther);
+                                    LHWOPSGroupListBefore.Add(LHWOPSGroup);
                                     LIsChanged = true;
                                     IsDowning = true;
                                 }
 
                                 // Membership is replaced, not merged. Only devices whose imported
                                 // GUOAddr equals this group's address stay in it.
-                                LBHWOPSGroupOther.DeviceInfoList.Clear();
+                                LHWOPSGroup.DeviceInfoList.Clear();
 
 
                                 for (int j = 0; j < LDeviceList.Count; j++)
                                 {
-                                    if (LDeviceList[j].Item1 == LBHWOPSGroupOther.Address)
+                                    if (LDeviceList[j].Item1 == LHWOPSGroup.Address)
                                     {
-                                            LBHWOPSGroupOther.DeviceInfoList.Add(LDeviceList[j].Item2.BSubDevice, LDeviceList[j].Item3);
+                                            LHWOPSGroup.DeviceInfoList.Add(LDeviceList[j].Item2.BSubDevice, LDeviceList[j].Item3);
                                             // Устанавливаем атрибут IsDowning = true для групп, если были установлены устройства в оперативные группы, 
                                             // т.к. этот атрибут не передается в класс "BDeviceInfo" из xml файла конфигурации
                                             LIsChanged = true;
@@ -491,23 +490,23 @@ namespace DriverConfig
 
                             // Groups not listed in the import are removed only when this import
                             // created a group or assigned a device.
-                            if (IsDowning == true)
+                            if (IsDowning)
                             {
                                 // Walks backwards so each deletion does not shift the indexes
                                 // still to be visited. The loop stops before index 0, so the group
                                 // at index 0 is not visited.
                                 for (int k = ADevice.Driver.OPSGroupInfo.HWOPSGroupList.Count - 1; k > 0; k--)
                                 {
-                                    bool ADPresent = true;
+                                    bool LIsUnlisted = true;
                                     for (int j = 0; j < LHWOPSGroupListBefore.Count; j++)
                                     {
                                         if (LHWOPSGroupListBefore[j].Address == ADevice.Driver.OPSGroupInfo.HWOPSGroupList[k].Address)
                                         {
-                                            ADPresent = false;
+                                            LIsUnlisted = false;
                                             break;
                                         }
                                     }
-                                    if (ADPresent)
+                                    if (LIsUnlisted)
                                     {
                                         ADevice.Driver.OPSGroupInfo.HWOPSGroupList.DeleteGroup(ADevice.Driver.OPSGroupInfo.HWOPSGroupList[k]);
                                         LIsChanged = true;
@@ -517,7 +516,7 @@ namespace DriverConfig
                             }
                         }
 
-                        if (IsDowning == true)
+                        if (IsDowning)
                         {
                             // The driver is flagged so that the changed group set gets saved.
                             ADevice.Driver.IsChanged = true;
@@ -620,12 +619,12 @@ namespace DriverConfig
                     int MaxCount = RecurseGetCountOfNodes(ADevice) + 20;
                     XElement LExportNode = new XElement("Config");
                     var LGroupList = new List<Tuple<int, TDeviceNodeData>>();
-                    var LCorelesXMLandDeviceList = new List<Tuple<XElement, TDeviceNodeData>>();
+                    var LDevicesXMLNodeList = new List<Tuple<XElement, TDeviceNodeData>>();
 
                     // The root itself gets no Node element. Its Params and Groups go straight
                     // under Config.
                     int LGroupID = 0;
-                    RecurseSaveTreeToFile(ADevice, 0, MaxCount, LExportNode, ref LGroupID, ref LGroupList, ref LCorelesXMLandDeviceList);
+                    RecurseSaveTreeToFile(ADevice, 0, MaxCount, LExportNode, ref LGroupID, ref LGroupList, ref LDevicesXMLNodeList);
 
 
 
@@ -662,7 +661,7 @@ namespace DriverConfig
                     }
 
                     ACallback.SetProgress(MaxCount, MaxCount); // готово
-                    return new TExportHelper(LExportNode, LGroupList, LCorelesXMLandDeviceList, LDeviceList);
+                    return new TExportHelper(LExportNode, LGroupList, LDevicesXMLNodeList, LDeviceList);
                 }
                 catch(Exception E)
                 {

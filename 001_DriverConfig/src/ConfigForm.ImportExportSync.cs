@@ -22,13 +22,13 @@ public sealed partial class ConfigForm : Form, IExtConfigAsyncCallback
         private class TDialogThread {
             private readonly bool FIsImport;
 
-            public TDialogThread(Action<string> setValueFunc,  bool AIsImport ) {
+            public TDialogThread(Action<string> ASetValueFunc,  bool AIsImport ) {
                 FIsImport = AIsImport;
                 Thread LDialogThread = new Thread(ShowDialogFunc);
                 LDialogThread.SetApartmentState(ApartmentState.STA);
                 // The callback is wrapped in an array because a parameterized thread start takes a
                 // single object.
-                LDialogThread.Start(new object[] { setValueFunc });
+                LDialogThread.Start(new object[] { ASetValueFunc });
                 LDialogThread.Join();
             }
 
@@ -262,19 +262,19 @@ public sealed partial class ConfigForm : Form, IExtConfigAsyncCallback
                                             // A non-integer Address value is ignored, not treated
                                             // as an error.
                                             if(LParam.Attributes["ID"].Value == "Address" && LParam.InnerText != AChangingList[i].DeviceNodeData.Addr.ToString()) {
-                                                int LIDParam = 0;
-                                                if(int.TryParse(LParam.InnerText, out LIDParam)) {
-                                                    AChangingList[i].DeviceNodeData.Addr = LIDParam;
-                                                    AChangingList[i].DeviceNodeData.BSubDevice.Address = LIDParam;
+                                                int LAddr = 0;
+                                                if(int.TryParse(LParam.InnerText, out LAddr)) {
+                                                    AChangingList[i].DeviceNodeData.Addr = LAddr;
+                                                    AChangingList[i].DeviceNodeData.BSubDevice.Address = LAddr;
                                                     AChangingList[i].DeviceNodeData.IsChanged = true;
                                                     LIsChangedParams = true;
                                                 }
                                             }
-                                            TParam LParamID = AChangingList[i].DeviceNodeData.GetParamByID(LParam.Attributes["ID"].Value);
+                                            TParam LDevParam = AChangingList[i].DeviceNodeData.GetParamByID(LParam.Attributes["ID"].Value);
                                             // The generic copy skips the ID param, which is
                                             // handled by the dedicated branch below.
-                                            if( LParamID != null && (LParamID.ID != "ID") && (LParamID.Value != LParam.InnerText)) {
-                                                LParamID.Value = LParam.InnerText;
+                                            if( LDevParam != null && (LDevParam.ID != "ID") && (LDevParam.Value != LParam.InnerText)) {
+                                                LDevParam.Value = LParam.InnerText;
                                                 AChangingList[i].DeviceNodeData.IsChanged = true;
                                                 LIsChangedParams = true;
                                             }
@@ -295,16 +295,16 @@ public sealed partial class ConfigForm : Form, IExtConfigAsyncCallback
                                                     AChangingList[i].DeviceNodeData.Parent.Remove(AChangingList[i].DeviceNodeData);
                                                     AChangingList[i].ParentDeviceNodeForIDs.Add(AChangingList[i].DeviceNodeData);
                                                 }
-                                                int LDevType = -1;
-                                                if(Int32.TryParse(AChangingList[i].GetAddr(), out LDevType) && LDevType != -1 && LDevType != AChangingList[i].DeviceNodeData.Addr) {
-                                                    AChangingList[i].DeviceNodeData.Addr = LDevType;
-                                                    AChangingList[i].DeviceNodeData.BSubDevice.Address = LDevType;
+                                                int LParsedValue = -1;
+                                                if(Int32.TryParse(AChangingList[i].GetAddr(), out LParsedValue) && LParsedValue != -1 && LParsedValue != AChangingList[i].DeviceNodeData.Addr) {
+                                                    AChangingList[i].DeviceNodeData.Addr = LParsedValue;
+                                                    AChangingList[i].DeviceNodeData.BSubDevice.Address = LParsedValue;
                                                 }
-                                                LDevType = -1;
-                                                if(Int32.TryParse(AChangingList[i].GetDevType(), out LDevType) && LDevType != -1 && LDevType != AChangingList[i].DeviceNodeData.DevType) {
-                                                    AChangingList[i].DeviceNodeData.DevType = LDevType;
-                                                    AChangingList[i].DeviceNodeData.BSubDevice.DevType = LDevType;
-                                                    AChangingList[i].DeviceNodeData.ParsedElement.IconIndex = LDevType;
+                                                LParsedValue = -1;
+                                                if(Int32.TryParse(AChangingList[i].GetDevType(), out LParsedValue) && LParsedValue != -1 && LParsedValue != AChangingList[i].DeviceNodeData.DevType) {
+                                                    AChangingList[i].DeviceNodeData.DevType = LParsedValue;
+                                                    AChangingList[i].DeviceNodeData.BSubDevice.DevType = LParsedValue;
+                                                    AChangingList[i].DeviceNodeData.ParsedElement.IconIndex = LParsedValue;
                                                 }
                                                 string LStrID = AChangingList[i].GetID();
                                                 // The ID is replaced only when it is non-empty and
@@ -368,14 +368,14 @@ public sealed partial class ConfigForm : Form, IExtConfigAsyncCallback
                     // example "Аппаратная группа 3". Its members are then replaced by every device
                     // whose GUOAddr equals that address.
                     bool LIsChanged = false;
-                    List<TelnoLio.Bastion.IKDv2.OPSGroup.Config.IBHWOPSGroup> LExistHardGroups = new List<TelnoLio.Bastion.IKDv2.OPSGroup.Config.IBHWOPSGroup>();
+                    List<IBHWOPSGroup> LExistHardGroups = new List<IBHWOPSGroup>();
                     IBHWOPSGroupInfo LDevHardGroups = ADevice.Driver.OPSGroupInfo;
                     if (LDevHardGroups != null)
                     {
 
                         for (int i = 0; i < AGUOList.Count; i++)
                         {
-                            TelnoLio.Bastion.IKDv2.OPSGroup.Config.IBHWOPSGroup LHardGroup = null;
+                            IBHWOPSGroup LHardGroup = null;
                             for (int j = 0; j < LDevHardGroups.HWOPSGroupList.Count; j++)
                             {
                                 if (LDevHardGroups.HWOPSGroupList[j].Address == AGUOList[i].Item1)
