@@ -137,35 +137,35 @@ namespace DriverConfig
 		public string GetDefaultName(string AName = "", bool AIsLoadConfigOnStart = false)
 		{
 			string Result;
-			string Name = ParsedElement.Name;
+			string TemplateName = ParsedElement.Name;
 			if(AName != "")
 			{
-				Name = AName;
+				TemplateName = AName;
 			}
-			if(Name != "")
+			if(TemplateName != "")
 			{
-				Result = Name;
+				Result = TemplateName;
 				if(!AIsLoadConfigOnStart)
 				{
-					string tmp = Name;
-					int indexof = -1;
-					while(Result.IndexOf("%", indexof + 1, StringComparison.Ordinal) >= 0)
+					string Replaced = TemplateName;
+					int PercentPos = -1;
+					while(Result.IndexOf("%", PercentPos + 1, StringComparison.Ordinal) >= 0)
 					{
-						indexof = Result.IndexOf("%", indexof + 1, StringComparison.Ordinal);
+						PercentPos = Result.IndexOf("%", PercentPos + 1, StringComparison.Ordinal);
 						int IndexOfSpace;
-						if(indexof + 1 > Result.Length)
+						if(PercentPos + 1 > Result.Length)
 						{
 							IndexOfSpace = Result.Length;
 						}
 						else
 						{
-							IndexOfSpace = Result.IndexOf(" ", indexof + 1, StringComparison.Ordinal);
+							IndexOfSpace = Result.IndexOf(" ", PercentPos + 1, StringComparison.Ordinal);
 						}
 						if(IndexOfSpace == -1)
 						{
 							IndexOfSpace = Result.Length;
 						}
-						string ParamId = Result.Substring(indexof, IndexOfSpace - indexof).ToUpper();
+						string ParamId = Result.Substring(PercentPos, IndexOfSpace - PercentPos).ToUpper();
 						// Lookup uses the upper-cased letter after %; the token is replaced as
 						// written in the name.
 						int AddrInt = TConst.GetSomeParentAddr("ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(ParamId[1].ToString(), StringComparison.Ordinal), this);
@@ -175,11 +175,10 @@ namespace DriverConfig
 							CntSymb++;
 						}
 						ParamId = ParamId.Substring(0, CntSymb + 1);
-						string Formatter = "0";
-						string AddrString = AddrInt.ToString().PadLeft(CntSymb, Formatter.ToCharArray()[0]);
-						tmp = tmp.Replace(Result.Substring(indexof, ParamId.Length), AddrString);
+						string AddrString = AddrInt.ToString().PadLeft(CntSymb, '0');
+						Replaced = Replaced.Replace(Result.Substring(PercentPos, ParamId.Length), AddrString);
 					}
-					Result = tmp;
+					Result = Replaced;
 				}
 			}
 			else
@@ -260,10 +259,10 @@ namespace DriverConfig
 					for(int i = 0; i < childsList.Count; i++)
 					{
 						IBSubDevice Child = (childsList[i]) as IBSubDevice;
-						XmlNode chxmlnode = GetTemplateFromDBNode(Child, AXMLNode);
-						if(chxmlnode != null)
+						XmlNode ChildXMLNode = GetTemplateFromDBNode(Child, AXMLNode);
+						if(ChildXMLNode != null)
 						{
-							TDeviceNodeData ddn = new TDeviceNodeData(FMainForm, this, Child, chxmlnode, ACancel);
+							new TDeviceNodeData(FMainForm, this, Child, ChildXMLNode, ACancel);
 						}
 						else
 						{
@@ -343,7 +342,7 @@ namespace DriverConfig
 									break;
 								}
 							}
-							if((Value != "") && (((ABSubDevice.SpecificParams as dynamic) as IBSpecificParams).ReadStr(AttrName, "") == Value))
+							if((Value != "") && ((ABSubDevice.SpecificParams as IBSpecificParams).ReadStr(AttrName, "") == Value))
 							{
 								return xmlNode;
 							}
@@ -394,12 +393,12 @@ namespace DriverConfig
 				else
 				if(xmlNode.Name == "Node")
 				{
-					bool Flag = true;
+					bool IsAddDel = true;
 					if((xmlNode.Attributes != null) && (xmlNode.Attributes["IsAddDel"] != null))
 					{
-						Flag = Boolean.Parse(xmlNode.Attributes["IsAddDel"].Value);
+						IsAddDel = Boolean.Parse(xmlNode.Attributes["IsAddDel"].Value);
 					}
-					if(Flag)
+					if(IsAddDel)
 					{
 						AddingList.Add(new TParsedElement(xmlNode));
 					}
@@ -408,13 +407,13 @@ namespace DriverConfig
 		}
 
 		/// <summary>
-		/// isExist is true when no child with this DevType (and Address, if the template gives one)
+		/// IsMissing is true when no child with this DevType (and Address, if the template gives one)
 		/// exists yet, or, without Address, no more than ACopiesBefore such children; only then is a
 		/// default child created and marked changed.
 		/// </summary>
 		private void AddDefaultNodeIfNotExists(XmlNode AXMLNode, int ACopiesBefore = 0)
 		{
-			bool isExist = true;
+			bool IsMissing = true;
 			int LFound = 0;
 			if(AXMLNode.Attributes["DevType"] != null)
 			{
@@ -427,23 +426,22 @@ namespace DriverConfig
 						{
 							if(Int32.Parse(AXMLNode.Attributes["Address"].Value) == this[i].Addr)
 							{
-								isExist = false;
+								IsMissing = false;
 								break;
 							}
 						}
 						else
 						if(++LFound > ACopiesBefore)
 						{
-							isExist = false;
+							IsMissing = false;
 							break;
 						}
 					}
 				}
 			}
-			if(isExist)
+			if(IsMissing)
 			{
-				CancellationTokenSource ds = new CancellationTokenSource();
-				TDeviceNodeData ddn = new TDeviceNodeData(FMainForm, this, null, AXMLNode, ds.Token, true);
+				new TDeviceNodeData(FMainForm, this, null, AXMLNode, new CancellationTokenSource().Token, true);
 			}
 		}
 
@@ -452,20 +450,20 @@ namespace DriverConfig
 		/// </summary>
 		private List<Tuple<string, string>> GetParamsFromTemplate(XmlNode AXMLNode)
 		{
-			List<Tuple<string, string>> List = new List<Tuple<string, string>>();
+			List<Tuple<string, string>> Result = new List<Tuple<string, string>>();
 			foreach(XmlNode childNode in AXMLNode.ChildNodes)
 			{
 				if(childNode.Name == "Param")
 				{
-					List.Add(new Tuple<string, string>(childNode.Attributes["ID"]?.Value, childNode.Attributes["Name"]?.Value));
+					Result.Add(new Tuple<string, string>(childNode.Attributes["ID"]?.Value, childNode.Attributes["Name"]?.Value));
 				}
 				else
 				if(childNode.Name == "ParamGroup")
 				{
-					List.AddRange(GetParamsFromTemplate(childNode));
+					Result.AddRange(GetParamsFromTemplate(childNode));
 				}
 			}
-			return List;
+			return Result;
 		}
 
 		// Загружаем XML параметры
@@ -482,36 +480,36 @@ namespace DriverConfig
 				{
 					if(xmlNode.Name == "Params")
 					{
-						List<Tuple<string, string>> Params = GetParamsFromTemplate(xmlNode);
-						((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).BeginUpdate();
+						List<Tuple<string, string>> TemplateParams = GetParamsFromTemplate(xmlNode);
+						(BSubDevice.SpecificParams as IBSpecificParams).BeginUpdate();
 						try
 						{
-							for(int i = 0; i < Params.Count; i++)
+							for(int i = 0; i < TemplateParams.Count; i++)
 							{
-								string Param = Params[i].Item1;
+								string ParamID = TemplateParams[i].Item1;
 								// Only params with a non-empty stored value are kept; an empty
 								// string counts as absent.
-								string TempValue = (BSubDevice.SpecificParams as dynamic).ReadStr(Param, "");
+								string TempValue = (BSubDevice.SpecificParams as dynamic).ReadStr(ParamID, "");
 								if(TempValue != "")
 								{
-									this.Params.Add(new TParam(Params[i].Item1, TempValue, Params[i].Item2));
-									if(Params[i].Item1 == "Name")
+									this.Params.Add(new TParam(TemplateParams[i].Item1, TempValue, TemplateParams[i].Item2));
+									if(TemplateParams[i].Item1 == "Name")
 									{
 										IsExistName = true;
 									}
-									if(Params[i].Item1 == "DevType")
+									if(TemplateParams[i].Item1 == "DevType")
 									{
 										IsExistDevType = true;
 									}
-									if(Params[i].Item1 == "Address")
+									if(TemplateParams[i].Item1 == "Address")
 									{
 										IsExistAddress = true;
 									}
-									if(Params[i].Item1 == "IndexInGroup")
+									if(TemplateParams[i].Item1 == "IndexInGroup")
 									{
 										IsExistIndexInGroup = true;
 									}
-									if(Params[i].Item1 == "ID")
+									if(TemplateParams[i].Item1 == "ID")
 									{
 										IsExistID = true;
 									}
@@ -520,7 +518,7 @@ namespace DriverConfig
 						}
 						finally
 						{
-							((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).EndUpdate();
+							(BSubDevice.SpecificParams as IBSpecificParams).EndUpdate();
 						}
 					}
 				}
@@ -528,7 +526,7 @@ namespace DriverConfig
 				// does not list them.
 				if(!IsExistName)
 				{
-					string TempValue = ((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).ReadStr("Name", "");
+					string TempValue = (BSubDevice.SpecificParams as IBSpecificParams).ReadStr("Name", "");
 					if(TempValue != "")
 					{
 						Params.Add(new TParam("Name", TempValue, "Название"));
@@ -536,7 +534,7 @@ namespace DriverConfig
 				}
 				if(!IsExistDevType)
 				{
-					string TempValue = ((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).ReadStr("DevType", "");
+					string TempValue = (BSubDevice.SpecificParams as IBSpecificParams).ReadStr("DevType", "");
 					if(TempValue != "")
 					{
 						Params.Add(new TParam("DevType", TempValue, "Тип устройства"));
@@ -544,7 +542,7 @@ namespace DriverConfig
 				}
 				if(!IsExistAddress)
 				{
-					string TempValue = ((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).ReadStr("Address", "");
+					string TempValue = (BSubDevice.SpecificParams as IBSpecificParams).ReadStr("Address", "");
 					if(TempValue != "")
 					{
 						Params.Add(new TParam("Address", TempValue, "Адрес"));
@@ -552,7 +550,7 @@ namespace DriverConfig
 				}
 				if(!IsExistIndexInGroup)
 				{
-					string TempValue = ((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).ReadStr("IndexInGroup", "");
+					string TempValue = (BSubDevice.SpecificParams as IBSpecificParams).ReadStr("IndexInGroup", "");
 					if(TempValue != "")
 					{
 						Params.Add(new TParam("IndexInGroup", TempValue, "IndexInGroup"));
@@ -560,7 +558,7 @@ namespace DriverConfig
 				}
 				if(!IsExistID)
 				{
-					string TempValue = ((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).ReadStr("ID", "");
+					string TempValue = (BSubDevice.SpecificParams as IBSpecificParams).ReadStr("ID", "");
 					if(TempValue != "")
 					{
 						Params.Add(new TParam("ID", TempValue, "Уникальный идентификатор"));
@@ -573,7 +571,7 @@ namespace DriverConfig
 		{
 			if(BSubDevice != null)
 			{
-				((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).BeginUpdate();
+				(BSubDevice.SpecificParams as IBSpecificParams).BeginUpdate();
 				try
 				{
 					for(int i = 0; i < Params.Count; i++)
@@ -581,13 +579,13 @@ namespace DriverConfig
 						// Params with an empty ID are never written.
 						if(Params[i].ID != "")
 						{
-							((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).WriteStr(Params[i].ID, Params[i].Value);
+							(BSubDevice.SpecificParams as IBSpecificParams).WriteStr(Params[i].ID, Params[i].Value);
 						}
 					}
 				}
 				finally
 				{
-					((BSubDevice.SpecificParams as dynamic) as IBSpecificParams).EndUpdate();
+					(BSubDevice.SpecificParams as IBSpecificParams).EndUpdate();
 				}
 			}
 		}
@@ -601,15 +599,15 @@ namespace DriverConfig
 				// The root is searched for each group child; a child not found, or whose parent
 				// does not allow this group, is removed from the group and its driver marked for
 				// re-saving.
-				IBUnknownList HWIgmChilds = ((BSubDevice.GetGroupChilds(ParsedElement.SubDevGroupID)) as dynamic) as IBUnknownList;
-                for (int i = 0; i < HWIgmChilds.Count; i++)
+				IBUnknownList GroupChilds = BSubDevice.GetGroupChilds(ParsedElement.SubDevGroupID) as IBUnknownList;
+                for (int i = 0; i < GroupChilds.Count; i++)
 				{
 					TDeviceNodeData Root = this;
 					while(Root.Parent != null)
 					{
 						Root = Root.Parent;
 					}
-					TDeviceNodeData Node = RecurseFindDeviceFromBSubDevice(Root, (IBSubDevice)HWIgmChilds[i]);
+					TDeviceNodeData Node = RecurseFindDeviceFromBSubDevice(Root, (IBSubDevice)GroupChilds[i]);
 					if((Node != null) && (Node.Parent.ParsedElement.ListOfGroups.Contains(ParsedElement.GroupID)))
 					{
 						if(ParsedElement.GroupIsShowSort)
@@ -625,7 +623,7 @@ namespace DriverConfig
 					}
 					else
 					{
-						(BSubDevice as dynamic).RemoveGroupChild(ParsedElement.SubDevGroupID, (IBSubDevice)HWIgmChilds[i]);
+						BSubDevice.RemoveGroupChild(ParsedElement.SubDevGroupID, (IBSubDevice)GroupChilds[i]);
 						FMainForm.AddToListIsNeedReSaveForChangedTemplate((Node ?? this).Driver);
 					}
 				}
@@ -633,8 +631,7 @@ namespace DriverConfig
 				// without one keep -1 and sort first.
 				if(IsGroupSort)
 				{
-					TInGroupSorter tinGroupSorter = new TInGroupSorter();
-					GroupedList.Sort(tinGroupSorter);
+					GroupedList.Sort(new TInGroupSorter());
 				}
 			}
 		}
@@ -647,10 +644,10 @@ namespace DriverConfig
 		{
 			if(ParsedElement.GroupID >= 0)
 			{
-				IBUnknownList HWIgmChilds = ((BSubDevice.GetGroupChilds(ParsedElement.SubDevGroupID)) as dynamic) as IBUnknownList;
-                for (int i = 0; i < HWIgmChilds.Count; i++)
+				IBUnknownList GroupChilds = BSubDevice.GetGroupChilds(ParsedElement.SubDevGroupID) as IBUnknownList;
+                for (int i = 0; i < GroupChilds.Count; i++)
 				{
-					(BSubDevice as dynamic).RemoveGroupChild(ParsedElement.SubDevGroupID, (IBSubDevice)HWIgmChilds[i]);
+					BSubDevice.RemoveGroupChild(ParsedElement.SubDevGroupID, (IBSubDevice)GroupChilds[i]);
 				}
 				for(int i = 0; i < GroupedList.Count; i++)
 				{
