@@ -78,7 +78,7 @@ namespace DriverConfig
         /// </summary>
         private async void TImportWaitForm_Shown(object sender, EventArgs e)
         {
-            var result_ = false;
+            var result = false;
 
             // The current stage is shown in bold with Images[1]. Finished stages go back to
             // regular with Images[0].
@@ -113,13 +113,13 @@ namespace DriverConfig
                         // Takes the first type in the library that implements IExtConfig. If some
                         // type in the library cannot be loaded, GetTypes throws, and the catch
                         // below reports it.
-                        var t = Assembly.LoadFrom(FDllPath).GetTypes().FirstOrDefault(type => type.GetInterfaces().Contains(typeof(IExtConfig)));
-                        if (t == null)
+                        var extConfigType = Assembly.LoadFrom(FDllPath).GetTypes().FirstOrDefault(type => type.GetInterfaces().Contains(typeof(IExtConfig)));
+                        if (extConfigType == null)
                         {
                             throw new Exception("Ошибка загрузки DLL: не получен тип");
                         }
 
-                        var extConfigImpl = (IExtConfig)Activator.CreateInstance(t);
+                        var extConfigImpl = (IExtConfig)Activator.CreateInstance(extConfigType);
                         if (extConfigImpl == null)
                         {
                             throw new Exception("Ошибка загрузки DLL: не создан инстанс");
@@ -131,7 +131,7 @@ namespace DriverConfig
                             throw new Exception("ConfigImport во внешней DLL вернул null");
                         }
 
-                        // If cancellation was requested, result_ stays false and the import ends
+                        // If cancellation was requested, result stays false and the import ends
                         // with no message.
                         if (!FCancelTokenSource.IsCancellationRequested)
                         {
@@ -139,7 +139,7 @@ namespace DriverConfig
                             // the error message on failure.
                             if (importString.Item1)
                             {
-                                result_ = true;
+                                result = true;
                                 parsedTree = importString.Item2;
                             }
                             else
@@ -156,21 +156,21 @@ namespace DriverConfig
                 else
                 {
                     parsedTree = FData;
-                    result_ = true;
+                    result = true;
                 }
 
                 var addingList = new List<TAddOrChangeItem>(); // Список добавляемых
                 var changingList = new List<TAddOrChangeItem>(); // Список изменяемых
                 var deletingList = new List<TDeviceNodeData>(); // Список удаляемых
                 var guoList = new List<Tuple<int, bool>>(); // Список GUO (List<<Номер, Изменение>) 
-                var iDs = new Dictionary<string, TDeviceNodeData>(); // Словарь замен назначений
+                var ids = new Dictionary<string, TDeviceNodeData>(); // Словарь замен назначений
                 var renameSameValues = false; // Заменять одинаковые по уникальным свойствам значения                
 
                 //ЗАГРУЗКА В TReeView ИЗМЕНЕНИЙ                
-                if (result_)
+                if (result)
                 {
                     // Reset so that only a Yes in the changes dialog lets the load stage run.
-                    result_ = false;
+                    result = false;
 
                     //Меняем этапы
                     try
@@ -219,11 +219,11 @@ namespace DriverConfig
                             CollectDeletes(xmlDoc.DocumentElement.ChildNodes, parentNodeData, ref deletingList);
                         ProgressBar.Value = 50;
                         // Замена имен и назначений устройств при условии совпадения уникальной комбинации параметров
-                        CollectIDs(parentNodeData, ref iDs);
+                        CollectIDs(parentNodeData, ref ids);
                         // Must run after both CollectChanges and CollectDeletes. It moves items
                         // out of the adding and deleting lists into the changing list, so both
                         // lists have to be complete first.
-                        RebuildListsWithIDs(parentNodeData, ref addingList, ref changingList, ref deletingList, iDs);
+                        RebuildListsWithIDs(parentNodeData, ref addingList, ref changingList, ref deletingList, ids);
                         ProgressBar.Value = 60;
                         //Cписок GUO
                         CollectGUOGroups(xmlDoc.DocumentElement.ChildNodes, ref guoList);
@@ -275,7 +275,7 @@ namespace DriverConfig
 
                         // Only Yes continues. Any other way of closing the dialog counts as a
                         // cancellation.
-                        result_ = form.ShowDialog() == DialogResult.Yes;
+                        result = form.ShowDialog() == DialogResult.Yes;
 
                         // Read after the dialog has closed, so it reflects the user's final
                         // choice.
@@ -284,7 +284,7 @@ namespace DriverConfig
 
                         ProgressBar.Value = 100;
 
-                        if (!result_)
+                        if (!result)
                             MessageBox.Show(@"Импорт конфигурации отменён", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     catch (Exception ex)
@@ -298,9 +298,9 @@ namespace DriverConfig
                 }
 
                 ///////////////////////////////ЗАГРУЗКА ДАННЫХ В КОНФИГУРАТОР                
-                if (result_)
+                if (result)
                 {
-                    result_ = false;
+                    result = false;
 
                     Label1.Font = new System.Drawing.Font(Label1.Font, System.Drawing.FontStyle.Regular);
                     Image1.Image = FMainForm.WaitImageList.Images[0];
@@ -327,8 +327,8 @@ namespace DriverConfig
                     try
                     {
                         var loadResult = await FMainForm.LoadTreeFromFile((TDeviceNodeData)FMainForm.TreeView.SelectedNode.Tag, FCallbackObject, FCancelTokenSource.Token,
-                            changingList, addingList, deletingList, guoList, iDs, renameSameValues, FIsLoadConfigOnStart);
-                        result_ = loadResult.Item1;
+                            changingList, addingList, deletingList, guoList, ids, renameSameValues, FIsLoadConfigOnStart);
+                        result = loadResult.Item1;
                         // Item1 is overall success. Item2 says whether anything was changed, which
                         // can be true even after a failure.
                         FIsAnyChanged = loadResult.Item2;
@@ -339,7 +339,7 @@ namespace DriverConfig
                     }
 
                     //Если ошибка при импорте - откат
-                    if (!result_ && MessageBox.Show(@"Ошибка обработки файла конфигурации." + Environment.NewLine + @"Возможны некорректное обновление данных и нестабильная работа." + Environment.NewLine + @"Отменить частично проведённые изменения?",
+                    if (!result && MessageBox.Show(@"Ошибка обработки файла конфигурации." + Environment.NewLine + @"Возможны некорректное обновление данных и нестабильная работа." + Environment.NewLine + @"Отменить частично проведённые изменения?",
                             FMainForm.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
                     {
                         FMainForm.RollbackAll();
@@ -379,9 +379,9 @@ namespace DriverConfig
                 try
                 {
                     export = await FMainForm.SaveTreeToFile((TDeviceNodeData)FMainForm.TreeView.SelectedNode.Tag, FCallbackObject, FCancelTokenSource.Token);
-                    // SaveTreeToFile returning null or throwing leaves result_ false, so the
+                    // SaveTreeToFile returning null or throwing leaves result false, so the
                     // remaining stages are skipped and no success message is shown.
-                    result_ = export != null;
+                    result = export != null;
                 }
                 catch (Exception ex)
                 {
@@ -389,7 +389,7 @@ namespace DriverConfig
                 }
 
                 ////Меняем этапы
-                if (result_)
+                if (result)
                 {
                     Label1.Font = new System.Drawing.Font(Label1.Font, System.Drawing.FontStyle.Regular);
                     Image1.Image = FMainForm.WaitImageList.Images[0];
@@ -402,19 +402,19 @@ namespace DriverConfig
                     //Переходим к обработке выгрузки групп
                     try
                     {
-                        result_ = await FMainForm.GetGroupsForSaveToFile(export, FCallbackObject, FCancelTokenSource.Token);
+                        result = await FMainForm.GetGroupsForSaveToFile(export, FCallbackObject, FCancelTokenSource.Token);
                     }
                     catch (Exception ex)
                     {
-                        result_ = false;
+                        result = false;
                         BastionCommonConst.TLogCommonFunc.ErrorMes("Ошибка выгрузки групп в файл: " + ex.Message);
                     }
                 }
 
                 ////Сохранение в xml
-                if (result_)
+                if (result)
                 {
-                    result_ = false;
+                    result = false;
 
                     Label1.Font = new System.Drawing.Font(Label1.Font, System.Drawing.FontStyle.Regular);
                     Image1.Image = FMainForm.WaitImageList.Images[0];
@@ -433,13 +433,13 @@ namespace DriverConfig
                     {
                         try
                         {
-                            var t = Assembly.LoadFrom(FDllPath).GetTypes().FirstOrDefault(type => type.GetInterfaces().Contains(typeof(IExtConfig)));
-                            if (t == null)
+                            var extConfigType = Assembly.LoadFrom(FDllPath).GetTypes().FirstOrDefault(type => type.GetInterfaces().Contains(typeof(IExtConfig)));
+                            if (extConfigType == null)
                             {
                                 throw new Exception("Ошибка загрузки DLL: не получен тип");
                             }
 
-                            var extConfigImpl = (IExtConfig)Activator.CreateInstance(t);
+                            var extConfigImpl = (IExtConfig)Activator.CreateInstance(extConfigType);
                             if (extConfigImpl == null)
                             {
                                 throw new Exception("Ошибка загрузки DLL: не создан инстанс");
@@ -453,7 +453,7 @@ namespace DriverConfig
                                 throw new Exception("ConfigExport во внешней DLL вернул null");
                             }
 
-                            result_ = true;
+                            result = true;
                             // The error is shown only when the run was not cancelled and the
                             // extension reported failure. An empty message from the extension
                             // keeps the default hint.
@@ -463,7 +463,7 @@ namespace DriverConfig
                                 if (exportString.Item2 != "") additionalInfo = exportString.Item2;
 
                                 MessageBox.Show(@"Ошибка обработки файла конфигурации." + Environment.NewLine + additionalInfo, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                result_ = false;
+                                result = false;
                                 FCanClose = true;
                                 Close();
                                 return;
@@ -482,12 +482,12 @@ namespace DriverConfig
                     else
                     {
                         parsedTree = export.XMLTree.ToString();
-                        result_ = true;
+                        result = true;
                     }
 
-                    if (result_)
+                    if (result)
                     {
-                        result_ = false;
+                        result = false;
 
                         try
                         {
@@ -495,11 +495,11 @@ namespace DriverConfig
                             // replaces any existing file there.
                             var doc = System.Xml.Linq.XElement.Parse(parsedTree);
                             doc.Save(FData);
-                            result_ = true;
+                            result = true;
                         }
                         catch (Exception ex)
                         {
-                            // A save failure is only logged. With result_ false, no success
+                            // A save failure is only logged. With result false, no success
                             // message appears.
                             BastionCommonConst.TLogCommonFunc.ErrorMes("Ошибка при сохранении в файл: " + ex.Message);
                         }
@@ -511,8 +511,8 @@ namespace DriverConfig
                 ProgressBar.Value = ProgressBar.Maximum;
 
                 ///////////////////////////////УСПЕШНОЕ ЗАВЕРШЕНИЕ
-                FIsAnyChanged = result_;
-                if (result_)
+                FIsAnyChanged = result;
+                if (result)
                     MessageBox.Show(@"Выгрузка данных в файл успешна", FMainForm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 
             }
@@ -559,15 +559,15 @@ namespace DriverConfig
                             if (FIsDeleteMissed)
                                 CollectDeletes(xmlDoc.DocumentElement.ChildNodes, parentNodeData, ref deletingList);
                             // Замена имен и назначений устройств при условии совпадения уникальной комбинации параметров
-                            var iDs = new Dictionary<string, TDeviceNodeData>(); // Словарь замен назначений
-                            CollectIDs(parentNodeData, ref iDs);
-                            RebuildListsWithIDs(parentNodeData, ref addingList, ref changingList, ref deletingList, iDs);
+                            var ids = new Dictionary<string, TDeviceNodeData>(); // Словарь замен назначений
+                            CollectIDs(parentNodeData, ref ids);
+                            RebuildListsWithIDs(parentNodeData, ref addingList, ref changingList, ref deletingList, ids);
                             //Cписок GUO
                             CollectGUOGroups(xmlDoc.DocumentElement.ChildNodes, ref guoList);
 
                             childLists.Add(new
                                 Tuple<TDeviceNodeData, List<TAddOrChangeItem>, List<TAddOrChangeItem>, List<TDeviceNodeData>, List<Tuple<int, bool>>, Dictionary<string, TDeviceNodeData>>(parentNodeData, changingList, addingList,
-                                deletingList, guoList, iDs));
+                                deletingList, guoList, ids));
 
                         }
                         catch (Exception)
@@ -848,16 +848,16 @@ namespace DriverConfig
                         if (AXmlNodeList[i].ChildNodes[j].Name.ToLower() == @"guogroup")
                             if (AXmlNodeList[i].ChildNodes[j].Attributes != null && AXmlNodeList[i].ChildNodes[j].Attributes[@"Addr"] != null)
                             {
-                                var changed = false;
+                                var canModify = false;
                                 // CanModify defaults to false when absent. bool.Parse accepts only
                                 // true or false in any letter case, so any other text throws, as
                                 // does a non-numeric Addr.
                                 if (AXmlNodeList[i].ChildNodes[j].Attributes[@"CanModify"] != null)
                                 {
-                                    changed = bool.Parse(AXmlNodeList[i].ChildNodes[j].Attributes[@"CanModify"].Value);
+                                    canModify = bool.Parse(AXmlNodeList[i].ChildNodes[j].Attributes[@"CanModify"].Value);
                                 }
 
-                                AGUOList.Add(new Tuple<int, bool>(int.Parse(AXmlNodeList[i].ChildNodes[j].Attributes[@"Addr"].Value), changed));
+                                AGUOList.Add(new Tuple<int, bool>(int.Parse(AXmlNodeList[i].ChildNodes[j].Attributes[@"Addr"].Value), canModify));
                             }
                     }
                 }
@@ -877,7 +877,7 @@ namespace DriverConfig
         {
             // With no IDs in the subtree nothing can be matched, so all three lists are left as
             // collected.
-            if (AIDs.Count() == 0)
+            if (AIDs.Count == 0)
                 return;
 
             //Если устройство добавляется, но по ID его не обновляем, а ищем всё равно среди удаляемых
@@ -885,18 +885,18 @@ namespace DriverConfig
             for (int i = AAddingList.Count - 1; i >= 0; i--)
             {
                 TAddOrChangeItem element = AAddingList[i];
-                var sID = element.GetID();
+                var id = element.GetID();
                 // Only an added item whose ID belongs to an existing device that is also on the
                 // delete list becomes a change. An ID matching a device that stays keeps the item
                 // in AAddingList.
-                if (sID != "" && AIDs.ContainsKey(sID))
+                if (id != "" && AIDs.ContainsKey(id))
                 {
-                    var needAdd = AIDs[sID];
+                    var existingDevice = AIDs[id];
                     //Если найдено удаляемое устройство по данному ID - перемещаем в группу изменений
-                    if (ADeletingList.Contains(needAdd))
+                    if (ADeletingList.Contains(existingDevice))
                     {
                         AAddingList.Remove(element);
-                        ADeletingList.Remove(needAdd);
+                        ADeletingList.Remove(existingDevice);
                         // For an item under an existing parent, that parent is handed to
                         // ChangeParent before DeviceNodeData is replaced, so the old parent is
                         // still known. For an item under a device added in the same import, only
@@ -904,11 +904,11 @@ namespace DriverConfig
                         if (element.DeviceNodeData != null)
                         {
                             element.ChangeParent(element.DeviceNodeData);
-                            element.DeviceNodeData = needAdd;
+                            element.DeviceNodeData = existingDevice;
                         }
                         else if (element.ParentJustNowAddedNode != null)
                         {
-                            element.DeviceNodeData = needAdd;
+                            element.DeviceNodeData = existingDevice;
                         }
                         AChangingList.Add(element);
                     }
@@ -921,15 +921,15 @@ namespace DriverConfig
         /// </summary>
         /// <param name="ADevice">Устройство, в котором обходим дерево</param>
         /// <param name="IDs">Список ID</param>
-        private void CollectIDs(TDeviceNodeData ADevice, ref Dictionary<string, TDeviceNodeData> IDs)
+        private void CollectIDs(TDeviceNodeData ADevice, ref Dictionary<string, TDeviceNodeData> AIDs)
         {
             var paramID = ADevice.GetParamByID("ID");
             if (paramID != null && paramID.Value != "")
-                IDs[paramID.Value] = ADevice;
+                AIDs[paramID.Value] = ADevice;
 
             foreach (TDeviceNodeData childDevice in ADevice)
             {
-                CollectIDs(childDevice, ref IDs);
+                CollectIDs(childDevice, ref AIDs);
             }
         }
 
@@ -942,7 +942,7 @@ namespace DriverConfig
         private bool IsDeletingDevice(TDeviceNodeData ADeviceNode, List<TDeviceNodeData> ADeletingList)
         {
             foreach (TDeviceNodeData deletingNode in ADeletingList)
-                if ((object)deletingNode == (object)ADeviceNode)
+                if (deletingNode == ADeviceNode)
                     return true;
             return false;
         }
@@ -956,12 +956,12 @@ namespace DriverConfig
         /// <param name="ATreeView">Дерево</param>
         private void FillTreeOfDeletingDevices(TreeNode ATreeNode, TDeviceNodeData ADeviceNode, List<TDeviceNodeData> ADeletingList, TreeView ATreeView)
         {
-            TreeNode first = null;
+            TreeNode firstDeleting = null;
 
             // Copies the whole subtree first and then prunes it. Pruning needs the marks that
             // FillFullTree puts on the ancestors of every deleted device.
-            FillFullTree(ATreeNode, ADeviceNode, ADeletingList, ref first);
-            ClearUndeletingDevices(ATreeNode, first, ATreeView);
+            FillFullTree(ATreeNode, ADeviceNode, ADeletingList, ref firstDeleting);
+            ClearUndeletingDevices(ATreeNode, firstDeleting, ATreeView);
         }
 
         /// <summary>
@@ -984,11 +984,11 @@ namespace DriverConfig
                     // each deleted device survives pruning.
                     treeNode.Tag = 1;
                     // Заполняем все родительские узлы для того, чтобы лиш не содержащиеся данные, потом можно было безопасно удалить
-                    var t = ATreeNode;
-                    while (t != null)
+                    var ancestor = ATreeNode;
+                    while (ancestor != null)
                     {
-                        t.Tag = 1;
-                        t = t.Parent;
+                        ancestor.Tag = 1;
+                        ancestor = ancestor.Parent;
                     }
                     // Keeps the first deleted device in pre-order, which is selected after
                     // pruning.
@@ -1045,7 +1045,7 @@ namespace DriverConfig
         /// <summary>
         /// Крестик в правом верхнем углу формы
         /// </summary>
-        private void TWaitForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void TImportWaitForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Reached both from the Cancel button and the window's close box. Confirming signals
             // the token and lets the close go ahead. Declining cancels the close.
@@ -1205,7 +1205,7 @@ namespace DriverConfig
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
             Text = @"Импорт данных из файла конфигурации";
-            FormClosing += new FormClosingEventHandler(TWaitForm_FormClosing);
+            FormClosing += new FormClosingEventHandler(TImportWaitForm_FormClosing);
             Shown += new EventHandler(TImportWaitForm_Shown);
             ((ISupportInitialize)Image2).EndInit();
             ((ISupportInitialize)Image1).EndInit();
