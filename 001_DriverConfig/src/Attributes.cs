@@ -132,13 +132,12 @@ namespace DriverConfig
 		{
     }
 
-    public System.Collections.Generic.ICollection<System.Drawing.Design.PropertyValueUIItem> ErrorImages
+    public ICollection<System.Drawing.Design.PropertyValueUIItem> ErrorImages
     {
       get { return FIconCollection; }
     }
 	}
 
-  [TValueList]
   public class TValueListAttribute : Attribute
   {
     public List<string> ValueList = new List<string>();
@@ -149,7 +148,6 @@ namespace DriverConfig
     }
   }
 
-  [TValueDevList]
   public class TValueDevListAttribute : Attribute
   {
     public List<TDeviceNodeData> ValueList = new List<TDeviceNodeData>();
@@ -160,10 +158,9 @@ namespace DriverConfig
     }
   }
 
-  [TEditorTypeAttribute]
   public class TEditorTypeAttribute : Attribute
   {
-    public TEditorType AEditorType;
+    public TEditorType EditorType;
 	  public string DefaultValue;
 
     public TEditorTypeAttribute()
@@ -171,7 +168,6 @@ namespace DriverConfig
     }
   }
 
-  [TIcons]
   //Обязательное свойство у которых не заполнен параметр или возможна другая ошибка
   public class TIconsAttribute : Attribute
   {
@@ -217,7 +213,7 @@ namespace DriverConfig
       // Dropdown entries are already strings and pass straight through.
       if (value is string)
       {
-        return ((string)value);
+        return value;
       }
       
       List<string> LList = ((List<string>)value);
@@ -226,12 +222,12 @@ namespace DriverConfig
       {
         if (context.PropertyDescriptor.Attributes[i].TypeId == typeof(TValueListAttribute))
         {
-          int LindexDef = (context.PropertyDescriptor.Attributes[i] as TValueListAttribute).DefaultIndex;
+          int LDefaultIndex = (context.PropertyDescriptor.Attributes[i] as TValueListAttribute).DefaultIndex;
           // An out-of-range DefaultIndex falls back to the first item; an empty list throws.
-          if (LList.Count > LindexDef && LindexDef >= 0)
+          if (LList.Count > LDefaultIndex && LDefaultIndex >= 0)
           {
-            this.SelectedValue = LList[LindexDef];
-            return LList[LindexDef];
+            this.SelectedValue = LList[LDefaultIndex];
+            return LList[LDefaultIndex];
           }
           else
           {
@@ -250,7 +246,7 @@ namespace DriverConfig
       if (value is string)
       {
         this.SelectedValue = (string)value;
-        return ((string)value);
+        return value;
       }
 
       return base.ConvertFrom(context, culture, value);

@@ -936,7 +936,7 @@ namespace DriverConfig
       {
         for (int i = 0; i < AGridItem.PropertyDescriptor.Attributes.Count; i++)
         {
-          if ((AGridItem.PropertyDescriptor.Attributes[i].TypeId == typeof(TEditorTypeAttribute)) && (((TEditorTypeAttribute)(AGridItem.PropertyDescriptor.Attributes[i])).AEditorType == TEditorType.Calc))
+          if ((AGridItem.PropertyDescriptor.Attributes[i].TypeId == typeof(TEditorTypeAttribute)) && (((TEditorTypeAttribute)(AGridItem.PropertyDescriptor.Attributes[i])).EditorType == TEditorType.Calc))
           {
             ((TEditorTypeAttribute)(AGridItem.PropertyDescriptor.Attributes[i])).DefaultValue = AAddr.ToString();
           }

@@ -49,9 +49,9 @@ namespace DriverConfig
       }
 
       //Артибуты для иконок
-      TIconsAttribute Attribute = new TIconsAttribute {IsRequired = AIsRequired};
+      TIconsAttribute LIconsAttribute = new TIconsAttribute {IsRequired = AIsRequired};
       // Each property needs its own instance because ShowErrorIcon flips IsError on this object.
-      LAttributes.Add(Attribute); 
+      LAttributes.Add(LIconsAttribute); 
 
       //Если нужно, что бы начальное значение в конфиге отображалось полужирным ShouldSerializeValue и DefaultValue обязательно
       LAttributes.Add(new DefaultValueAttribute(ADefaultValue));
@@ -67,28 +67,28 @@ namespace DriverConfig
     
         // ToList copies the values, so later changes to the caller's list do not change the
         // dropdown.
-        TValueListAttribute Attribute2 = new TValueListAttribute();
+        TValueListAttribute LValueListAttribute = new TValueListAttribute();
         if (AValue is IEnumerable<string>)
         {
-          Attribute2.ValueList = (AValue as IEnumerable<string>).ToList();
+          LValueListAttribute.ValueList = (AValue as IEnumerable<string>).ToList();
         }
-				Attribute2.DefaultIndex = ASelectedListIndex;
-        LAttributes.Add(Attribute2);
+				LValueListAttribute.DefaultIndex = ASelectedListIndex;
+        LAttributes.Add(LValueListAttribute);
       }
       else if (typeof(DataType) == typeof(List<TDeviceNodeData>))
       {
         LAttributes.Add(new TypeConverterAttribute(typeof(TDevListTypeConverter)));    
     
-        TValueDevListAttribute Attribute2 = new TValueDevListAttribute();
+        TValueDevListAttribute LValueDevListAttribute = new TValueDevListAttribute();
         if (AValue is IEnumerable<TDeviceNodeData>)
         {
-          Attribute2.ValueList = (AValue as IEnumerable<TDeviceNodeData>).ToList();
+          LValueDevListAttribute.ValueList = (AValue as IEnumerable<TDeviceNodeData>).ToList();
         }
-				Attribute2.DefaultIndex = ASelectedListIndex;
-        LAttributes.Add(Attribute2);
+				LValueDevListAttribute.DefaultIndex = ASelectedListIndex;
+        LAttributes.Add(LValueDevListAttribute);
 				// Requires at least one device; an empty or null list makes ValueList[0] throw.
 				// This adds a second DefaultValueAttribute, holding the first device's name.
-				LAttributes.Add(new DefaultValueAttribute(Attribute2.ValueList[0].Name));
+				LAttributes.Add(new DefaultValueAttribute(LValueDevListAttribute.ValueList[0].Name));
       }
       else if (AIsPass)
       {
@@ -118,7 +118,7 @@ namespace DriverConfig
           LAttributes.Add(new TypeConverterAttribute(typeof(TCalcConverter))); 
           // TCalcConverter parses this DefaultValue as the number of decimals. For example, "2"
           // gives two decimals, and non-numeric text gives 0.
-          LAttributes.Add(new TEditorTypeAttribute(){AEditorType = AEditorType, DefaultValue = ADefaultValue});
+          LAttributes.Add(new TEditorTypeAttribute(){EditorType = AEditorType, DefaultValue = ADefaultValue});
           break;
         default:
           break;
@@ -264,12 +264,12 @@ namespace DriverConfig
 			//Реализация события кнопок в ячейках таблицы
 		  if (FSite == null)
 		  {
-				TSimpleSite Site = new TSimpleSite();
+				TSimpleSite LSite = new TSimpleSite();
 				IPropertyValueUIService uiService = new TPropertyValueUIService();
       
         uiService.AddPropertyValueUIHandler(new PropertyValueUIHandler(GenericPropertyValueUIHandler));
-				Site.AddService<IPropertyValueUIService>(uiService);
-				FSite = Site;
+				LSite.AddService<IPropertyValueUIService>(uiService);
+				FSite = LSite;
 			}
 
       return FSite;
