@@ -228,7 +228,7 @@ namespace DriverConfig
 
 		private void HideCheckBox(TreeNode ANode)
 		{
-			TVITEM tvi = new TVITEM {HItem = ANode.Handle, Mask = TVIF_STATE, StateMask = TVIS_STATEIMAGEMASK, State = 0x0};
+			TVITEM tvi = new TVITEM {HItem = ANode.Handle, Mask = TVIF_STATE, StateMask = TVIS_STATEIMAGEMASK, State = 0};
 			SendMessage(CopyTreeView.Handle, TVM_SETITEM, IntPtr.Zero, ref tvi);
 		}
 		

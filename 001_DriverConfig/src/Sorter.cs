@@ -18,8 +18,6 @@ namespace DriverConfig
 			else
 			if(deviceNodeDataA.Addr < deviceNodeDataB.Addr) return -1;
 			else
-			if((deviceNodeDataA.Addr == deviceNodeDataB.Addr) && (deviceNodeDataA.Addr < deviceNodeDataB.Addr)) return -1;
-			else
 			return 1;
 		}
 	}
@@ -32,13 +30,9 @@ namespace DriverConfig
 	{
 		public int Compare(TDeviceNodeData A, TDeviceNodeData B)
 		{
-			TDeviceNodeData deviceNodeDataA = A;
-			TDeviceNodeData deviceNodeDataB = B;
-			if(deviceNodeDataA.IndexInGroup == deviceNodeDataB.IndexInGroup) return 0;
+			if(A.IndexInGroup == B.IndexInGroup) return 0;
 			else
-			if(deviceNodeDataA.IndexInGroup < deviceNodeDataB.IndexInGroup) return -1;
-			else
-			if((deviceNodeDataA.IndexInGroup == deviceNodeDataB.IndexInGroup) && (deviceNodeDataA.IndexInGroup < deviceNodeDataB.IndexInGroup)) return -1;
+			if(A.IndexInGroup < B.IndexInGroup) return -1;
 			else
 			return 1;
 		}

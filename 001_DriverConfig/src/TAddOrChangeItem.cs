@@ -31,21 +31,18 @@ namespace DriverConfig
     /// </summary>
     public string GetID()
     {
-      XmlElement XMLParams;
+      XmlElement XMLParam;
       if (this.XMLNode["Params"] != null)
       {
-        XMLParams = this.XMLNode["Params"]?["Param"];
+        XMLParam = this.XMLNode["Params"]?["Param"];
       }
       else
       {
-        XMLParams = this.XMLNode["Node"]?["Params"]?["Param"];
+        XMLParam = this.XMLNode["Node"]?["Params"]?["Param"];
       }
-      if (XMLParams?.Attributes?["ID"]?.Name == "ID")
+      if (XMLParam?.Attributes?["ID"]?.Value == "ID")
       {
-        if (XMLParams?.Attributes?["ID"]?.Value == "ID")
-        {
-          return XMLParams.InnerText;
-        }
+        return XMLParam.InnerText;
       }
       return "";
     }

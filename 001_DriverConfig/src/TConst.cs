@@ -163,49 +163,48 @@ namespace DriverConfig
     public static string GetBranchStringForCalc(string AName, TDeviceNodeData ADeviceNodeData)
     {
       var lResult = AName;
-      int stp = -1;
+      int lStartPos = -1;
       try
       {
-        while (lResult.IndexOf("[", stp + 1, System.StringComparison.Ordinal) >= 0)
+        while (lResult.IndexOf("[", lStartPos + 1, System.StringComparison.Ordinal) >= 0)
         {
-          stp = lResult.IndexOf("[", stp + 1, System.StringComparison.Ordinal);
+          lStartPos = lResult.IndexOf("[", lStartPos + 1, System.StringComparison.Ordinal);
           //Найдем "конец строки"
-          var edp = lResult.IndexOf("]", stp + 1, System.StringComparison.Ordinal) + 1;
+          var lEndPos = lResult.IndexOf("]", lStartPos + 1, System.StringComparison.Ordinal) + 1;
           //участок строки, которую надо вычислить
-          var lNeedExpr = lResult.Substring(stp, edp - stp).ToUpper();
-          int symPos = -1;
+          var lNeedExpr = lResult.Substring(lStartPos, lEndPos - lStartPos).ToUpper();
+          int lPercentPos = -1;
           // The test is "> 0", not ">= 0": a "%" at position 0 would be missed, but position 0
           // always holds "[" here.
-          while (lNeedExpr.IndexOf("%", symPos + 1, System.StringComparison.Ordinal) > 0)
+          while (lNeedExpr.IndexOf("%", lPercentPos + 1, System.StringComparison.Ordinal) > 0)
           {
-            symPos = lNeedExpr.IndexOf("%", symPos + 1, System.StringComparison.Ordinal);
-            if (lNeedExpr.Length > symPos + 1)
+            lPercentPos = lNeedExpr.IndexOf("%", lPercentPos + 1, System.StringComparison.Ordinal);
+            if (lNeedExpr.Length > lPercentPos + 1)
             {
               // A "%" followed by a blank is not a placeholder and is stepped over.
-              if (lNeedExpr[symPos + 1].ToString() != " ")
+              if (lNeedExpr[lPercentPos + 1].ToString() != " ")
               {
-                var tmpPos = symPos + 2;
-                var lTmpStr = lNeedExpr.Substring(symPos, tmpPos - symPos).ToUpper();
+                var lPlaceholder = lNeedExpr.Substring(lPercentPos, 2);
                 if (ADeviceNodeData != null)
-                 if (lTmpStr != "%A")
+                 if (lPlaceholder != "%A")
                    {
                      // The letter after "%" picks the ancestor level by its position in the
                      // alphabet: "%B" is one level up, "%C" two. "%A" is skipped here, so it stays
                      // for GetCalculatedStringForCalc to fill with the device's own address. A
                      // non-letter gives index -1, which the loop in GetSomeParentAddr treats as
                      // zero steps taken and so yields 0.
-                     var lCalcAddr = GetSomeParentAddr("ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(lTmpStr[1].ToString(), System.StringComparison.Ordinal), ADeviceNodeData);
+                     var lCalcAddr = GetSomeParentAddr("ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(lPlaceholder[1].ToString(), System.StringComparison.Ordinal), ADeviceNodeData);
                      // The whole bracketed text is replaced in lResult, so identical bracket
                      // groups elsewhere in the string are rewritten at the same time. The group
                      // text is updated with it, so a second placeholder in the group still matches.
-                     var lNewExpr = lNeedExpr.Replace(lTmpStr, lCalcAddr.ToString());
+                     var lNewExpr = lNeedExpr.Replace(lPlaceholder, lCalcAddr.ToString());
                      lResult = lResult.Replace(lNeedExpr, lNewExpr);
                      lNeedExpr = lNewExpr;
                    }
               }
-              else symPos++;
+              else lPercentPos++;
             }
-            else symPos++;
+            else lPercentPos++;
           }
         }
       }
@@ -226,17 +225,16 @@ namespace DriverConfig
     {
       // Denotes tokens by padding them with blanks:
       var pattern = "([\\+\\-\\*])";
-      var withBlanks = new System.Text.RegularExpressions.Regex(pattern).Replace(AExpression, " ${1} ");
+      var withBlanks = new Regex(pattern).Replace(AExpression, " ${1} ");
       // Replaces "/" and "%" with div and mod since change is non-tokenized
       withBlanks = withBlanks.Replace("/", " div ").Replace("%", " mod ");
       // prefixes 'number' to aid in XPath computation:
       var xpath = "number(" + withBlanks + ")";
       // Evaluates and returns result, since numbers are IEEE 754 we should expect
       // identical IEEE 754 results!!
-      var doc = new System.Xml.XPath.XPathDocument(new StringReader("<r/>"));
+      var doc = new XPathDocument(new StringReader("<r/>"));
       var nav = doc.CreateNavigator();
-      var calculatedExpression = System.Convert.ToDouble(nav.Evaluate(xpath));
-      return calculatedExpression;
+      return System.Convert.ToDouble(nav.Evaluate(xpath));
     }
 
     
@@ -255,32 +253,32 @@ namespace DriverConfig
       {
         // lHelperString is cut after each processed group, and the scan restarts at the start of
         // the remaining text.
-        for (var istp = -1; lHelperString != "" && lHelperString.IndexOf("[", istp + 1, System.StringComparison.Ordinal) >= 0; istp++)
+        for (var lStartPos = -1; lHelperString != "" && lHelperString.IndexOf("[", lStartPos + 1, System.StringComparison.Ordinal) >= 0; lStartPos++)
         {
-          istp = lHelperString.IndexOf("[", istp + 1, System.StringComparison.Ordinal);
+          lStartPos = lHelperString.IndexOf("[", lStartPos + 1, System.StringComparison.Ordinal);
           // Найдем "конец" строки
-          var edp = System.Math.Min(lHelperString.IndexOf("]", istp + 1, System.StringComparison.Ordinal), (lHelperString.Length - 1)) + 1;
+          var lEndPos = System.Math.Min(lHelperString.IndexOf("]", lStartPos + 1, System.StringComparison.Ordinal), (lHelperString.Length - 1)) + 1;
           // Участок строки, который надо вычислить
-          var lCalcStr = lHelperString.Substring(istp, edp - istp);
+          var lCalcStr = lHelperString.Substring(lStartPos, lEndPos - lStartPos);
           var lNeedExpr = (lCalcStr.Replace("[", "")).Replace("]", "");
-          var tmpPos = lNeedExpr.IndexOf("%", 0, System.StringComparison.Ordinal);
-          if (tmpPos >= 0)
+          var lPercentPos = lNeedExpr.IndexOf("%", 0, System.StringComparison.Ordinal);
+          if (lPercentPos >= 0)
           {
             // Only the first "%" is read; a second placeholder in the same group reaches Evaluate
             // unchanged and makes it fail, which the catch logs.
-            var lAdrConst = lNeedExpr.Substring(tmpPos, 2);
-            if (lAdrConst.ToUpper() == "%A")
+            var lPlaceholder = lNeedExpr.Substring(lPercentPos, 2);
+            if (lPlaceholder.ToUpper() == "%A")
             {
-              lNeedExpr = lNeedExpr.Replace(lAdrConst, ACurrentAddr.ToString()).ToLower();
+              lNeedExpr = lNeedExpr.Replace(lPlaceholder, ACurrentAddr.ToString()).ToLower();
               var number = Evaluate(lNeedExpr);
               // The result is truncated toward zero and its sign is dropped, so -3.7 becomes 3.
               // Invariant culture keeps the digits parseable by long.Parse.
               lResult = lResult.Replace(lCalcStr, long.Parse(System.Math.Abs(System.Math.Truncate(number)).ToString(System.Globalization.CultureInfo.InvariantCulture)).ToString());
             }
           }
-          lHelperString = lHelperString.Substring(edp, (lHelperString.Length - edp));
+          lHelperString = lHelperString.Substring(lEndPos, (lHelperString.Length - lEndPos));
           // The loop's step then makes the next search start at index 0.
-          if (edp > 0) istp = -2;
+          if (lEndPos > 0) lStartPos = -2;
         }
       }
       catch (System.Exception ex)
@@ -304,10 +302,10 @@ namespace DriverConfig
       // A clone of the invariant culture is edited, so neither the current culture nor its group
       // separator takes part. With "," as decimal separator and NumberStyles.Any, both comma and
       // dot forms stored in the database can be parsed ("." as the currency decimal separator).
-      var lDefaultThreadCurrentCulture = (System.Globalization.CultureInfo) System.Globalization.CultureInfo.InvariantCulture.Clone();
-      lDefaultThreadCurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
+      var lDBCulture = (System.Globalization.CultureInfo) System.Globalization.CultureInfo.InvariantCulture.Clone();
+      lDBCulture.NumberFormat.NumberDecimalSeparator = ",";
 
-      return float.Parse(ASourceString, System.Globalization.NumberStyles.Any, lDefaultThreadCurrentCulture);
+      return float.Parse(ASourceString, System.Globalization.NumberStyles.Any, lDBCulture);
     }
   }
 }

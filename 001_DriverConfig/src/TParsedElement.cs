@@ -26,7 +26,7 @@ namespace DriverConfig
 		public readonly int GroupID = -1;
 		public readonly bool IsAddDel = true;
 		public int IconIndex;
-		public readonly System.Xml.XmlNode XMLNode;
+		public readonly XmlNode XMLNode;
 		public readonly int SubDevGroupID;
 		public readonly bool GroupReadOnly;
 		public readonly bool GroupIsShowSort;
@@ -192,11 +192,11 @@ namespace DriverConfig
 					{
 						if(xmlNode.Attributes?["Type"]?.Value == "list")
 						{
-							foreach(XmlNode xmlNode2 in xmlNode.ChildNodes)
+							foreach(XmlNode listItem in xmlNode.ChildNodes)
 							{
-								if(xmlNode2.Attributes?["IsDefault"]?.Value.ToLower() == "true")
+								if(listItem.Attributes?["IsDefault"]?.Value.ToLower() == "true")
 								{
-									AName = xmlNode2.Attributes["Value"]?.Value;
+									AName = listItem.Attributes["Value"]?.Value;
 									return;
 								}
 							}
