@@ -18,8 +18,7 @@ namespace DriverConfig
                 for (int i = 0; i < device.ParsedElement.XMLNode.ChildNodes.Count; i++)
                 {
                     XmlNode childNode = device.ParsedElement.XMLNode.ChildNodes[i];
-                    string str = childNode.Name.ToLower();
-                    switch (str)
+                    switch (childNode.Name.ToLower())
                     {
                         case "params":
                         {
@@ -639,7 +638,7 @@ namespace DriverConfig
                         }
                         else if (param.ID == "ID")
                         {
-                            this.ShowParamInFrame(ADynamicObject, param, templateFromDBParam, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", ADeviceNodeData);
+                            this.ShowParamInFrame(ADynamicObject, param, templateFromDBParam, TConst.CommonParamText, ADeviceNodeData);
                         }
                         else
                         {
@@ -660,17 +659,17 @@ namespace DriverConfig
                         switch (param.ID)
                         {
                             case "Name":
-                                ADynamicObject.AddNameProperty(param.ID, param.VisibleName, ADeviceNodeData.Name, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, ADeviceNodeData.GetDefaultName("", false), this.GetHintText(null, param.ID, false));
+                                ADynamicObject.AddNameProperty(param.ID, param.VisibleName, ADeviceNodeData.Name, TConst.CommonParamText, false, ADeviceNodeData.GetDefaultName("", false), this.GetHintText(null, param.ID, false));
                                 break;
 
                             case "DevType":
                                 if (ADeviceNodeData.Parent == null)
                                 {
-                                    ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), "\t\t\t\t\t\t\t\t\t\tОбщие параметры", true, "", true, this.GetHintText(null, param.ID, false));
+                                    ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), TConst.CommonParamText, true, "", true, this.GetHintText(null, param.ID, false));
                                 }
                                 else if ((ADeviceNodeData.Parent.AddingList.Count < 2) || (ADeviceNodeData.ParsedElement.NodeParamID != ""))
                                 {
-                                    ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), "\t\t\t\t\t\t\t\t\t\tОбщие параметры", true, "", true, this.GetHintText(null, param.ID, true));
+                                    ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), TConst.CommonParamText, true, "", true, this.GetHintText(null, param.ID, true));
                                 }
                                 else
                                 {
@@ -703,11 +702,11 @@ namespace DriverConfig
                                     }
                                     if (items.Count > 1)
                                     {
-                                        ADynamicObject.AddListProperty(param.ID, param.VisibleName, items, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, items[selectedIndex], this.GetHintText(null, param.ID, false), selectedIndex);
+                                        ADynamicObject.AddListProperty(param.ID, param.VisibleName, items, TConst.CommonParamText, false, items[selectedIndex], this.GetHintText(null, param.ID, false), selectedIndex);
                                     }
                                     else
                                     {
-                                        ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), "\t\t\t\t\t\t\t\t\t\tОбщие параметры", true, "", true, this.GetHintText(null, param.ID, true));
+                                        ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), TConst.CommonParamText, true, "", true, this.GetHintText(null, param.ID, true));
                                     }
                                 }
                                 break;
@@ -770,11 +769,11 @@ namespace DriverConfig
                                         // choose, so a read-only integer is shown instead.
                                         if (freeAddrs.Count > 1)
                                         {
-                                            ADynamicObject.AddListProperty(param.ID, param.VisibleName, freeAddrs, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, freeAddrs[selectedIndex], this.GetHintText(null, param.ID, false), selectedIndex);
+                                            ADynamicObject.AddListProperty(param.ID, param.VisibleName, freeAddrs, TConst.CommonParamText, false, freeAddrs[selectedIndex], this.GetHintText(null, param.ID, false), selectedIndex);
                                         }
                                         else
                                         {
-                                            ADynamicObject.AddProperty<int>(param.ID, param.VisibleName, ADeviceNodeData.Addr, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", true, "", true, this.GetHintText(null, param.ID, true));
+                                            ADynamicObject.AddProperty<int>(param.ID, param.VisibleName, ADeviceNodeData.Addr, TConst.CommonParamText, true, "", true, this.GetHintText(null, param.ID, true));
                                         }
                                         break;
                                     }
@@ -798,11 +797,11 @@ namespace DriverConfig
                                         // Value is reset to the current address so the edited
                                         // field starts from Addr rather than from a stored text.
                                         param.Value = ADeviceNodeData.Addr.ToString();
-                                        ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, ADeviceNodeData.Addr.ToString(), "\t\t\t\t\t\t\t\t\t\tОбщие параметры", false, ADeviceNodeData.Addr.ToString(), true, hintText);
+                                        ADynamicObject.AddProperty<string>(param.ID, param.VisibleName, ADeviceNodeData.Addr.ToString(), TConst.CommonParamText, false, ADeviceNodeData.Addr.ToString(), true, hintText);
                                         break;
                                     }
                                     default:
-                                        ADynamicObject.AddProperty<int>(param.ID, param.VisibleName, ADeviceNodeData.Addr, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", true, "", true, this.GetHintText(null, param.ID, true));
+                                        ADynamicObject.AddProperty<int>(param.ID, param.VisibleName, ADeviceNodeData.Addr, TConst.CommonParamText, true, "", true, this.GetHintText(null, param.ID, true));
                                         break;
                                 }
                                 break;

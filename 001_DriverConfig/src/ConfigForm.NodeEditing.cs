@@ -403,13 +403,13 @@ namespace DriverConfig
         {
           result = result.Parent;
         }
-        foreach (GridItem item in result.GridItems)
+        foreach (GridItem categoryItem in result.GridItems)
         {
-          foreach (GridItem item2 in item.GridItems)
+          foreach (GridItem propertyItem in categoryItem.GridItems)
           {
-            if (item2.PropertyDescriptor.Name == AID)
+            if (propertyItem.PropertyDescriptor.Name == AID)
             {
-              return item2;
+              return propertyItem;
             }
           }
         }
