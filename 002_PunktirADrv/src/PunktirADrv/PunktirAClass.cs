@@ -6,6 +6,7 @@ using BastionCommonConst;
 using DriverConfig;                                                                  // Область параметров драйвера
 using TelnoLio.Drivers.BaseDrv;        
 using Fors.Bastion.Com;                                                              // Универсальные интерфейсы
+using Newtonsoft.Json;
 
 namespace PunktirADrv
 {
@@ -93,7 +94,7 @@ namespace PunktirADrv
         /// </summary>
         public override void ReceiveNetString(string AStr, int AID)
         {
-          TNetMessage Message = Newtonsoft.Json.JsonConvert.DeserializeObject<TNetMessage>(AStr);
+          TNetMessage Message = JsonConvert.DeserializeObject<TNetMessage>(AStr);
           if (Message == null) return;
           // The host side ignores replies, and the client side ignores queries.
           if ((Core as IBCore4).IsDriverHost())

@@ -28,9 +28,9 @@ namespace PunktirADrv
         
         /// <inheritdoc />
         public override void ReceiveLimit(int AModuleCID, int ACount) {}
-        public override void UpdateLicenseObject(int AObjectID, bool aFlag) {}
+        public override void UpdateLicenseObject(int AObjectID, bool AFlag) {}
         
-        public override bool ControlDevice(int ADevice, int ADevType, int AActionCode, string AUserName, TControlSource AAsource, string AParamValue)
+        public override bool ControlDevice(int ADevice, int ADevType, int AActionCode, string AUserName, TControlSource ASource, string AParamValue)
         {
           // Only the driver device itself, with type 0, is handled here.
           if (ADevType != 0)
@@ -52,7 +52,6 @@ namespace PunktirADrv
                     {
                       try
                       {
-                        bool isShow = false;
                         if (OwnerClass is IPunktirAClass OwnerClassCasted)
                         {
                           Dictionary<int, string> DeviceIDHashDict = new Dictionary<int, string>();
@@ -100,8 +99,8 @@ namespace PunktirADrv
                             {
                               // Chooses the Russian singular or plural suffix from the number of
                               // failed devices.
-                              string Devs = errorList.Count == 1 ? "а" : "ов";
-                              if ((OwnerClassCasted.PunktirAConfig).ShowMessage($"Не удалось получить дерево устройств драйвер{Devs}:{Environment.NewLine}{String.Join(", ", errorList.ToArray())}{Environment.NewLine}Запустить конфигуратор?", "Ошибка подключения к оборудованию", 48, 1) == 2)
+                              string Suffix = errorList.Count == 1 ? "а" : "ов";
+                              if ((OwnerClassCasted.PunktirAConfig).ShowMessage($"Не удалось получить дерево устройств драйвер{Suffix}:{Environment.NewLine}{String.Join(", ", errorList.ToArray())}{Environment.NewLine}Запустить конфигуратор?", "Ошибка подключения к оборудованию", 48, 1) == 2)
                                 return true;
                             }
 
@@ -128,7 +127,7 @@ namespace PunktirADrv
                           }
                           return false;
                         }
-                        return isShow;
+                        return false;
                       }
                       finally
                       {
@@ -160,12 +159,12 @@ namespace PunktirADrv
           return true;
         }
         
-        private System.Tuple<bool, string> GetConfig(int ASocket, int APort)
+        private Tuple<bool, string> GetConfig(int ASocket, int APort)
         {
-          string ResponseStr = (NetMessanger as TNetProxy).SendNetRequest(ASocket, APort, TNetRequestType.GetDriverConfig);
+          string ResponseStr = NetMessanger.SendNetRequest(ASocket, APort, TNetRequestType.GetDriverConfig);
           if (ResponseStr != null)
           {
-            TNetMessage msg = Newtonsoft.Json.JsonConvert.DeserializeObject<TNetMessage>(ResponseStr);
+            TNetMessage msg = JsonConvert.DeserializeObject<TNetMessage>(ResponseStr);
             // Item2 carries the configuration hash in Data, and IsSDKOnline reports whether the
             // hardware answered.
             return new Tuple<bool, String>(msg.IsSDKOnline, msg.Data); // Hash

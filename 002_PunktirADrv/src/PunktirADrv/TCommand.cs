@@ -73,9 +73,9 @@ namespace PunktirADrv
                 case "TController": // опрос ДК
                     if (ABastionCommand == TCommandType.DK)
                     {
-                        LongIP = THelpers.GetLongIPFormString(((TController) AObject).IP);
+                        LongIP = THelpers.GetLongIPFromString(((TController) AObject).IP);
                         // The controller address is its IP as an unsigned 32-bit number; see
-                        // GetLongIPFormString.
+                        // GetLongIPFromString.
                         return result + ",\"action\":9,\"item_addr\":" + LongIP + "}";
                     }
                     break;
@@ -109,7 +109,7 @@ namespace PunktirADrv
                             }
                             break;
                         case "TRM": // RelayOn, RelayOff, RelayFormula
-                            LongIP = THelpers.GetLongIPFormString(((TRM) AParent).IP);
+                            LongIP = THelpers.GetLongIPFromString(((TRM) AParent).IP);
                             // A TRM relay is addressed by the module IP as a number, with the
                             // output address as child_addr.
                             String address = ",\"item_addr\":" + LongIP.ToString() + ",\"child_addr\":" + AObject.Addr;

@@ -20,29 +20,29 @@ namespace PunktirADrv
         {
             try
             {
-                byte[] PBBytes;
+                byte[] Key;
                 // The 8192 iterations and the 20-byte key length must match the hardware, or it
                 // answers 403.
                 using (Rfc2898DeriveBytes PBKDF2 = new Rfc2898DeriveBytes(Encoding.ASCII.GetBytes(APassword),
-                    ToBase32(ASDKCode), 8192))
+                    FromBase32(ASDKCode), 8192))
                 {
-                    PBBytes = PBKDF2.GetBytes(20);
+                    Key = PBKDF2.GetBytes(20);
                 }
 
                 List<String> DigestAndHash = new List<string>();
                 // HMAC.Create() gives the framework default algorithm, and the hardware must use
                 // the same one.
-                HMAC HMAC = HMAC.Create();
-                HMAC.Key = PBBytes;
-                byte[] HArray = Encoding.UTF8.GetBytes(ACreatedDT).ToArray();
-                HArray = HArray.Concat(Encoding.UTF8.GetBytes(AMethod)).ToArray();
-                HArray = HArray.Concat(Encoding.UTF8.GetBytes(ACmd)).ToArray();
-                HArray = HArray.Concat(Encoding.UTF8.GetBytes(ABody)).ToArray();
+                HMAC Hmac = HMAC.Create();
+                Hmac.Key = Key;
+                byte[] Message = Encoding.UTF8.GetBytes(ACreatedDT);
+                Message = Message.Concat(Encoding.UTF8.GetBytes(AMethod)).ToArray();
+                Message = Message.Concat(Encoding.UTF8.GetBytes(ACmd)).ToArray();
+                Message = Message.Concat(Encoding.UTF8.GetBytes(ABody)).ToArray();
                 // The hash is uppercase hex with no dashes; for example, bytes 0A-1B give "0A1B".
                 string hash =
-                    BitConverter.ToString(HMAC.ComputeHash(HArray)).Replace("-",
+                    BitConverter.ToString(Hmac.ComputeHash(Message)).Replace("-",
                         "");
-                HMAC.Clear();
+                Hmac.Clear();
                 DigestAndHash.Add(ACreatedDT);
                 DigestAndHash.Add(hash);
                 
@@ -67,19 +67,19 @@ namespace PunktirADrv
                 switch (AShift)
                 {
                     case 1:
-                        return (byte) ((AByte & (byte) 1) << 7);
+                        return (byte) ((AByte & 1) << 7);
                     case 2:
-                        return (byte) ((AByte & (byte) 3) << 6);
+                        return (byte) ((AByte & 3) << 6);
                     case 3:
-                        return (byte) ((AByte & (byte) 7) << 5);
+                        return (byte) ((AByte & 7) << 5);
                     case 4:
-                        return (byte) ((AByte & (byte) 15) << 4);
+                        return (byte) ((AByte & 15) << 4);
                     case 5:
-                        return (byte) ((AByte & (byte) 31) << 3);
+                        return (byte) ((AByte & 31) << 3);
                     case 6:
-                        return (byte) ((AByte & (byte) 63) << 2);
+                        return (byte) ((AByte & 63) << 2);
                     case 7:
-                        return (byte) ((AByte & (byte) 127) << 1);
+                        return (byte) ((AByte & 127) << 1);
                     default:
                         return AByte;
                 }
@@ -93,9 +93,9 @@ namespace PunktirADrv
         /// <summary>
         /// Перевести ключ из base32 в шестнадцатеричный формат с указанием длины в 20 байт
         /// </summary>
-        private static byte[] ToBase32(string AKey)
+        private static byte[] FromBase32(string AKey)
         {
-            byte[] bases = new byte[20];
+            byte[] Result = new byte[20];
             AKey = AKey.Replace("-", "");
             if (AKey.Length == 32)
             {
@@ -103,58 +103,58 @@ namespace PunktirADrv
                 {
                     int Shift = 0;
                     int TempByte = 0;
-                    int base32Num = -1;
+                    int CharIndex = -1;
                     string Base32Chars = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
 
-                    for (int Byte = 0; Byte < 20; Byte++) // слово на максимм 20байт
+                    for (int ByteIndex = 0; ByteIndex < 20; ByteIndex++) // слово на максимм 20байт
                     {
                         bool OverByte = true; //байт превышает маску
-                        base32Num++;
-                        int resByte = 0;
+                        CharIndex++;
+                        int ResultByte = 0;
                         int CurByte = TempByte;
                         // A result of 0 means the character is not in the alphabet. That byte then
                         // stays 0 and no bits carry over.
-                        int tByte = Base32Chars.IndexOf(AKey[base32Num]) + 1;
-                        if (tByte > 0) // Если найден символ Base32 в таблице
+                        int CharValue = Base32Chars.IndexOf(AKey[CharIndex]) + 1;
+                        if (CharValue > 0) // Если найден символ Base32 в таблице
                         {
                             if (Shift > 3) //здесь мы очищаем левую часть байта не смещая его.
                             {
                                 Shift = Math.Abs(3 - Shift);
-                                CurByte = CurByte + (tByte - 1 >> Shift);
+                                CurByte = CurByte + (CharValue - 1 >> Shift);
                                 OverByte = false;
                             }
                             else //если не выходит за 5 бит слева, то мы его сдвигаем вправо на 3 и прибавляем
                             {
                                 Shift = 3 - Shift;
-                                CurByte = CurByte + (tByte - 1 << Shift);
+                                CurByte = CurByte + (CharValue - 1 << Shift);
                             }
 
-                            resByte = CurByte;
+                            ResultByte = CurByte;
 
                             if (OverByte) //если при сдвиге вправо оказалось что длина превышает 1 байт,
                             {
-                                base32Num++;
+                                CharIndex++;
                                 // The bound is checked against the alphabet length, which is 32,
                                 // and this equals the required key length.
-                                if (Base32Chars.Length > base32Num)
+                                if (Base32Chars.Length > CharIndex)
                                 {
-                                    tByte = Base32Chars.IndexOf(AKey[base32Num]) + 1; // второй символ
-                                    if (tByte > 0) // Если найден символ Base32 в таблице
+                                    CharValue = Base32Chars.IndexOf(AKey[CharIndex]) + 1; // второй символ
+                                    if (CharValue > 0) // Если найден символ Base32 в таблице
                                     {
-                                        CurByte = tByte - 1;
+                                        CurByte = CharValue - 1;
                                         Shift = 5 - Shift;
-                                        resByte = resByte + (CurByte >> Shift);
+                                        ResultByte = ResultByte + (CurByte >> Shift);
                                         TempByte = BinAnd((byte) CurByte, (byte) Shift);
                                     }
                                 }
                             }
                             else
                             {
-                                TempByte = BinAnd((byte) (tByte - 1), (byte) Shift);
+                                TempByte = BinAnd((byte) (CharValue - 1), (byte) Shift);
                             }
                         }
 
-                        bases.SetValue((byte) resByte, Byte);
+                        Result.SetValue((byte) ResultByte, ByteIndex);
                     }
                 }
                 catch
@@ -164,7 +164,7 @@ namespace PunktirADrv
                 }
             }
 
-            return bases;
+            return Result;
         }
     }
 }

@@ -205,8 +205,8 @@ namespace PunktirADrv
 
             // One command per sensor of the perimeter, with relay formula number 0.
             lock (FCommandList)
-                foreach (TSensor C in APerimeter)
-                    FCommandList.Add(new TCommand(ACmdID, ASegment, null, C, 0));
+                foreach (TSensor LSensor in APerimeter)
+                    FCommandList.Add(new TCommand(ACmdID, ASegment, null, LSensor, 0));
         }
 
         /// <summary>
@@ -226,10 +226,10 @@ namespace PunktirADrv
         /// <summary>
         /// Метод для получения данных с SDK по TCP
         /// </summary>
-        /// <param name="FDrv">Драйвер</param>
+        /// <param name="ADrv">Драйвер</param>
         /// <param name="AIP">IP-адрес</param>
         /// <param name="APort">порт</param>
-        private async Task TCPThreadExecute(TPunktirAInt FDrv, string AIP, int APort)
+        private async Task TCPThreadExecute(TPunktirAInt ADrv, string AIP, int APort)
         {
             // The loop keeps the token of the Run that started it, so a later Run cannot revive it.
             CancellationTokenSource LCancel = FCancel;
@@ -255,7 +255,7 @@ namespace PunktirADrv
                     FTCPClient = null;
                     if (!IsDisconnectedMessageSent)
                     {
-                        FDrv.OnEvent(FDrv.SDKSDN, 203, -1, -1, -1); //отсутствует связь с модулем SDK по протоколу TCP.
+                        ADrv.OnEvent(ADrv.SDKSDN, 203, -1, -1, -1); //отсутствует связь с модулем SDK по протоколу TCP.
                         if (IsLogging)
                             THelpers.ToLog(TLogMessage.TCPOpenError + E.Message, FSDKIP);
                         IsDisconnectedMessageSent = true;
@@ -340,9 +340,9 @@ namespace PunktirADrv
                                                 if (JSONOne.Contains("doc_type"))
                                                 {
                                                     if (JSONOne.Contains("changes"))
-                                                        FDrv.ParseTCPStates(JSONOne);
+                                                        ADrv.ParseTCPStates(JSONOne);
                                                     else if (JSONOne.Contains("notify"))
-                                                        FDrv.ParseTCPMessages(JSONOne);
+                                                        ADrv.ParseTCPMessages(JSONOne);
                                                 }
                                             }
                                         }
@@ -597,10 +597,10 @@ namespace PunktirADrv
                                     }
                                 }
 
-                                // Content is read only on a success status, so RecieveAnswer is
+                                // Content is read only on a success status, so ReceiveAnswer is
                                 // called only for successful replies that have a body.
                                 if (Content.Length > 0)
-                                    RecieveAnswer(Content, Comm.Command, HTTPAnswer.IsSuccessStatusCode);
+                                    ReceiveAnswer(Content, Comm.Command, HTTPAnswer.IsSuccessStatusCode);
                             }
                             else
                             {
@@ -650,7 +650,7 @@ namespace PunktirADrv
         /// <param name="AAnswerArray">Полученные данные</param>
         /// <param name="AJSONCommandType">Тип команды</param>
         /// <param name="AIsSuccessCommand">Успешное выполнение команды</param>
-        private void RecieveAnswer(byte[] AAnswerArray, string AJSONCommandType, bool AIsSuccessCommand)
+        private void ReceiveAnswer(byte[] AAnswerArray, string AJSONCommandType, bool AIsSuccessCommand)
         {
             if (AIsSuccessCommand)
                 GenSDKOnlineMessages(TOnlineStatus.Online);

@@ -96,7 +96,7 @@ namespace PunktirADrv
         /// </summary>
         /// <param name="AIP"></param>
         /// <returns></returns>
-        public static long GetLongIPFormString(string AIP)
+        public static long GetLongIPFromString(string AIP)
         {
             try
             {

@@ -1,5 +1,3 @@
-using StringArray = System.Collections.Specialized.StringCollection;
-
 namespace PunktirADrv
 {
     /// <summary>

@@ -29,7 +29,7 @@ namespace PunktirADrv
 
         public void ProcessServerResponse(string AMsg)
         {
-            TNetMessage Response = Newtonsoft.Json.JsonConvert.DeserializeObject<TNetMessage>(AMsg);
+            TNetMessage Response = JsonConvert.DeserializeObject<TNetMessage>(AMsg);
             if (Response.HostGUID != FHostGUID) return;
             // Если запись есть - вернется true
             if (FMsgAwaitersTasks.TryRemove(Response.MsgID, out TaskCompletionSource<string> ResultTask))
@@ -63,8 +63,7 @@ namespace PunktirADrv
             var ResponseTask = GetResponseAsync(MsgId, AResponseTimeout);
             FNetManager.SendMessage(JsonConvert.SerializeObject(Data), ASocket, TParameters.DriverID, APort);
             // Blocks the calling thread for up to AResponseTimeout ms, 5000 by default.
-            var ResponseStr = ResponseTask.GetAwaiter().GetResult();
-            return ResponseStr;
+            return ResponseTask.GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -177,16 +177,16 @@ namespace TelnoLio.Drivers.BaseDrv
             {
                 // OwnerClass must implement IBaseDrvClass. Otherwise the cast yields null and
                 // reading LicDevType throws.
-                List<IBSubDevice> a = BaseDrvCommon.GetChildsRecursive(driverDevice, new int[] { (OwnerClass as IBaseDrvClass).LicDevType });
-                List<IBSubDevice> b = BaseDrvCommon.GetChildsRecursive(driverDevice, new int[] { (OwnerClass as IBaseDrvClass).LicDevType2 });
+                List<IBSubDevice> licDevices = BaseDrvCommon.GetChildsRecursive(driverDevice, new int[] { (OwnerClass as IBaseDrvClass).LicDevType });
+                List<IBSubDevice> licDevices2 = BaseDrvCommon.GetChildsRecursive(driverDevice, new int[] { (OwnerClass as IBaseDrvClass).LicDevType2 });
 
                 // A device whose type matches both LicDevType and LicDevType2 is added twice, once
                 // from each list.
-                foreach (IBSubDevice device in a)
+                foreach (IBSubDevice device in licDevices)
                 {
                     FCore.LicenseManager.AddEntitiyToList(this.FLicenseEntitiesListID, (uint)device.SDN);
                 }
-                foreach (IBSubDevice device in b)
+                foreach (IBSubDevice device in licDevices2)
                 {
                     FCore.LicenseManager.AddEntitiyToList(this.FLicenseEntitiesListID, (uint)device.SDN);
                 }
@@ -203,7 +203,7 @@ namespace TelnoLio.Drivers.BaseDrv
 
         #endregion
 
-        public abstract bool ControlDevice(int aDevice, int aDevType, int aActionCode, string aUserName, TControlSource aAsource, string AParamValue);
+        public abstract bool ControlDevice(int aDevice, int aDevType, int aActionCode, string aUserName, TControlSource aSource, string AParamValue);
 
         public abstract void OnReloadGlobals();
 

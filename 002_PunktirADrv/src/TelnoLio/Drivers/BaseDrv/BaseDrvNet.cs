@@ -52,10 +52,10 @@ namespace TelnoLio.Drivers.BaseDrv
             FOwnerDriverClass = null;
         }
 
-        public abstract bool ControlDevice(int aDevice, int aDevType, int aActionCode, string aUserName, TControlSource aAsource, string AParamValue);
+        public abstract bool ControlDevice(int aDevice, int aDevType, int aActionCode, string aUserName, TControlSource aSource, string AParamValue);
 
         public abstract void ReceiveLimit(int AModuleCID, int aCount);
 
-        public abstract void UpdateLicenseObject(int AObjectID, bool aFlag);
+        public abstract void UpdateLicenseObject(int AObjectID, bool AFlag);
     }
 }
