@@ -638,13 +638,13 @@ namespace PunktirADrv
                  switch ( ArmState )
                  {
                       case TArmState.Armed:
-                           FEvents.OnEvent( SDN, 101, -1, -1, -1 );
+                           FEvents.OnEvent( SDN, TMessages.PerimeterArmed, -1, -1, -1 );
                            break;
                       case TArmState.UnArmed:
-                           FEvents.OnEvent( SDN, 102, -1, -1, -1 );
+                           FEvents.OnEvent( SDN, TMessages.PerimeterDisarmed, -1, -1, -1 );
                            break;
                       case TArmState.HalfArmed:
-                           FEvents.OnEvent( SDN, 103, -1, -1, -1 );
+                           FEvents.OnEvent( SDN, TMessages.PerimeterHalfArmed, -1, -1, -1 );
                            break;
                  } // switch
             } // if
@@ -658,10 +658,10 @@ namespace PunktirADrv
        {
             // Only these message codes lead to an alarm event. Any other code returns without
             // recalculating the arm state.
-            if ( ( AMessage == 1 ) || ( AMessage == 2 ) ||
-                 ( AMessage == 21 ) || ( AMessage == 22 ) ||
-                 ( AMessage == 23 ) || ( AMessage == 28 ) ||
-                 ( AMessage == 29 ) )
+            if ( ( AMessage == TMessages.Offline ) || ( AMessage == TMessages.Online ) ||
+                 ( AMessage == TMessages.Alarm ) || ( AMessage == TMessages.AlarmVibro ) ||
+                 ( AMessage == TMessages.AlarmIR ) || ( AMessage == TMessages.Unarm ) ||
+                 ( AMessage == TMessages.Arm ) )
             {
                  // Alarm weight is the summed Distance of sensors from the start of the list up to
                  // and including the alarming sensor, so list order defines position along the
@@ -699,30 +699,30 @@ namespace PunktirADrv
                  {
                       // Codes 29 and 28 are dropped while the sensor itself is unarmed. Codes 21
                       // to 23, 1 and 2 are always reported whatever the arm state.
-                      case 29:
+                      case TMessages.Arm:
                            if ( ASensor.ArmState == TArmState.UnArmed )
                                 return;
                            
-                           FEvents.OnEvent( SDN, 104, aAlarmReportWeight, aMaxWeight, 34 );
+                           FEvents.OnEvent( SDN, TMessages.PerimeterArm, aAlarmReportWeight, aMaxWeight, 34 );
                            break;
-                      case 28:
+                      case TMessages.Unarm:
                            if ( ASensor.ArmState == TArmState.UnArmed )
                                 return;
-                           FEvents.OnEvent( SDN, 105, aAlarmReportWeight, aMaxWeight,
+                           FEvents.OnEvent( SDN, TMessages.PerimeterUnarm, aAlarmReportWeight, aMaxWeight,
                                             1 );
                            break;
-                      case 21:
-                      case 22:
-                      case 23:
-                           FEvents.OnEvent( SDN, 106, aAlarmReportWeight, aMaxWeight,
+                      case TMessages.Alarm:
+                      case TMessages.AlarmVibro:
+                      case TMessages.AlarmIR:
+                           FEvents.OnEvent( SDN, TMessages.PerimeterAlarm, aAlarmReportWeight, aMaxWeight,
                                             4 );
                            break;
-                      case 1:
-                           FEvents.OnEvent( SDN, 109, aAlarmReportWeight, aMaxWeight,
+                      case TMessages.Offline:
+                           FEvents.OnEvent( SDN, TMessages.PerimeterOffline, aAlarmReportWeight, aMaxWeight,
                                             5 );
                             break;
-                      case 2:
-                           FEvents.OnEvent( SDN, 110, aAlarmReportWeight, aMaxWeight,
+                      case TMessages.Online:
+                           FEvents.OnEvent( SDN, TMessages.PerimeterOnline, aAlarmReportWeight, aMaxWeight,
                                             34 );
                            break;
                  } // switch

@@ -106,11 +106,11 @@ namespace PunktirADrv
                 // Clears pending test, config and GUID requests so a repeated Run leaves one GUID
                 // check in the queue and no stale configuration requests.
                 for (int i = FCommandList.Count - 1; i >= 0; i--)
-                    if (FCommandList[i].Command == "/test.cgi" || FCommandList[i].Command == "/config.cgi" || FCommandList[i].Command == "/guid.cgi")
+                    if (FCommandList[i].Command == TJSONCommandType.test || FCommandList[i].Command == TJSONCommandType.config || FCommandList[i].Command == TJSONCommandType.guid)
                         FCommandList.RemoveAt(i);
             }
             lock (FCommandList)
-                FCommandList.Add(new TCommand("/guid.cgi"));
+                FCommandList.Add(new TCommand(TJSONCommandType.guid));
 
             // Запрос состояния устройства
             AddCommandUpdStates();
@@ -184,7 +184,7 @@ namespace PunktirADrv
             {
                 if (ADevice.GetType().Name == "TIn" || ADevice.GetType().Name == "TOut")
                 {
-                    FDrv.OnEvent(ADevice.SDN, 52, -1, -1, -1); //неверный номер объекта, пропущена подчиненная шлейфу или реле группа (зона).
+                    FDrv.OnEvent(ADevice.SDN, TMessages.UnknownCommand, -1, -1, -1); //неверный номер объекта, пропущена подчиненная шлейфу или реле группа (зона).
                     return;
                 }
             }
@@ -218,7 +218,7 @@ namespace PunktirADrv
                 return;
 
             lock (FCommandList)
-                FCommandList.Add(new TCommand("/status.cgi"));
+                FCommandList.Add(new TCommand(TJSONCommandType.status));
         }
 
         #region "TCP" - обмен
@@ -255,7 +255,7 @@ namespace PunktirADrv
                     FTCPClient = null;
                     if (!IsDisconnectedMessageSent)
                     {
-                        ADrv.OnEvent(ADrv.SDKSDN, 203, -1, -1, -1); //отсутствует связь с модулем SDK по протоколу TCP.
+                        ADrv.OnEvent(ADrv.SDKSDN, TMessages.ErrorIP, -1, -1, -1); //отсутствует связь с модулем SDK по протоколу TCP.
                         if (IsLogging)
                             THelpers.ToLog(TLogMessage.TCPOpenError + E.Message, FSDKIP);
                         IsDisconnectedMessageSent = true;
@@ -444,7 +444,7 @@ namespace PunktirADrv
                     }
 
                     // Удаляем команду действий без данных
-                    if (Comm?.Command == "/actions.cgi" && Comm?.Data == "")
+                    if (Comm?.Command == TJSONCommandType.actions && Comm?.Data == "")
                     {
                         lock (FCommandList)
                             FCommandList.Remove(Comm);
@@ -536,7 +536,7 @@ namespace PunktirADrv
                                     switch (HTTPAnswer.StatusCode)
                                     {
                                         case HttpStatusCode.Forbidden:
-                                            FDrv.OnEvent(FDrv.SDKSDN, 204, -1, -1, -1);    //ошибка авторизации при отправке владельцем или пользователем, доступ запрещен.
+                                            FDrv.OnEvent(FDrv.SDKSDN, TMessages.ErrorAuth, -1, -1, -1);    //ошибка авторизации при отправке владельцем или пользователем, доступ запрещен.
                                             if (IsLogging)
                                                 THelpers.ToLog(TLogMessage.Err403, FSDKIP);
                                             // Forbidden ends the polling task at once. The command
@@ -548,7 +548,7 @@ namespace PunktirADrv
                                             // on the attempt counted 4, then the counter rises,
                                             // with a 500 ms pause before the next attempt.
                                             if (Comm.SendTriedCount == 4)
-                                                FDrv.OnEvent(FDrv.SDKSDN, 205, -1, -1, -1);    //неизвестная команда, ее формат не соответствует или параметры не верны.
+                                                FDrv.OnEvent(FDrv.SDKSDN, TMessages.ErrorCommand, -1, -1, -1);    //неизвестная команда, ее формат не соответствует или параметры не верны.
                                             if (IsLogging)
                                                 THelpers.ToLog(TLogMessage.Err400, FSDKIP);
                                             Comm.SendTriedCount += 1;
@@ -560,7 +560,7 @@ namespace PunktirADrv
                                             break;
                                         case HttpStatusCode.MethodNotAllowed:
                                             if (Comm.SendTriedCount == 4)
-                                                FDrv.OnEvent(FDrv.SDKSDN, 205, -1, -1, -1);    //неверный метод http - для этого запроса;
+                                                FDrv.OnEvent(FDrv.SDKSDN, TMessages.ErrorCommand, -1, -1, -1);    //неверный метод http - для этого запроса;
                                             if (IsLogging)
                                                 THelpers.ToLog(TLogMessage.Err405, FSDKIP);
                                             Comm.SendTriedCount += 1;
@@ -572,7 +572,7 @@ namespace PunktirADrv
                                             break;
                                         case HttpStatusCode.ServiceUnavailable:
                                             if (Comm.SendTriedCount == 4)
-                                                FDrv.OnEvent(FDrv.SDKSDN, 207, -1, -1, -1);    //отсутствует модуль SDK-V.2. Неизвестная команда;
+                                                FDrv.OnEvent(FDrv.SDKSDN, TMessages.SDKNotReady, -1, -1, -1);    //отсутствует модуль SDK-V.2. Неизвестная команда;
                                             if (IsLogging)
                                                 THelpers.ToLog(TLogMessage.Err503, FSDKIP);
                                             Comm.SendTriedCount += 1;
@@ -584,7 +584,7 @@ namespace PunktirADrv
                                             break;
                                         default:
                                             if (Comm.SendTriedCount == 4)
-                                                FDrv.OnEvent(FDrv.SDKSDN, 205, -1, -1, -1);
+                                                FDrv.OnEvent(FDrv.SDKSDN, TMessages.ErrorCommand, -1, -1, -1);
                                             if (IsLogging)
                                                 THelpers.ToLog(TLogMessage.WrongAnswer + HTTPAnswer.StatusCode, FSDKIP);
                                             Comm.SendTriedCount += 1;
@@ -661,31 +661,29 @@ namespace PunktirADrv
             {
                 switch (AJSONCommandType)
                 {
-                    case "/guid.cgi":
+                    case TJSONCommandType.guid:
                         // The configuration is requested only when the device GUID differs from
                         // the stored one. Otherwise the status request from Run is enough.
                         if (Encoding.UTF8.GetString(AAnswerArray) != FConfigGUIDinDB)
                             lock (FCommandList)
-                                FCommandList.Add(new TCommand("/config.cgi"));
+                                FCommandList.Add(new TCommand(TJSONCommandType.config));
                         break;
                     // A new configuration is always followed by a status request, so states match
                     // the new object set.
-                    case "/config.cgi":
+                    case TJSONCommandType.config:
                         FDrv.SetConfigFromDevice(Encoding.UTF8.GetString(AAnswerArray));
                         lock (FCommandList)
-                            FCommandList.Add(new TCommand("/status.cgi"));
+                            FCommandList.Add(new TCommand(TJSONCommandType.status));
                         break;
-                    case "/status.cgi":
+                    case TJSONCommandType.status:
                         FDrv.ParseAllStates(Encoding.UTF8.GetString(AAnswerArray));
                         // TCP changes are wanted only after a full status snapshot has been
                         // applied.
                         IsNeedTCPData = true;
                         break;
-                    case "/actions.cgi":
-                        string S = Encoding.UTF8.GetString(AAnswerArray);
+                    case TJSONCommandType.actions:
                         break;
                     default:
-                        string Ans = Encoding.UTF8.GetString(AAnswerArray);
                         break;
                 }
             }
@@ -704,14 +702,14 @@ namespace PunktirADrv
                 {
                     if (AOnlineStatus == TOnlineStatus.Online)
                     {
-                        FDrv.OnEvent(FDrv.SDKSDN, 202, -1, -1, -1); //выполнено восстановление связи к модулем SDK по протоколу HTTP.
+                        FDrv.OnEvent(FDrv.SDKSDN, TMessages.OnSDK, -1, -1, -1); //выполнено восстановление связи к модулем SDK по протоколу HTTP.
                         FDrv.IsSDKOnline = true;
                         THelpers.ToLog("Связь с SDK установлена", FSDKIP);
                     }
                     else if (AOnlineStatus <= TOnlineStatus.Unknown)
                     {
                         THelpers.ToLog("Нет связи с SDK", FSDKIP);
-                        FDrv.OnEvent(FDrv.SDKSDN, 201, -1, -1, -1); //отсутствует связь с модулем SDK по протоколу HTTP, повторная попытка подключения.
+                        FDrv.OnEvent(FDrv.SDKSDN, TMessages.OffSDK, -1, -1, -1); //отсутствует связь с модулем SDK по протоколу HTTP, повторная попытка подключения.
                         FDrv.IsSDKOnline = false;
                         FDrv.ResetStates();
                     }

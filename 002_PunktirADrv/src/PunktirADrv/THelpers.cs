@@ -42,31 +42,31 @@ namespace PunktirADrv
             switch (ANodeName)
             {
                 case "SecuritySegment":
-                    return 27; //TSegment - Система охранная средствами аппаратуры АПК "Сигнал-20П"
+                    return TBastionDevTypes.tpPartsGroup; //TSegment - Система охранная средствами аппаратуры АПК "Сигнал-20П"
                 case "Controllers":
-                    return 43; //TKZButton?? - Conf без id
+                    return TBastionDevTypes.tpGroup; //TKZButton?? - Conf без id
                 case "Controller":
-                    return 5; //TController - Контроллер "Сигнал-20П" в составе системы ОС
+                    return TBastionDevTypes.tpCU; //TController - Контроллер "Сигнал-20П" в составе системы ОС
                 case "Sensors":
-                    return 43; //TKZButton?? - Conf без id
+                    return TBastionDevTypes.tpGroup; //TKZButton?? - Conf без id
                 case "Sensor":
-                    return 6; //TSensor - Датчик охранный в составе системы ОС
+                    return TBastionDevTypes.tpAlarmInput; //TSensor - Датчик охранный в составе системы ОС
                 case "IOModules":
-                    return 43; // TKZButton?? - Conf без id
+                    return TBastionDevTypes.tpGroup; // TKZButton?? - Conf без id
                 case "IOModule":
-                    return 23; // TIOModule -- Модуль управления и сбора телемеханической информации (ИС, МУ)
+                    return TBastionDevTypes.tpMonitorModule; // TIOModule -- Модуль управления и сбора телемеханической информации (ИС, МУ)
                 case "SCPModules":
-                    return 43; //TKZButton?? - Conf without id
+                    return TBastionDevTypes.tpGroup; //TKZButton?? - Conf without id
                 case "SCPModule":
-                    return 17; // TSCPModule - Модуль приёмно-контрольный и управления пожаротушением (ПКУ)
+                    return TBastionDevTypes.tpAdrSubZone; // TSCPModule - Модуль приёмно-контрольный и управления пожаротушением (ПКУ)
                 case "RelayModules":
-                    return 43; //TKZButton?? - Conf without id
+                    return TBastionDevTypes.tpGroup; //TKZButton?? - Conf without id
                 case "RelayModule":
-                    return 5; //TRelayModule Контроллер "Сигнал-20П" в составе системы ОС
+                    return TBastionDevTypes.tpCU; //TRelayModule Контроллер "Сигнал-20П" в составе системы ОС
                 case "Input":
-                    return 12; //TIn
+                    return TBastionDevTypes.tpZone; //TIn
                 case "Output":
-                    return 10; //TOut
+                    return TBastionDevTypes.tpOut; //TOut
                 default:
                     return -1;
             }
@@ -152,7 +152,7 @@ namespace PunktirADrv
         {
             // Only item_type 7 means a controller; all other types are ignored. The master is
             // checked first, and the slave may be null.
-            if (AJSON_item_type != 7 || ASegment == null)
+            if (AJSON_item_type != TSDKDevTypes.LK || ASegment == null)
                 return;
             string IP = GetStringIPFromLong(AJSON_item_addr);
             if (ASegment.MasterController.IP == IP)

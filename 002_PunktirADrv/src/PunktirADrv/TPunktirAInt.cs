@@ -100,7 +100,7 @@ namespace PunktirADrv
                     bool.TryParse(SDKParams.ReadStr("WriteLog", "false"), out bool LReceiveJSON);
                     string LPassword = BastionCommonConst.TEncryptorDecryptor.Decrypt(SDKParams.ReadStr("Password", ""), null);
                     TSensorList AllSensors = new TSensorList();
-                    IBUnknownList LSegmentList = GetChildDeviceList(LOwner, 27, 2);
+                    IBUnknownList LSegmentList = GetChildDeviceList(LOwner, TBastionDevTypes.tpPartsGroup, 2);
                     if (LSegmentList == null) throw new Exception("сегменты охраны is null");
                     for (int SS = 0; SS < LSegmentList.Count; SS++)
                     {
@@ -125,7 +125,7 @@ namespace PunktirADrv
                             if (LController != null)
                             {
                                 // входы
-                                IBUnknownList LInList = GetChildDeviceList(LController, 12, 2);
+                                IBUnknownList LInList = GetChildDeviceList(LController, TBastionDevTypes.tpZone, 2);
                                 if (LInList == null) throw new Exception($"входы контроллера с SDN={LController.SDN} is null");
                                 for (int II = 0; II < LInList.Count; II++)
                                 {
@@ -138,7 +138,7 @@ namespace PunktirADrv
                                         LIn2 = new TIn(2, LIn.SDN, LIn.Name);
                                 }
                                 // выходы
-                                LInList = GetChildDeviceList(LController, 10, 2);
+                                LInList = GetChildDeviceList(LController, TBastionDevTypes.tpOut, 2);
                                 if (LInList == null) throw new Exception($"выходы контроллера с SDN={LController.SDN} is null");
                                 for (int II = 0; II < LInList.Count; II++)
                                 {
@@ -157,7 +157,7 @@ namespace PunktirADrv
                                 LSlaveController = new TController(LController.Address, LController.SDN, LController.Name, LControllerParams.ReadStr("IPAddress", "192.168.1.2"), int.Parse(LControllerParams.ReadStr("COMAddr", "2")), LIn1, LIn2, LOut1, LOut2);
                         }
                         // ИО "Пункт"
-                        LControllerList = GetChildDeviceList(LSegment, 6, 2);
+                        LControllerList = GetChildDeviceList(LSegment, TBastionDevTypes.tpAlarmInput, 2);
                         if (LControllerList == null) throw new Exception("список ДД is null");
                         for (int SI = 0; SI < LControllerList.Count; SI++)
                         {
@@ -165,16 +165,16 @@ namespace PunktirADrv
                             IBSpecificParams LSensorParams = LSensor.SpecificParams as IBSpecificParams;
                             int.TryParse(LSensorParams.ReadStr("Serial", "-1"), out int LSerial);
                             // The sensor type is 3 for "ДИ-А" and 4 for any other value.
-                            int LSensorType = 3;
+                            int LSensorType = TSDKDevTypes.DD_IK;
                             if (LSensorParams.ReadStr("Type", "ДИ-А") != "ДИ-А")
-                                LSensorType = 4;
+                                LSensorType = TSDKDevTypes.DD;
                             // Distance is parsed with float.Parse using the current culture, so a
                             // value with the wrong decimal separator throws and aborts the reload.
                             TSensor LSensorObj = new TSensor(LSensor.Address, LSensor.SDN, LSensor.Name, float.Parse(LSensorParams.ReadStr("Distance", "3")), LSerial, LSensorType);
                             LSensorList.Add(LSensorObj);
                             AllSensors.Add(LSensorObj);
                         }
-                        LControllerList = GetChildDeviceList(LSegment, 23, 2);
+                        LControllerList = GetChildDeviceList(LSegment, TBastionDevTypes.tpMonitorModule, 2);
                         if (LControllerList == null) throw new Exception("список МВ is null");
                         for (int SI = 0; SI < LControllerList.Count; SI++)
                         {
@@ -182,7 +182,7 @@ namespace PunktirADrv
                             TIn LIn2 = null;
                             TOut LOut = null;
                             IBSubDevice LMV = LControllerList[SI] as IBSubDevice;
-                            IBUnknownList LInList = GetChildDeviceList(LMV, 12, 2);
+                            IBUnknownList LInList = GetChildDeviceList(LMV, TBastionDevTypes.tpZone, 2);
                             for (int II = 0; II < LInList.Count; II++)
                             {
                                 IBSubDevice LIn = LInList[II] as IBSubDevice;
@@ -191,14 +191,14 @@ namespace PunktirADrv
                                 else
                                     LIn2 = new TIn(2, LIn.SDN, LIn.Name);
                             }
-                            LInList = GetChildDeviceList(LMV, 10, 2);
+                            LInList = GetChildDeviceList(LMV, TBastionDevTypes.tpOut, 2);
                             if (LInList.Count > 0)
                                 LOut = new TOut(1, (LInList[0] as IBSubDevice).SDN, (LInList[0] as IBSubDevice).Name, 1);
                             int LSerial = -1;
                             int.TryParse((LMV.SpecificParams as IBSpecificParams).ReadStr("Serial", "-1"), out LSerial);
                             LMVList.Add(new TMV(LMV.Address, LMV.SDN, LMV.Name, LIn1, LIn2, LOut, LSerial));
                         }
-                        LControllerList = GetChildDeviceList(LSegment, 17, 2);
+                        LControllerList = GetChildDeviceList(LSegment, TBastionDevTypes.tpAdrSubZone, 2);
                         if (LControllerList == null) throw new Exception("список КЗ is null");
                         for (int SI = 0; SI < LControllerList.Count; SI++)
                         {
@@ -223,7 +223,7 @@ namespace PunktirADrv
                                     TIn LIn2 = null;
                                     TOutList LOutList = new TOutList();
                                     // входы
-                                    IBUnknownList LInList = GetChildDeviceList(LRM, 12, 2);
+                                    IBUnknownList LInList = GetChildDeviceList(LRM, TBastionDevTypes.tpZone, 2);
                                     if (LInList == null) throw new Exception($"входы РМ с SDN={LRM.SDN} is null");
                                     for (int II = 0; II < LInList.Count; II++)
                                     {
@@ -234,7 +234,7 @@ namespace PunktirADrv
                                             LIn2 = new TIn(2, LIn.SDN, LIn.Name);
                                     }
                                     // выходы
-                                    LInList = GetChildDeviceList(LRM, 10, 2);
+                                    LInList = GetChildDeviceList(LRM, TBastionDevTypes.tpOut, 2);
                                     if (LInList == null) throw new Exception($"выходы РМ с SDN={LRM.SDN} is null");
                                     for (int II = 0; II < LInList.Count; II++)
                                     {
@@ -251,7 +251,7 @@ namespace PunktirADrv
                             }
                         FSegmentList.Add(new TSegment(LSegment.Address, LSegment.SDN, LSegment.Name, LMasterController, LSlaveController, LSensorList, LMVList, LKZList, LRMList));
                     }
-                    IBUnknownList LPerimeterList = GetChildDeviceList(LOwner, 13, 2);
+                    IBUnknownList LPerimeterList = GetChildDeviceList(LOwner, TBastionDevTypes.tpPart, 2);
                     if (LPerimeterList == null) throw new Exception("периметры is null");
                     for (int PP = 0; PP < LPerimeterList.Count; PP++)
                     {
@@ -386,7 +386,7 @@ namespace PunktirADrv
             if (FExchange == null) return;
             // Command 1 sent to the SDK device means a full state refresh. It is not looked up
             // among the devices.
-            if (ASDN == SDKSDN && ACmdID == 1)
+            if (ASDN == SDKSDN && ACmdID == TParameters.cmdUpdStates)
             {
                 FExchange.AddCommandUpdStates();
                 return;
@@ -520,7 +520,7 @@ namespace PunktirADrv
                             byte LFormulaNo = LOut.FormulaNo;
                             // For command 9, a non-empty parameter that parses as a byte replaces
                             // the configured formula number.
-                            if (ACmdID == 9 && AParamValue != "" && !byte.TryParse(AParamValue, out LFormulaNo))
+                            if (ACmdID == (int)TCommandType.RelayFormula && AParamValue != "" && !byte.TryParse(AParamValue, out LFormulaNo))
                                 LFormulaNo = LOut.FormulaNo;
                             FExchange.AddCommand((TCommandType)ACmdID, LSegment, LRM, LOut, LFormulaNo);
                             return;
@@ -531,11 +531,11 @@ namespace PunktirADrv
                     // segment.
                     if (LRM.In1 != null && LRM.In1.SDN == ASDN)
                     {
-                        OnEvent(ASDN, 52);
+                        OnEvent(ASDN, TMessages.UnknownCommand);
                     }
                     if (LRM.In2 != null && LRM.In2.SDN == ASDN)
                     {
-                        OnEvent(ASDN, 52);
+                        OnEvent(ASDN, TMessages.UnknownCommand);
                     }
                 }
             }
@@ -565,7 +565,7 @@ namespace PunktirADrv
                         AMsg.IsQuery = false;
                         // A state request from the network is served by the same full-refresh
                         // command as command 1 sent to the SDK device.
-                        CreateCommands(SDKSDN, 1);
+                        CreateCommands(SDKSDN, TParameters.cmdUpdStates);
                         break;
                     default:
                         break;
@@ -589,7 +589,7 @@ namespace PunktirADrv
         {
             IBSubDevice LDevice = (OwnerClass.Core as IBCore).DeviceManager.GetSubDeviceBySdn(ADevSDN);
             if (LDevice != null)
-                if (LDevice.DevType == 13 && AMsgID >= 0 && ADistance > -1)
+                if (LDevice.DevType == TBastionDevTypes.tpPart && AMsgID >= 0 && ADistance > -1)
                 {
                     IBSpecificParams PState = (LDevice as IBSubDeviceExtendedState).GetParamsForState() as IBSpecificParams;
                     PState.WriteDouble("distance", ACoreDistance);
@@ -970,7 +970,7 @@ namespace PunktirADrv
                 // посылаем событие SDK, что можно собирать конфигурацию
                 // это нужно сделать после получения состояний объектов, чтобы они попали в конфиг
                 if (FNewConfigToConfigurator == "")
-                    OnEvent(SDKSDN, 206);
+                    OnEvent(SDKSDN, TMessages.AllStatesUpdated);
             }
             catch (Exception ex)
             {
@@ -1063,11 +1063,11 @@ namespace PunktirADrv
                     case 102:// ошибка адреса
                         // Address error and address recovery are raised on the segment only for
                         // item_type 105. Other item types with these codes are ignored.
-                        if (root.item_type == 105 && CurrSeg != null)
+                        if (root.item_type == TSDKDevTypes.Segment && CurrSeg != null)
                             OnEvent(CurrSeg.SDN, 54);
                         break;
                     case 103:// восстановление адреса
-                        if (root.item_type == 105 && CurrSeg != null)
+                        if (root.item_type == TSDKDevTypes.Segment && CurrSeg != null)
                             OnEvent(CurrSeg.SDN, 55);
                         break;
                     case 104:// выход в активное состояние
@@ -1101,13 +1101,13 @@ namespace PunktirADrv
                             return;
                         switch (root.item_type)
                         {
-                            case 3: // ИО
-                            case 4: // ДД-А / ДИ-А
+                            case TSDKDevTypes.DD_IK: // ИО
+                            case TSDKDevTypes.DD: // ДД-А / ДИ-А
                                 TSensor CurrSensor = CurrSeg.SensorList.GetSensorByAddr((int)root.item_addr);
                                 if (CurrSensor != null)
                                     OnEvent(CurrSensor.SDN, 64);
                                 break;
-                            case 2: // МВ
+                            case TSDKDevTypes.MV: // МВ
                                 TMV CurrMV = CurrSeg.MVList.GetMVByAddr((int)root.item_addr);
                                 if (CurrMV == null)
                                     return;
@@ -1121,19 +1121,19 @@ namespace PunktirADrv
                     case 201: // антивандальная защита вскрыта
                         // Tamper notifications are accepted only from item_type 1028 and are
                         // raised on the SDK device, not on the segment.
-                        if (root.item_type == 1028)
+                        if (root.item_type == TSDKDevTypes.SDK)
                             OnEvent(SDKSDN, 65);
                         break;
                     case 202: // антивандальная защита закрыта
-                        if (root.item_type == 1028)
+                        if (root.item_type == TSDKDevTypes.SDK)
                             OnEvent(SDKSDN, 66);
                         break;
                     case 203: // неисправность антивандальной защиты
-                        if (root.item_type == 1028)
+                        if (root.item_type == TSDKDevTypes.SDK)
                             OnEvent(SDKSDN, 67);
                         break;
                     case 210: // сработал ИК
-                        if (root.item_type != 105 || CurrSeg == null)
+                        if (root.item_type != TSDKDevTypes.Segment || CurrSeg == null)
                             return;
                         OnEvent(CurrSeg.SDN, 68);
                         break;
@@ -1142,10 +1142,10 @@ namespace PunktirADrv
                             return;
                         switch (root.item_type)
                         {
-                            case 7:// контроллер
+                            case TSDKDevTypes.LK:// контроллер
                                 THelpers.SendControllerMesFromJSON(this, CurrSeg, root.item_type, root.item_addr, 68);
                                 break;
-                            case 2:// ИО
+                            case TSDKDevTypes.MV:// ИО
                                 TMV CurrMV = CurrSeg.MVList.GetMVByAddr((int)root.item_addr);
                                 if (CurrMV == null) break;
                                 // Child address 0 refers to the MV itself, and 1 or 2 to its
@@ -1188,7 +1188,7 @@ namespace PunktirADrv
             TCommonObj LObj = null;
             switch (AItemType)
             {
-                case 2:// МВ
+                case TSDKDevTypes.MV:// МВ
                     LObj = ASegment.MVList.GetMVByAddr((int)AItemAddr);
                     if (AChildAddr > 0)
                     {
@@ -1200,12 +1200,12 @@ namespace PunktirADrv
                         else if (AChildAddr == 2) return (LObj as TMV)?.In2;
                     }
                     break;
-                case 3: // ИО
-                case 4: // ДД
+                case TSDKDevTypes.DD_IK: // ИО
+                case TSDKDevTypes.DD: // ДД
                     return ASegment.SensorList.GetSensorByAddr((int)AItemAddr);
-                case 5:// КЗ
+                case TSDKDevTypes.KZ:// КЗ
                     return ASegment.KZList.GetKZByAddr((int)AItemAddr);
-                case 7:// контроллер
+                case TSDKDevTypes.LK:// контроллер
                     if (ASegment.MasterController.IP == THelpers.GetStringIPFromLong(AItemAddr))
                         LObj = ASegment.MasterController;
                     else if (ASegment.SlaveController?.IP == THelpers.GetStringIPFromLong(AItemAddr))
@@ -1227,7 +1227,7 @@ namespace PunktirADrv
                         }
                     }
                     break;
-                case 10:// СУВ
+                case TSDKDevTypes.Out:// СУВ
                     // контроллер
                     if (ASegment.MasterController.IP == THelpers.GetStringIPFromLong(AItemAddr))
                         LObj = ASegment.MasterController;
@@ -1258,7 +1258,7 @@ namespace PunktirADrv
                         }
                     }
                     break;
-                case 12:// Вход
+                case TSDKDevTypes.In:// Вход
                     // контроллер
                     if (ASegment.MasterController.IP == THelpers.GetStringIPFromLong(AItemAddr))
                         LObj = ASegment.MasterController;
@@ -1301,7 +1301,7 @@ namespace PunktirADrv
                         }
                     }
                     break;
-                case 16:// РМ
+                case TSDKDevTypes.RM:// РМ
                     // Child address 0 means the relay module itself. With change code 4 the child
                     // address selects an output. Otherwise 1 gives input 1, and any other child
                     // address gives input 2.
@@ -1715,7 +1715,7 @@ namespace PunktirADrv
                 XElement LParams = new XElement("Params");
                 LParams.Add(new XElement("Param", new XAttribute("ID", "Address"), LAddr));
                 // особенности:
-                if (LDType == 5)
+                if (LDType == TBastionDevTypes.tpCU)
                 {
                     // РМ
                     if (LChild.Attribute("IPAddr") != null)
@@ -1732,14 +1732,14 @@ namespace PunktirADrv
                 // a relay module or MV would be attached to the group of an earlier module. The
                 // buffers are value parameters, so the reset only affects this loop and the
                 // recursion below it, not the caller.
-                if (LDType == 5 || LDType == 23)
+                if (LDType == TBastionDevTypes.tpCU || LDType == TBastionDevTypes.tpMonitorModule)
                 {
                     // обнуляем буфер
                     AInBuffer = null;
                     AOutBuffer = null;
                 }
                 // ДД-А / ДИ-А
-                if (LDType == 6 && LChild.Attribute("ItemType") != null)
+                if (LDType == TBastionDevTypes.tpAlarmInput && LChild.Attribute("ItemType") != null)
                 {
                     string LType = "ДД-А";
                     // Only ItemType "3" is written as ДИ-А. Any other value, including a missing
@@ -1769,7 +1769,7 @@ namespace PunktirADrv
                         case "Controller":
                             if (AInBuffer == null)
                             {
-                                LBuffer = new XElement("Node", new XAttribute("DevType", 43), new XAttribute("Address", 1), new XAttribute("Name", "Входы"));
+                                LBuffer = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpGroup), new XAttribute("Address", 1), new XAttribute("Name", "Входы"));
                                 AInBuffer = LBuffer;
                                 LBuffer.Add(NewNode);
                                 NewNode = LBuffer;
@@ -1784,7 +1784,7 @@ namespace PunktirADrv
                         case "IOModule":
                             if (AInBuffer == null)
                             {
-                                LBuffer = new XElement("Node", new XAttribute("DevType", 43), new XAttribute("Address", 1), new XAttribute("Name", "Входы"));
+                                LBuffer = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpGroup), new XAttribute("Address", 1), new XAttribute("Name", "Входы"));
                                 LBuffer.Add(NewNode);
                                 AInBuffer = LBuffer;
                                 NewNode = LBuffer;
@@ -1799,7 +1799,7 @@ namespace PunktirADrv
                         case "RelayModule":
                             if (AInBuffer == null)
                             {
-                                LBuffer = new XElement("Node", new XAttribute("DevType", 43), new XAttribute("Address", 1), new XAttribute("Name", "Входы"));
+                                LBuffer = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpGroup), new XAttribute("Address", 1), new XAttribute("Name", "Входы"));
                                 LBuffer.Add(NewNode);
                                 AInBuffer = LBuffer;
                                 NewNode = LBuffer;
@@ -1823,7 +1823,7 @@ namespace PunktirADrv
                         case "Controller":
                             if (AOutBuffer == null)
                             {
-                                LBuffer = new XElement("Node", new XAttribute("DevType", 43), new XAttribute("Address", 2), new XAttribute("Name", "Выходы"));
+                                LBuffer = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpGroup), new XAttribute("Address", 2), new XAttribute("Name", "Выходы"));
                                 LBuffer.Add(NewNode);
                                 AOutBuffer = LBuffer;
                                 NewNode = LBuffer;
@@ -1838,7 +1838,7 @@ namespace PunktirADrv
                         case "IOModule":
                             if (AOutBuffer == null)
                             {
-                                LBuffer = new XElement("Node", new XAttribute("DevType", 43), new XAttribute("Address", 2), new XAttribute("Name", "Выходы"));
+                                LBuffer = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpGroup), new XAttribute("Address", 2), new XAttribute("Name", "Выходы"));
                                 LBuffer.Add(NewNode);
                                 AOutBuffer = LBuffer;
                                 NewNode = LBuffer;
@@ -1853,7 +1853,7 @@ namespace PunktirADrv
                         case "RelayModule":
                             if (AOutBuffer == null)
                             {
-                                LBuffer = new XElement("Node", new XAttribute("DevType", 43), new XAttribute("Address", 2), new XAttribute("Name", "Выходы"));
+                                LBuffer = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpGroup), new XAttribute("Address", 2), new XAttribute("Name", "Выходы"));
                                 LBuffer.Add(NewNode);
                                 AOutBuffer = LBuffer;
                                 NewNode = LBuffer;
@@ -1899,7 +1899,7 @@ namespace PunktirADrv
                 XElement LResult = new XElement("Config");
                 XElement LSource = XDocument.Parse(ANewConfig).Root;
                 // сервер
-                XElement LServerElts = new XElement("Node", new XAttribute("DevType", 26), new XAttribute("Address", 1), new XAttribute("Name", "Сервер интеграции"));
+                XElement LServerElts = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpServer), new XAttribute("Address", 1), new XAttribute("Name", "Сервер интеграции"));
                 XElement LServerParams = new XElement("Params");
                 // The root element must carry a ConfigGUID attribute. If it is missing, .Value
                 // throws NullReferenceException, the catch below clears the cached configuration,
@@ -1908,21 +1908,21 @@ namespace PunktirADrv
                 LServerElts.Add(LServerParams);
                 LResult.Add(LServerElts);
                 // блоки контроллера прибора
-                XElement LBlocks = new XElement("Node", new XAttribute("DevType", 43), new XAttribute("Address", 2), new XAttribute("Name", "Сегменты охраны"));
+                XElement LBlocks = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpGroup), new XAttribute("Address", 2), new XAttribute("Name", "Сегменты охраны"));
                 RecursiveTransformation(LSource, LBlocks);
                 LResult.Add(LBlocks);
                 // периметры
-                XElement LPerimeters = new XElement("Node", new XAttribute("DevType", 43), new XAttribute("Address", 3), new XAttribute("Name", "Периметры"));
+                XElement LPerimeters = new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpGroup), new XAttribute("Address", 3), new XAttribute("Name", "Периметры"));
                 foreach (TPerimeter LPerimeter in FPerimeterList)
                 {
-                    LPerimeters.Add(new XElement("Node", new XAttribute("DevType", 13), new XAttribute("Address", LPerimeter.Addr), new XAttribute("Name", LPerimeter.Name)));
+                    LPerimeters.Add(new XElement("Node", new XAttribute("DevType", TBastionDevTypes.tpPart), new XAttribute("Address", LPerimeter.Addr), new XAttribute("Name", LPerimeter.Name)));
                 }
                 LResult.Add(LPerimeters);
                 // The converted text is stored before event 208 is raised. A GetDriverConfig
                 // request that follows the event therefore already finds the new configuration in
                 // FNewConfigToConfigurator.
                 FNewConfigToConfigurator = LResult.ToString();
-                OnEvent(SDKSDN, 208);
+                OnEvent(SDKSDN, TMessages.ConfigChanged);
             }
             catch (Exception ex)
             {
