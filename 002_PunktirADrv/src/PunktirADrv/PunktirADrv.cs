@@ -670,19 +670,19 @@ namespace PunktirADrv
                  float aAlarmReportWeight = 0;
                  float aMaxWeight = 0;
                  float aSummWeight = 0;
-                 var flag = true;
+                 var aIsUpToSensor = true;
                  
-                 // If ASensor's SDN is not in this perimeter, flag never clears and the running
+                 // If ASensor's SDN is not in this perimeter, aIsUpToSensor never clears and the running
                  // weight equals the full sum, giving a ratio of 1.
                  foreach ( var s in this )
                  {
                       aSummWeight += s.Distance;
-                      if ( flag )
+                      if ( aIsUpToSensor )
                            aAlarmReportWeight += s.Distance;
-                      // The flag is cleared after the matching sensor's distance is added, so the
+                      // aIsUpToSensor is cleared after the matching sensor's distance is added, so the
                       // alarming sensor's own segment counts toward the weight.
                       if ( s.SDN == ASensor.SDN )
-                           flag = false;
+                           aIsUpToSensor = false;
                  }
 
                  // The ratio is taken only when the running weight is positive, so an all-zero

@@ -470,7 +470,7 @@ namespace PunktirADrv
                             return;
 
                         byte[] Content = new byte[0];
-                        string Command = $"http://{FSDKIP}:{FHTTPPort}{Comm.Command}";
+                        string Url = $"http://{FSDKIP}:{FHTTPPort}{Comm.Command}";
                         // The client's default headers are shared by every request. They are
                         // cleared each time so digest headers from one command do not go out with
                         // the next.
@@ -488,7 +488,7 @@ namespace PunktirADrv
                         }
 
                         if (IsLogging)
-                            THelpers.ToLog("Команда отправлена: " + Command + " | " + Comm.Method + ": " + Comm.Data, FSDKIP);
+                            THelpers.ToLog("Команда отправлена: " + Url + " | " + Comm.Method + ": " + Comm.Data, FSDKIP);
 
                         HttpResponseMessage HTTPAnswer;
                         try
@@ -496,9 +496,9 @@ namespace PunktirADrv
                             // Only "POST" sends the body. Any other method is sent as GET without
                             // data.
                             if (Comm.Method == "POST")
-                                HTTPAnswer = FHTTPConnect.PostAsync(Command, new StringContent(Comm.Data), LCancel.Token).Result;
+                                HTTPAnswer = FHTTPConnect.PostAsync(Url, new StringContent(Comm.Data), LCancel.Token).Result;
                             else
-                                HTTPAnswer = FHTTPConnect.GetAsync(Command, LCancel.Token).Result;
+                                HTTPAnswer = FHTTPConnect.GetAsync(Url, LCancel.Token).Result;
                         }
                         catch (Exception E)
                         {

@@ -112,24 +112,24 @@ namespace PunktirADrv
                         TRMList LRMList = new TRMList();
                         IBSubDevice LSegment = LSegmentList[SS] as IBSubDevice;
                         // контроллеры
-                        IBUnknownList LControllerList = THelpers.GetDevTypes5ByListAddr(LSegment, 1);
-                        if (LControllerList == null) throw new Exception("контроллеры is null");
-                        for (int CC = 0; CC < LControllerList.Count; CC++)
+                        IBUnknownList LDeviceList = THelpers.GetDevTypes5ByListAddr(LSegment, 1);
+                        if (LDeviceList == null) throw new Exception("контроллеры is null");
+                        for (int CC = 0; CC < LDeviceList.Count; CC++)
                         {
                             TIn LIn1 = null;
                             TIn LIn2 = null;
                             TOut LOut1 = null;
                             TOut LOut2 = null;
-                            IBSubDevice LController = LControllerList[CC] as IBSubDevice;
+                            IBSubDevice LController = LDeviceList[CC] as IBSubDevice;
                             IBSpecificParams LControllerParams = LController.SpecificParams as IBSpecificParams;
                             if (LController != null)
                             {
                                 // входы
-                                IBUnknownList LInList = GetChildDeviceList(LController, TBastionDevTypes.tpZone, 2);
-                                if (LInList == null) throw new Exception($"входы контроллера с SDN={LController.SDN} is null");
-                                for (int II = 0; II < LInList.Count; II++)
+                                IBUnknownList LChildList = GetChildDeviceList(LController, TBastionDevTypes.tpZone, 2);
+                                if (LChildList == null) throw new Exception($"входы контроллера с SDN={LController.SDN} is null");
+                                for (int II = 0; II < LChildList.Count; II++)
                                 {
-                                    IBSubDevice LIn = LInList[II] as IBSubDevice;
+                                    IBSubDevice LIn = LChildList[II] as IBSubDevice;
                                     // Only the first two inputs are kept. A third or later child
                                     // overwrites input 2.
                                     if (II == 0)
@@ -138,11 +138,11 @@ namespace PunktirADrv
                                         LIn2 = new TIn(2, LIn.SDN, LIn.Name);
                                 }
                                 // выходы
-                                LInList = GetChildDeviceList(LController, TBastionDevTypes.tpOut, 2);
-                                if (LInList == null) throw new Exception($"выходы контроллера с SDN={LController.SDN} is null");
-                                for (int II = 0; II < LInList.Count; II++)
+                                LChildList = GetChildDeviceList(LController, TBastionDevTypes.tpOut, 2);
+                                if (LChildList == null) throw new Exception($"выходы контроллера с SDN={LController.SDN} is null");
+                                for (int II = 0; II < LChildList.Count; II++)
                                 {
-                                    IBSubDevice LOut = LInList[II] as IBSubDevice;
+                                    IBSubDevice LOut = LChildList[II] as IBSubDevice;
                                     if (II == 0)
                                         LOut1 = new TOut(1, LOut.SDN, LOut.Name, 1);
                                     else
@@ -157,11 +157,11 @@ namespace PunktirADrv
                                 LSlaveController = new TController(LController.Address, LController.SDN, LController.Name, LControllerParams.ReadStr("IPAddress", "192.168.1.2"), int.Parse(LControllerParams.ReadStr("COMAddr", "2")), LIn1, LIn2, LOut1, LOut2);
                         }
                         // ИО "Пункт"
-                        LControllerList = GetChildDeviceList(LSegment, TBastionDevTypes.tpAlarmInput, 2);
-                        if (LControllerList == null) throw new Exception("список ДД is null");
-                        for (int SI = 0; SI < LControllerList.Count; SI++)
+                        LDeviceList = GetChildDeviceList(LSegment, TBastionDevTypes.tpAlarmInput, 2);
+                        if (LDeviceList == null) throw new Exception("список ДД is null");
+                        for (int SI = 0; SI < LDeviceList.Count; SI++)
                         {
-                            IBSubDevice LSensor = LControllerList[SI] as IBSubDevice;
+                            IBSubDevice LSensor = LDeviceList[SI] as IBSubDevice;
                             IBSpecificParams LSensorParams = LSensor.SpecificParams as IBSpecificParams;
                             int.TryParse(LSensorParams.ReadStr("Serial", "-1"), out int LSerial);
                             // The sensor type is 3 for "ДИ-А" and 4 for any other value.
@@ -174,45 +174,45 @@ namespace PunktirADrv
                             LSensorList.Add(LSensorObj);
                             AllSensors.Add(LSensorObj);
                         }
-                        LControllerList = GetChildDeviceList(LSegment, TBastionDevTypes.tpMonitorModule, 2);
-                        if (LControllerList == null) throw new Exception("список МВ is null");
-                        for (int SI = 0; SI < LControllerList.Count; SI++)
+                        LDeviceList = GetChildDeviceList(LSegment, TBastionDevTypes.tpMonitorModule, 2);
+                        if (LDeviceList == null) throw new Exception("список МВ is null");
+                        for (int SI = 0; SI < LDeviceList.Count; SI++)
                         {
                             TIn LIn1 = null;
                             TIn LIn2 = null;
                             TOut LOut = null;
-                            IBSubDevice LMV = LControllerList[SI] as IBSubDevice;
-                            IBUnknownList LInList = GetChildDeviceList(LMV, TBastionDevTypes.tpZone, 2);
-                            for (int II = 0; II < LInList.Count; II++)
+                            IBSubDevice LMV = LDeviceList[SI] as IBSubDevice;
+                            IBUnknownList LChildList = GetChildDeviceList(LMV, TBastionDevTypes.tpZone, 2);
+                            for (int II = 0; II < LChildList.Count; II++)
                             {
-                                IBSubDevice LIn = LInList[II] as IBSubDevice;
+                                IBSubDevice LIn = LChildList[II] as IBSubDevice;
                                 if (II == 0)
                                     LIn1 = new TIn(1, LIn.SDN, LIn.Name);
                                 else
                                     LIn2 = new TIn(2, LIn.SDN, LIn.Name);
                             }
-                            LInList = GetChildDeviceList(LMV, TBastionDevTypes.tpOut, 2);
-                            if (LInList.Count > 0)
-                                LOut = new TOut(1, (LInList[0] as IBSubDevice).SDN, (LInList[0] as IBSubDevice).Name, 1);
+                            LChildList = GetChildDeviceList(LMV, TBastionDevTypes.tpOut, 2);
+                            if (LChildList.Count > 0)
+                                LOut = new TOut(1, (LChildList[0] as IBSubDevice).SDN, (LChildList[0] as IBSubDevice).Name, 1);
                             int LSerial = -1;
                             int.TryParse((LMV.SpecificParams as IBSpecificParams).ReadStr("Serial", "-1"), out LSerial);
                             LMVList.Add(new TMV(LMV.Address, LMV.SDN, LMV.Name, LIn1, LIn2, LOut, LSerial));
                         }
-                        LControllerList = GetChildDeviceList(LSegment, TBastionDevTypes.tpAdrSubZone, 2);
-                        if (LControllerList == null) throw new Exception("список КЗ is null");
-                        for (int SI = 0; SI < LControllerList.Count; SI++)
+                        LDeviceList = GetChildDeviceList(LSegment, TBastionDevTypes.tpAdrSubZone, 2);
+                        if (LDeviceList == null) throw new Exception("список КЗ is null");
+                        for (int SI = 0; SI < LDeviceList.Count; SI++)
                         {
-                            IBSubDevice LKZ = LControllerList[SI] as IBSubDevice;
+                            IBSubDevice LKZ = LDeviceList[SI] as IBSubDevice;
                             int LSerial = -1;
                             int.TryParse((LKZ.SpecificParams as IBSpecificParams).ReadStr("Serial", "-1"), out LSerial);
                             LKZList.Add(new TKZ(LKZ.Address, LKZ.SDN, LKZ.Name, LSerial));
                         }
                         // РМ
-                        LControllerList = THelpers.GetDevTypes5ByListAddr(LSegment, 5);
-                        if (LControllerList != null)
-                            for (int RR = 0; RR < LControllerList.Count; RR++)
+                        LDeviceList = THelpers.GetDevTypes5ByListAddr(LSegment, 5);
+                        if (LDeviceList != null)
+                            for (int RR = 0; RR < LDeviceList.Count; RR++)
                             {
-                                IBSubDevice LRM = LControllerList[RR] as IBSubDevice;
+                                IBSubDevice LRM = LDeviceList[RR] as IBSubDevice;
                                 IBSpecificParams LRMParams = LRM.SpecificParams as IBSpecificParams;
                                 string LDefaultIP = LRMParams.ReadStr("IPAddress", "");
                                 // A relay module without an IP address is left out, because the
@@ -223,22 +223,22 @@ namespace PunktirADrv
                                     TIn LIn2 = null;
                                     TOutList LOutList = new TOutList();
                                     // входы
-                                    IBUnknownList LInList = GetChildDeviceList(LRM, TBastionDevTypes.tpZone, 2);
-                                    if (LInList == null) throw new Exception($"входы РМ с SDN={LRM.SDN} is null");
-                                    for (int II = 0; II < LInList.Count; II++)
+                                    IBUnknownList LChildList = GetChildDeviceList(LRM, TBastionDevTypes.tpZone, 2);
+                                    if (LChildList == null) throw new Exception($"входы РМ с SDN={LRM.SDN} is null");
+                                    for (int II = 0; II < LChildList.Count; II++)
                                     {
-                                        IBSubDevice LIn = LInList[II] as IBSubDevice;
+                                        IBSubDevice LIn = LChildList[II] as IBSubDevice;
                                         if (II == 0)
                                             LIn1 = new TIn(1, LIn.SDN, LIn.Name);
                                         else
                                             LIn2 = new TIn(2, LIn.SDN, LIn.Name);
                                     }
                                     // выходы
-                                    LInList = GetChildDeviceList(LRM, TBastionDevTypes.tpOut, 2);
-                                    if (LInList == null) throw new Exception($"выходы РМ с SDN={LRM.SDN} is null");
-                                    for (int II = 0; II < LInList.Count; II++)
+                                    LChildList = GetChildDeviceList(LRM, TBastionDevTypes.tpOut, 2);
+                                    if (LChildList == null) throw new Exception($"выходы РМ с SDN={LRM.SDN} is null");
+                                    for (int II = 0; II < LChildList.Count; II++)
                                     {
-                                        IBSubDevice LOut = LInList[II] as IBSubDevice;
+                                        IBSubDevice LOut = LChildList[II] as IBSubDevice;
                                         // Each relay module output keeps its own formula number, 1
                                         // by default. CreateCommands uses it unless command 9
                                         // supplies another.
@@ -266,16 +266,16 @@ namespace PunktirADrv
                         {
                             LSortedList.Add(Tuple.Create(int.Parse(((LSensorList[SS] as IBSubDevice).SpecificParams as IBSpecificParams).ReadStr("IndexInGroup", "0")), SS), LSensorList[SS]);
                         }
-                        TSensorList PSensorList = new TSensorList();
+                        TSensorList LPerimeterSensors = new TSensorList();
                         for (int SS = 0; SS < LSortedList.Count; SS++)
                         {
                             // Perimeter sensors are shared with the segment lists through
                             // AllSensors, so a state change on a sensor is seen by both. A sensor
                             // outside any segment is added as whatever GetSensorBySDN returns for
                             // it.
-                            PSensorList.Add(AllSensors.GetSensorBySDN((LSortedList.GetByIndex(SS) as IBSubDevice).SDN));
+                            LPerimeterSensors.Add(AllSensors.GetSensorBySDN((LSortedList.GetByIndex(SS) as IBSubDevice).SDN));
                         }
-                        FPerimeterList.Add(new TPerimeter(this, (LPerimeterList[PP] as IBSubDevice).Address, (LPerimeterList[PP] as IBSubDevice).SDN, (LPerimeterList[PP] as IBSubDevice).Name, PSensorList));
+                        FPerimeterList.Add(new TPerimeter(this, (LPerimeterList[PP] as IBSubDevice).Address, (LPerimeterList[PP] as IBSubDevice).SDN, (LPerimeterList[PP] as IBSubDevice).Name, LPerimeterSensors));
                     }
                     FExchange = null;
                     // The exchange is created only after all lists are built, so it never sees a
@@ -327,10 +327,10 @@ namespace PunktirADrv
         public override void UpdateLicenseLimit(uint AEntitiesListId)
         {
             LicenseEntitiesListID = AEntitiesListId;
-            IBLicenseManager mngr = (OwnerClass.Core as IBCore).LicenseManager;
-            if (mngr != null)
+            IBLicenseManager LLicenseManager = (OwnerClass.Core as IBCore).LicenseManager;
+            if (LLicenseManager != null)
             {
-                mngr.ClearEntitiesList(LicenseEntitiesListID);
+                LLicenseManager.ClearEntitiesList(LicenseEntitiesListID);
                 IBSubDevice LOwner = (OwnerClass.Core as IBCore).DeviceManager.GetDriverDevice(Port);
                 if (LOwner != null)
                 {
@@ -342,10 +342,10 @@ namespace PunktirADrv
                         FSegmentCount = LSegmentList.Count;
                         for (int i = 0; i < LSegmentList.Count; i++)
                         {
-                            mngr.AddEntitiyToList(LicenseEntitiesListID, (uint)(LSegmentList[i] as IBSubDevice).SDN);
+                            LLicenseManager.AddEntitiyToList(LicenseEntitiesListID, (uint)(LSegmentList[i] as IBSubDevice).SDN);
                         }
                     }
-                    mngr.GetLicense(LicenseEntitiesListID);
+                    LLicenseManager.GetLicense(LicenseEntitiesListID);
                 }
             }
         }
@@ -591,9 +591,9 @@ namespace PunktirADrv
             if (LDevice != null)
                 if (LDevice.DevType == TBastionDevTypes.tpPart && AMsgID >= 0 && ADistance > -1)
                 {
-                    IBSpecificParams PState = (LDevice as IBSubDeviceExtendedState).GetParamsForState() as IBSpecificParams;
-                    PState.WriteDouble("distance", ACoreDistance);
-                    IBState LState = (LDevice as IBSubDeviceExtendedState).AddStateWithParams(APerimeterState, DateTime.Now, PState);
+                    IBSpecificParams LStateParams = (LDevice as IBSubDeviceExtendedState).GetParamsForState() as IBSpecificParams;
+                    LStateParams.WriteDouble("distance", ACoreDistance);
+                    IBState LState = (LDevice as IBSubDeviceExtendedState).AddStateWithParams(APerimeterState, DateTime.Now, LStateParams);
                     SendMessageOnCore(ADevSDN, AMsgID, ADistance, LState);
                 }
                 else
@@ -619,13 +619,13 @@ namespace PunktirADrv
         /// <param name="ASDN">SDN устройства</param>
         /// <param name="AMsgID">Код сообщения</param>
         /// <param name="ADistance">Дистанция при срабатывании</param>
-        /// <param name="PerimeterState">Состояние периметра</param>
-        private void SendMessageOnCore(int ASDN, int AMsgID, double ADistance = -1, IBState PerimeterState = null)
+        /// <param name="APerimeterState">Состояние периметра</param>
+        private void SendMessageOnCore(int ASDN, int AMsgID, double ADistance = -1, IBState APerimeterState = null)
         {
             IBMsgRecord LMsg = (OwnerClass.Core as IBCore).EventManager.CreateMessage(ASDN, AMsgID);
             LMsg.Time = DateTime.Now;
-            if (PerimeterState != null)
-                LMsg.State = PerimeterState;
+            if (APerimeterState != null)
+                LMsg.State = APerimeterState;
             if (ADistance >= 0)
             {
                 // ExtInt holds the distance rounded with Math.Round, which rounds half to even.
@@ -993,13 +993,13 @@ namespace PunktirADrv
                 TTCPJSONChangesRoot root = JsonConvert.DeserializeObject<TTCPJSONChangesRoot>(AStates);
                 TSegment CurrSeg = FSegmentList.GetSegmentByAddr(root.segment);
                 if (CurrSeg != null)
-                    foreach (TTCPJSONChangesState sts in root.changes)
+                    foreach (TTCPJSONChangesState LChange in root.changes)
                     {
                         // The change code and the child address together select the object,
                         // because the same item address can point to an input or an output.
-                        TCommonObj LObj = GetDeviceFromJSON(CurrSeg, sts.item_type, sts.item_addr, sts.changed, sts.child_addr);
+                        TCommonObj LObj = GetDeviceFromJSON(CurrSeg, LChange.item_type, LChange.item_addr, LChange.changed, LChange.child_addr);
                         if (LObj != null)
-                            switch (sts.changed)
+                            switch (LChange.changed)
                             {
                                 case 1:
                                 case 2:
@@ -1009,21 +1009,21 @@ namespace PunktirADrv
                                     // Codes 1 to 5 carry a device state, and code 4 refers to a
                                     // relay output, so it is evaluated with relay semantics. Code
                                     // 10 carries a fault bit mask.
-                                    if (!CalcNewState(LObj, sts.data, sts.changed == 4))
+                                    if (!CalcNewState(LObj, LChange.data, LChange.changed == 4))
                                         if (FExchange.IsLogging)
-                                            THelpers.ToLog("Неизвестный статус: " + JsonConvert.SerializeObject(sts), FSDKIP);
+                                            THelpers.ToLog("Неизвестный статус: " + JsonConvert.SerializeObject(LChange), FSDKIP);
                                     break;
                                 case 10:
-                                    CalcNewErrors(LObj, sts.data, JsonConvert.SerializeObject(sts));
+                                    CalcNewErrors(LObj, LChange.data, JsonConvert.SerializeObject(LChange));
                                     break;
                                 default:
                                     if (FExchange.IsLogging)
-                                        THelpers.ToLog("Неизвестный статус: " + JsonConvert.SerializeObject(sts), FSDKIP);
+                                        THelpers.ToLog("Неизвестный статус: " + JsonConvert.SerializeObject(LChange), FSDKIP);
                                     break;
                             }
                         else
                             if (FExchange.IsLogging)
-                            THelpers.ToLog("Не найден объект: " + JsonConvert.SerializeObject(sts), FSDKIP);
+                            THelpers.ToLog("Не найден объект: " + JsonConvert.SerializeObject(LChange), FSDKIP);
                     }
                 else
                     if (FExchange.IsLogging)
@@ -1658,8 +1658,8 @@ namespace PunktirADrv
         /// </summary>
         /// <param name="AValue">Значение для сохранения</param>
         /// <param name="AName">Имя параметра в PersistentState</param>
-        /// <param name="IsSpecificParam">True, если необходимо сохранить данные в параметры объекта. False, если необходимо сохранить данные, не связанные с устройством</param>
-        public void SaveSDKDataToDB(string AName, string AValue, bool IsSpecificParam)
+        /// <param name="AIsSpecificParam">True, если необходимо сохранить данные в параметры объекта. False, если необходимо сохранить данные, не связанные с устройством</param>
+        public void SaveSDKDataToDB(string AName, string AValue, bool AIsSpecificParam)
         {
             // The data is written on the SDK device, either into its specific parameters or into
             // its persistent state.
@@ -1667,7 +1667,7 @@ namespace PunktirADrv
             if (LDevice != null)
                 try
                 {
-                    if (IsSpecificParam)
+                    if (AIsSpecificParam)
                         (LDevice.SpecificParams as IBSpecificParams).WriteStr(AName, AValue);
                     else
                         ((LDevice as IBSubDeviceExtendedState).PersistentState as IBSpecificParams).WriteStr(AName, AValue);
