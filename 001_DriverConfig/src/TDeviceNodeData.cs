@@ -268,7 +268,7 @@ namespace DriverConfig
 						{
 							// A stored child with no matching template is deleted from the device,
 							// except type 42, and the driver is marked for re-saving.
-							if((Child.DevType != 42) && (Child.ParentDevice != null))
+							if((Child.DevType != BastionCommonConst.TBastionDevTypes.tpSerialPort) && (Child.ParentDevice != null))
 							{
 								Child.ParentDevice.RemoveChild(Child);
 								FMainForm.AddToListIsNeedReSaveForChangedTemplate(this.Driver);
