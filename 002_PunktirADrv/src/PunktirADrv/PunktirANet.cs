@@ -118,7 +118,7 @@ namespace PunktirADrv
                                 DeviceIDHashDict.Clear(); 
                               }
                             } 
-                            return OwnerClassCasted.PunktirAConfig.Show(OwnerClass.Core as IBCore, TParameters.DriverID, DeviceIDHashDict);
+                            return OwnerClassCasted.PunktirAConfig.Show(OwnerClass.Core, TParameters.DriverID, DeviceIDHashDict);
                           }
                           catch(Exception ex)
                           {
@@ -141,7 +141,7 @@ namespace PunktirADrv
                   {
                     // Cores without IBCore3 get the plain Show, with no lock and no hash check.
                     if (OwnerClass is IPunktirAClass OwnerClassCasted)
-                    (OwnerClassCasted.PunktirAConfig as IDriverConfig).Show(OwnerClass.Core as IBCore, TParameters.DriverID);
+                    (OwnerClassCasted.PunktirAConfig as IDriverConfig).Show(OwnerClass.Core, TParameters.DriverID);
                   }
                 }
                 catch (Exception ex)

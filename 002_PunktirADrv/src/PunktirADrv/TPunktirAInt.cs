@@ -77,7 +77,7 @@ namespace PunktirADrv
         {
             // The driver's device is looked up by its port. If it is not found, nothing is rebuilt
             // and the old lists and exchange stay in place.
-            IBSubDevice LOwner = (OwnerClass.Core as IBCore).DeviceManager.GetDriverDevice(Port);
+            IBSubDevice LOwner = OwnerClass.Core.DeviceManager.GetDriverDevice(Port);
             if (LOwner != null)
             {
                 try
@@ -256,7 +256,7 @@ namespace PunktirADrv
                     for (int PP = 0; PP < LPerimeterList.Count; PP++)
                     {
                         // сбрасываем состояния
-                        (LPerimeterList[PP] as IBSubDevice as IBSubDeviceExtendedState).ClearState();
+                        (LPerimeterList[PP] as IBSubDeviceExtendedState).ClearState();
                         // сенсоры
                         IBUnknownList LSensorList = (LPerimeterList[PP] as IBSubDevice).GetGroupChilds(10) as IBUnknownList;
                         // Perimeter sensors are ordered by IndexInGroup, and sensors with the same
@@ -327,11 +327,11 @@ namespace PunktirADrv
         public override void UpdateLicenseLimit(uint AEntitiesListId)
         {
             LicenseEntitiesListID = AEntitiesListId;
-            IBLicenseManager LLicenseManager = (OwnerClass.Core as IBCore).LicenseManager;
+            IBLicenseManager LLicenseManager = OwnerClass.Core.LicenseManager;
             if (LLicenseManager != null)
             {
                 LLicenseManager.ClearEntitiesList(LicenseEntitiesListID);
-                IBSubDevice LOwner = (OwnerClass.Core as IBCore).DeviceManager.GetDriverDevice(Port);
+                IBSubDevice LOwner = OwnerClass.Core.DeviceManager.GetDriverDevice(Port);
                 if (LOwner != null)
                 {
                     // Only devices of the licensed type are counted, and the count is kept for
@@ -587,7 +587,7 @@ namespace PunktirADrv
         /// <param name="APerimeterState">Состояние периметра</param>
         public void OnEvent(int ADevSDN, int AMsgID, double ADistance = -1, double ACoreDistance = -1, int APerimeterState = -1)
         {
-            IBSubDevice LDevice = (OwnerClass.Core as IBCore).DeviceManager.GetSubDeviceBySdn(ADevSDN);
+            IBSubDevice LDevice = OwnerClass.Core.DeviceManager.GetSubDeviceBySdn(ADevSDN);
             if (LDevice != null)
                 if (LDevice.DevType == TBastionDevTypes.tpPart && AMsgID >= 0 && ADistance > -1)
                 {
@@ -607,7 +607,7 @@ namespace PunktirADrv
         /// <param name="AState">Состояние</param>
         public void OnState(int ADevSDN, int AState)
         {
-            IBSubDevice LDevice = (OwnerClass.Core as IBCore).DeviceManager.GetSubDeviceBySdn(ADevSDN);
+            IBSubDevice LDevice = OwnerClass.Core.DeviceManager.GetSubDeviceBySdn(ADevSDN);
             if (LDevice != null)
                 if (AState >= 0)
                     LDevice.State = AState;
@@ -622,7 +622,7 @@ namespace PunktirADrv
         /// <param name="APerimeterState">Состояние периметра</param>
         private void SendMessageOnCore(int ASDN, int AMsgID, double ADistance = -1, IBState APerimeterState = null)
         {
-            IBMsgRecord LMsg = (OwnerClass.Core as IBCore).EventManager.CreateMessage(ASDN, AMsgID);
+            IBMsgRecord LMsg = OwnerClass.Core.EventManager.CreateMessage(ASDN, AMsgID);
             LMsg.Time = DateTime.Now;
             if (APerimeterState != null)
                 LMsg.State = APerimeterState;
@@ -633,7 +633,7 @@ namespace PunktirADrv
                 LMsg.ExtInt = (int)Math.Round(ADistance);
                 LMsg.ExtDouble = ADistance;
             }
-            (OwnerClass.Core as IBCore).EventManager.ProcessMessage(LMsg);
+            OwnerClass.Core.EventManager.ProcessMessage(LMsg);
         }
 
         /// <summary>
@@ -1663,7 +1663,7 @@ namespace PunktirADrv
         {
             // The data is written on the SDK device, either into its specific parameters or into
             // its persistent state.
-            IBSubDevice LDevice = (OwnerClass.Core as IBCore).DeviceManager.GetSubDeviceBySdn(SDKSDN);
+            IBSubDevice LDevice = OwnerClass.Core.DeviceManager.GetSubDeviceBySdn(SDKSDN);
             if (LDevice != null)
                 try
                 {
